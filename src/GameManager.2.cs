@@ -377,7 +377,7 @@ public partial class GameManager : MonoBehaviour
             if (currentState == GameState.UpperCZ)
             {
                 EffectManager.EffectRank er =
-                    (czPointProjectedThisGame >= 9) ? EffectManager.EffectRank.FRank : EffectManager.EffectRank.SRank;
+                    (czPointProjectedThisGame >= 9) ? EffectManager.EffectRank.Strong : EffectManager.EffectRank.Weak;
 
                 effectManager.PlayOnBet(currentRole, GameState.UpperCZ, prelimitGames, er);
             }
@@ -421,7 +421,7 @@ public partial class GameManager : MonoBehaviour
                     else
                     {
                         EffectManager.EffectRank er =
-                            (proj >= 9) ? EffectManager.EffectRank.FRank : EffectManager.EffectRank.SRank;
+                            (proj >= 9) ? EffectManager.EffectRank.Strong : EffectManager.EffectRank.Weak;
 
                         effectManager.PlayOnBet(currentRole, GameState.CZ, prelimitGames, er);
                     }
@@ -463,7 +463,7 @@ public partial class GameManager : MonoBehaviour
                     // In Normal, the Common, Bell and Replay roles skip the bet effect 80% of the
                     // time. Of those skipped games, 5% show a jealousy line from a random eligible
                     // other machine, which comes to about 4% overall.
-                    if ((currentRole == Role.Common || currentRole == Role.Bell || currentRole == Role.Replay) && Random.value < 0.80f)
+                    if ((currentRole == Role.None || currentRole == Role.Bell || currentRole == Role.Replay) && Random.value < 0.80f)
                     {
                         remainAll = false;
 

@@ -117,11 +117,11 @@ public partial class GameManager : MonoBehaviour
     private int upperCzGame = 0;
     public event Action<Role, GameState> OnRoleFixedOnBet;
 
-    private STType currentSTType = STType.Normal;
+    private STType currentSTType = STType.Left;
 
     public bool LastBonusFromUpperCZ { get; private set; } = false;
 
-    private BonusType currentBonusType = BonusType.None;
+    private BonusType currentBonusType = BonusType.Red;
     private int bonusMedal = 0;
     private bool hasUpperRight = false;
     private int redStock = 0;
@@ -293,7 +293,7 @@ public partial class GameManager : MonoBehaviour
     #endregion
     private bool inputLocked = false;
     private int _freezeSoundToken = 0;
-    private FreezeTiming pendingFreezeTiming = FreezeTiming.AfterBet;
+    private FreezeTiming pendingFreezeTiming = FreezeTiming.None;
     private float pendingFreezeSeconds = 0f;
     private float pendingFreezeDelay = 0f;
     private EffectManager.EffectSet pendingFreezeEffect;
@@ -301,7 +301,7 @@ public partial class GameManager : MonoBehaviour
     private bool noMedalChangeThisGame = false;
     private bool noMedalChangeNextGame = false;
     private FreezeEvent currentFreezeEvent;
-    private FreezeTiming _activeFreezeTiming = FreezeTiming.AfterBet;
+    private FreezeTiming _activeFreezeTiming = FreezeTiming.None;
 
     public bool appendG;
     public bool addSpace;
@@ -380,7 +380,7 @@ public partial class GameManager : MonoBehaviour
     #region Normal Lamp Phase
 
     [Header("Normal Lamp Phase")]
-    public NormalLampPhase normalLampPhase = NormalLampPhase.Easy;
+    public NormalLampPhase normalLampPhase = NormalLampPhase.Day;
 
     public event Action<bool> OnPreNoticeSignal;
     public event Action<bool> OnSTLampSignal;

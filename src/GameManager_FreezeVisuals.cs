@@ -40,8 +40,8 @@ public partial class GameManager
         // matters when shouldRainbowFreezeVisual is true.
         UpperStockRainbowKind rainbowKind =
             isCommonUpperRainbowFreeze
-            ? UpperStockRainbowKind.CommonUpper
-            : UpperStockRainbowKind.UpperChance;
+            ? UpperStockRainbowKind.Common
+            : UpperStockRainbowKind.Chance;
 
         if (isStockStopFreezeVisual) SendSTLampRainbowFlash();
 
@@ -253,7 +253,7 @@ public partial class GameManager
         int startFrame;
         int endFrame;
 
-        if (kind == UpperStockRainbowKind.CommonUpper)
+        if (kind == UpperStockRainbowKind.Common)
         {
             useRange = upperCommonStockRainbowUseFrameRange;
             startFrame = upperCommonStockRainbowStartFrame;

@@ -202,7 +202,7 @@ public partial class GameManager
 
     string KeyFromSTType(STType t)
     {
-        if (t == STType.A) return "A";
+        if (t == STType.Left) return "A";
         if (t == STType.Middle) return "B";
         return "C";
     }

@@ -173,7 +173,7 @@ public class GameSession : MonoBehaviour
     public NovelId[] guideBookPurchaseNovelIds = new NovelId[5];
 
     [Tooltip("1日目のマップに初めて出た時ノベル")]
-    public NovelId day1FirstMapNovelId = NovelId.Main_Day1EarlyMorningResult;
+    public NovelId day1FirstMapNovelId = NovelId.Main_Day1FirstMap;
 
     [Tooltip("閉店(強制終了)時ノベル")]
     public NovelId shopCloseNovelId = NovelId.Main_Day7;

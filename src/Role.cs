@@ -9,5 +9,6 @@ public enum Role
     ChanceLeft, ChanceMiddle, ChanceRight,
     ChanceLM, ChanceMR, ChanceLR,
     ThreeChance,
-    BlueSeven, RedSeven
+    BlueSeven, RedSeven,
+    R1, R2A, R2B, R3, R4, R5A, R5B, R5C, R5D
 }

@@ -1,0 +1,253 @@
+// Stand-in for the Unity engine (UnityEngine): objects, components and their lifecycle.
+// Written from how src/ calls it; it is not Unity's code.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Reflection;
+
+namespace UnityEngine
+{
+    public class Object
+    {
+        static int nextId = 1;
+        readonly int instanceId = nextId++;
+        string objectName = "";
+        internal bool destroyed;
+
+        public virtual string name { get => objectName; set => objectName = value ?? ""; }
+        public int GetInstanceID() => instanceId;
+
+        public static implicit operator bool(Object o) => !ReferenceEquals(o, null) && !o.destroyed;
+        public static bool operator ==(Object a, Object b)
+        {
+            bool aNull = !a, bNull = !b;
+            if (aNull || bNull) return aNull && bNull;
+            return ReferenceEquals(a, b);
+        }
+        public static bool operator !=(Object a, Object b) => !(a == b);
+        public override bool Equals(object other) => other is Object o ? this == o : other == null && !this;
+        public override int GetHashCode() => instanceId;
+        public override string ToString() => name;
+
+        public static void Destroy(Object obj, float t = 0f) => Engine.ScheduleDestroy(obj, t);
+        public static void DestroyImmediate(Object obj) => Engine.DestroyNow(obj);
+        public static void DontDestroyOnLoad(Object target)
+        {
+            var go = target as GameObject ?? (target as Component)?.gameObject;
+            if (go != null) go.transform.root.gameObject.keptOnLoad = true;
+        }
+
+        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null);
+        public static T Instantiate<T>(T original, Transform parent) where T : Object
+        {
+            if (original is GameObject g) return Engine.CloneObject(g, parent) as T;
+            if (original is Component c)
+            {
+                var copy = Engine.CloneObject(c.gameObject, parent);
+                int index = c.gameObject.components.IndexOf(c);
+                return copy.components[index] as T;
+            }
+            var clone = (T)original.MemberwiseClone();
+            clone.name = original.name + "(Clone)";
+            return clone;
+        }
+
+        public static T FindObjectOfType<T>() where T : Object
+        {
+            foreach (var o in FindObjectsOfType<T>()) return o;
+            return null;
+        }
+        public static T[] FindObjectsOfType<T>() where T : Object
+        {
+            var list = new List<T>();
+            foreach (var go in Engine.AllObjects())
+            {
+                if (!go.activeInHierarchy) continue;
+                if (go is T t) list.Add(t);
+                foreach (var c in go.components) if (c is T ct && (!(c is Behaviour b) || b.enabled)) list.Add(ct);
+            }
+            return list.ToArray();
+        }
+    }
+
+    public sealed class GameObject : Object
+    {
+        internal readonly List<Component> components = new List<Component>();
+        internal bool keptOnLoad;
+        bool active = true;
+        public Transform transform { get; }
+        public string tag { get; set; } = "Untagged";
+        public int layer { get; set; }
+
+        public GameObject() : this("New Game Object") { }
+        public GameObject(string name, params Type[] componentTypes)
+        {
+            this.name = name;
+            transform = new RectTransform();
+            transform.Attach(this);
+            components.Add(transform);
+            Engine.Register(this);
+            foreach (var t in componentTypes) AddComponent(t);
+        }
+
+        public GameObject gameObject => this;
+        public bool activeSelf => active;
+        public bool activeInHierarchy => active && !destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
+
+        public void SetActive(bool value)
+        {
+            if (active == value) return;
+            var before = Engine.Snapshot(this);
+            active = value;
+            Engine.ApplyActivation(before);
+        }
+
+        public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
+        public Component AddComponent(Type type)
+        {
+            if (type == typeof(Transform) || type == typeof(RectTransform)) return transform;
+            var c = (Component)Activator.CreateInstance(type, true);
+            c.Attach(this);
+            components.Add(c);
+            foreach (RequireComponent req in type.GetCustomAttributes(typeof(RequireComponent), true))
+                foreach (var need in new[] { req.m_Type0, req.m_Type1 })
+                    if (need != null && GetComponent(need) == null) AddComponent(need);
+            Engine.OnComponentAdded(c);
+            return c;
+        }
+
+        public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
+        public Component GetComponent(Type type)
+        {
+            foreach (var c in components) if (type.IsInstanceOfType(c) && !c.destroyed) return c;
+            return null;
+        }
+        public bool TryGetComponent<T>(out T component)
+        {
+            component = GetComponent<T>();
+            return component != null;
+        }
+        public T[] GetComponents<T>()
+        {
+            var list = new List<T>();
+            foreach (var c in components) if (c is T t && !c.destroyed) list.Add(t);
+            return list.ToArray();
+        }
+        public T GetComponentInChildren<T>(bool includeInactive = false)
+        {
+            var all = GetComponentsInChildren<T>(includeInactive);
+            return all.Length > 0 ? all[0] : default;
+        }
+        public T[] GetComponentsInChildren<T>(bool includeInactive = false)
+        {
+            var list = new List<T>();
+            Collect(this, includeInactive, list);
+            return list.ToArray();
+        }
+        static void Collect<T>(GameObject go, bool includeInactive, List<T> list)
+        {
+            if (!includeInactive && !go.activeInHierarchy) return;
+            foreach (var c in go.components) if (c is T t && !c.destroyed) list.Add(t);
+            foreach (var child in go.transform.children) Collect(child.gameObject, includeInactive, list);
+        }
+        public T GetComponentInParent<T>()
+        {
+            for (var t = transform; t != null; t = t.parent)
+            {
+                var c = t.gameObject.GetComponent<T>();
+                if (c != null) return c;
+            }
+            return default;
+        }
+        public bool CompareTag(string value) => tag == value;
+
+        public static GameObject Find(string name)
+        {
+            foreach (var go in Engine.AllObjects())
+                if (go.name == name && go.activeInHierarchy) return go;
+            return null;
+        }
+    }
+
+    public class Component : Object
+    {
+        GameObject owner;
+        internal void Attach(GameObject go) => owner = go;
+        public GameObject gameObject => owner;
+        public Transform transform => owner.transform;
+        public override string name { get => owner != null ? owner.name : base.name; set { if (owner != null) owner.name = value; else base.name = value; } }
+        public string tag { get => owner.tag; set => owner.tag = value; }
+        public T GetComponent<T>() => owner.GetComponent<T>();
+        public Component GetComponent(Type type) => owner.GetComponent(type);
+        public bool TryGetComponent<T>(out T component) => owner.TryGetComponent(out component);
+        public T[] GetComponents<T>() => owner.GetComponents<T>();
+        public T GetComponentInChildren<T>(bool includeInactive = false) => owner.GetComponentInChildren<T>(includeInactive);
+        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => owner.GetComponentsInChildren<T>(includeInactive);
+        public T GetComponentInParent<T>() => owner.GetComponentInParent<T>();
+        public bool CompareTag(string value) => owner.CompareTag(value);
+    }
+
+    public class Behaviour : Component
+    {
+        bool isEnabled = true;
+        public bool enabled
+        {
+            get => isEnabled;
+            set
+            {
+                if (isEnabled == value) return;
+                isEnabled = value;
+                Engine.OnEnabledChanged(this);
+            }
+        }
+        public bool isActiveAndEnabled => isEnabled && gameObject.activeInHierarchy;
+    }
+
+    public class MonoBehaviour : Behaviour
+    {
+        internal readonly List<Coroutine> coroutines = new List<Coroutine>();
+
+        public Coroutine StartCoroutine(IEnumerator routine)
+        {
+            if (routine == null) throw new NullReferenceException("routine is null");
+            if (!gameObject.activeInHierarchy)
+            {
+                Debug.LogError($"Coroutine couldn't be started because the game object '{name}' is inactive!");
+                return null;
+            }
+            var co = new Coroutine(this, routine);
+            coroutines.Add(co);
+            co.Step();
+            return co;
+        }
+        public void StopCoroutine(Coroutine routine) => routine?.Stop();
+        public void StopCoroutine(IEnumerator routine)
+        {
+            foreach (var co in coroutines.ToArray()) if (co.root == routine) co.Stop();
+        }
+        public void StopAllCoroutines()
+        {
+            foreach (var co in coroutines.ToArray()) co.Stop();
+        }
+
+        public void Invoke(string methodName, float time) => StartCoroutine(InvokeLater(methodName, time));
+        IEnumerator InvokeLater(string methodName, float time)
+        {
+            yield return new WaitForSeconds(time);
+            GetType().GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.Invoke(this, null);
+        }
+
+        public static void print(object message) => Debug.Log(message);
+    }
+
+    public class ScriptableObject : Object
+    {
+        public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
+        public static ScriptableObject CreateInstance(Type type)
+        {
+            var so = (ScriptableObject)Activator.CreateInstance(type, true);
+            so.name = type.Name;
+            return so;
+        }
+    }
+}
