@@ -27,7 +27,7 @@ namespace Example
             Engine.RegisterScene(PrizeCounter, BuildPrizeCounter);
             Engine.RegisterScene(Loading, BuildLoading);
             Engine.RegisterScene(Novel, BuildNovel);
-            // Engine.RegisterScene(Slot, BuildSlot);
+            Engine.RegisterScene(Slot, BuildSlot);
         }
 
         static GameSession Session => GameSession.Instance;

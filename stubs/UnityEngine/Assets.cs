@@ -76,7 +76,7 @@ namespace UnityEngine
 
         public void Play()
         {
-            if (clip == null) return;
+            if (clip == null || !isActiveAndEnabled) return;
             paused = false;
             playing = clip;
             time = 0f;
@@ -87,7 +87,7 @@ namespace UnityEngine
         public void PlayOneShot(AudioClip shot) => PlayOneShot(shot, 1f);
         public void PlayOneShot(AudioClip shot, float volumeScale)
         {
-            if (shot == null) return;
+            if (shot == null || !isActiveAndEnabled) return;
             Announce(shot);
         }
 

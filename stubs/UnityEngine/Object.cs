@@ -107,6 +107,7 @@ namespace UnityEngine
         {
             if (type == typeof(Transform) || type == typeof(RectTransform)) return transform;
             var c = (Component)Activator.CreateInstance(type, true);
+            if (c is MonoBehaviour) Serialization.FillDefaults(c, 0);
             c.Attach(this);
             components.Add(c);
             foreach (RequireComponent req in type.GetCustomAttributes(typeof(RequireComponent), true))
@@ -246,8 +247,40 @@ namespace UnityEngine
         public static ScriptableObject CreateInstance(Type type)
         {
             var so = (ScriptableObject)Activator.CreateInstance(type, true);
+            Serialization.FillDefaults(so, 0);
             so.name = type.Name;
             return so;
         }
+    }
+
+    // What Unity's serializer gives a new script: serialized fields of [Serializable] classes,
+    // lists, arrays and strings are never null.
+    internal static class Serialization
+    {
+        internal static void FillDefaults(object target, int depth)
+        {
+            if (depth > 7) return;
+            for (var t = target.GetType(); t != null && t != typeof(MonoBehaviour) && t != typeof(ScriptableObject) && t != typeof(object); t = t.BaseType)
+            {
+                foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    if ((!f.IsPublic && !f.IsDefined(typeof(SerializeField))) || f.IsInitOnly || f.IsDefined(typeof(NonSerializedAttribute))) continue;
+                    if (f.GetValue(target) != null) continue;
+                    var ft = f.FieldType;
+                    if (ft == typeof(string)) f.SetValue(target, "");
+                    else if (ft.IsArray && Serializable(ft.GetElementType())) f.SetValue(target, Array.CreateInstance(ft.GetElementType(), 0));
+                    else if (ft.IsGenericType && ft.GetGenericTypeDefinition() == typeof(List<>) && Serializable(ft.GetGenericArguments()[0])) f.SetValue(target, Activator.CreateInstance(ft));
+                    else if (IsSerializableClass(ft))
+                    {
+                        var value = Activator.CreateInstance(ft, true);
+                        FillDefaults(value, depth + 1);
+                        f.SetValue(target, value);
+                    }
+                }
+            }
+        }
+
+        static bool IsSerializableClass(Type t) => t.IsClass && !typeof(Object).IsAssignableFrom(t) && t.IsDefined(typeof(SerializableAttribute), false) && !t.IsAbstract && t.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null;
+        static bool Serializable(Type t) => t.IsPrimitive || t.IsEnum || t == typeof(string) || t.IsValueType || typeof(Object).IsAssignableFrom(t) || IsSerializableClass(t);
     }
 }
