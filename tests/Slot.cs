@@ -1,0 +1,67 @@
+// Driving the slot scene as a player would, reached from the map as the game reaches it.
+using System.Reflection;
+using UnityEngine;
+
+namespace Tests
+{
+    public static class Slot
+    {
+        /// <summary>Continue (day 1), the map (its first-visit novel), shop 0, machine 0, the loading screen, the slot.</summary>
+        public static GameManager Enter(this Play p, int machine = 0)
+        {
+            p.Do("click Continue", "click ToMap", "key Space", "click Shop0", $"click Shop0Machine{machine}", "wait 1.5");
+            Xunit.Assert.Equal("SlotScene", p.Scene);
+            return p.Game();
+        }
+
+        public static GameManager Game(this Play p) => Object.FindObjectOfType<GameManager>();
+
+        /// <summary>A private field of the GameManager (the state that the code keeps for itself).</summary>
+        public static T Field<T>(this GameManager gm, string name)
+            => (T)typeof(GameManager).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(gm);
+
+        public static void SetField(this GameManager gm, string name, object value)
+            => typeof(GameManager).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(gm, value);
+
+        /// <summary>Lets frames pass until the machine takes a bet again (no freeze, no spin, cooldown over), at most 60 s.</summary>
+        public static void WaitIdle(this Play p)
+        {
+            var gm = p.Game();
+            for (int i = 0; i < 3600 && gm != null; i++)
+            {
+                if (!gm.Field<bool>("inputLocked") && !gm.Field<bool>("isSpinning") && !gm.Field<bool>("betQueued")
+                    && !gm.Field<bool>("isBonusPrepareStop3Playing") && Time.time >= gm.Field<float>("nextBetAllowedAt")) return;
+                Engine.Step();
+                gm = p.Game();
+            }
+        }
+
+        /// <summary>One game with the role forced as the Inspector's debugForceRole allows: MAX BET, then the three stops.</summary>
+        public static void Round(this Play p, Role role)
+        {
+            p.WaitIdle();
+            var gm = p.Game();
+            gm.debugForceRole = true;
+            gm.forceRole = role;
+            p.Do("key Space");
+            p.WaitUntilSpinning();
+            p.Do("key LeftArrow", "key DownArrow", "key RightArrow");
+            p.WaitIdle();
+        }
+
+        static void WaitUntilSpinning(this Play p)
+        {
+            for (int i = 0; i < 3600; i++)
+            {
+                var gm = p.Game();
+                if (gm == null || (gm.Field<bool>("isSpinning") && !gm.Field<bool>("inputLocked") && Time.time >= gm.Field<float>("stopInputAllowedAt"))) return;
+                Engine.Step();
+            }
+        }
+
+        public static void Rounds(this Play p, Role role, int count)
+        {
+            for (int i = 0; i < count; i++) p.Round(role);
+        }
+    }
+}

@@ -1,0 +1,22 @@
+using UnityEngine;
+using Xunit;
+
+namespace Tests
+{
+    public class SlotRoundTests
+    {
+        [Fact]
+        public void ARoundCostsThreeLandsTheRoleAndCountsTheGame()
+        {
+            using var p = new Play();
+            var gm = p.Enter();
+            p.Round(Role.Bell);
+            Assert.Equal(2000 - 3 + 1, p.Session.medals);
+            Assert.Equal("1998", p.Text("Medals"));
+            Assert.Equal(1, p.Session.gamesToday);
+            // Bell stops at 1/6/11/16 on reels 1 and 2, 2/7/12/17 on reel 3: the top cell shows it.
+            Assert.Contains(int.Parse(p.Get<UnityEngine.UI.Image>("Reel1Top").sprite.name.Substring(6)), new[] { 1, 6, 11, 16 });
+            Assert.Contains(int.Parse(p.Get<UnityEngine.UI.Image>("Reel3Top").sprite.name.Substring(6)), new[] { 2, 7, 12, 17 });
+        }
+    }
+}
