@@ -861,11 +861,11 @@ public partial class GameManager : MonoBehaviour
         bool freezeAtStop3 = (pendingFreezeTiming == FreezeTiming.Stop3);
         bool isST = (currentState == GameState.ST);
 
-        // czGame == 1 marks the last CZ game. The final blink is restarted here, so only one blink
-        // coroutine exists at a time.
+        // A count of 1 (czGame, or upperCzGame in upper CZ) marks the last CZ game. The final blink
+        // is restarted here, so only one blink coroutine exists at a time.
         if (currentState == GameState.CZ || currentState == GameState.UpperCZ)
         {
-            if (czGame == 1)
+            if ((currentState == GameState.UpperCZ ? upperCzGame : czGame) == 1)
             {
                 OnCZLastGameStop3?.Invoke();
 

@@ -86,8 +86,8 @@ public partial class GameManager
 
         if (state == GameState.ST)
         {
-            // In ST a hit this game gives Strong 70% of the time, otherwise 10%.
-            float strongRatio = stHitThisGame ? 0.70f : 0.10f;
+            // In ST a hit planned for this game at bet time gives Strong 70% of the time, otherwise 10%.
+            float strongRatio = stHitPlannedThisGame ? 0.70f : 0.10f;
             if (UnityEngine.Random.value < strongRatio) return EffectManager.EffectRank.Strong;
             return EffectManager.EffectRank.Weak;
         }

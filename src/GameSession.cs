@@ -1087,6 +1087,12 @@ public class GameSession : MonoBehaviour
                 unlockedGallery.Add((NovelId)raw);
         }
 
+        // Today's and tomorrow's machine settings follow the loaded day.
+        todaySettings = new Dictionary<ShopId, int[]>();
+        tomorrowSettings = new Dictionary<ShopId, int[]>();
+        GenerateAllForDay(day, todaySettings);
+        GenerateAllForDay(Mathf.Min(31, day + 1), tomorrowSettings);
+
         // 攻略本→回想解放
         ApplyGuideUnlocks();
         ApplyIntimacyUnlocks();
@@ -1273,15 +1279,15 @@ public class GameSession : MonoBehaviour
     /// </summary>
     public void ApplyIntimacyUnlocks()
     {
-        // Lv2で解放 (unlockA/B/C)
-        unlockA = intimacyA.level >= 2;
-        unlockB = intimacyB.level >= 2;
-        unlockC = intimacyC.level >= 2;
+        // Lv2で解放 (unlockA/B/C); an unlock bought at the prize counter stays
+        unlockA = unlockA || intimacyA.level >= 2;
+        unlockB = unlockB || intimacyB.level >= 2;
+        unlockC = unlockC || intimacyC.level >= 2;
 
         // Lv3でボーナス5
-        unlockA2 = intimacyA.level >= 3;
-        unlockB2 = intimacyB.level >= 3;
-        unlockC2 = intimacyC.level >= 3;
+        unlockA2 = unlockA2 || intimacyA.level >= 3;
+        unlockB2 = unlockB2 || intimacyB.level >= 3;
+        unlockC2 = unlockC2 || intimacyC.level >= 3;
     }
 
     // ★keySpritesから取得（A/B/Cのレベル別Sprite）

@@ -594,8 +594,8 @@ public class PrizeHubManager : MonoBehaviour
             SetButtonLabel(
                 btnSpecialPrize,
                 buyable
-                    ? $"特殊景品は売り切れです {gs.specialPrizes}/10"
-                    : $"エンディングが変化しました {gs.specialPrizes}/10");
+                    ? $"エンディングが変化しました {gs.specialPrizes}/10"
+                    : $"特殊景品は売り切れです {gs.specialPrizes}/10");
 
             ApplyDisabledVisual(btnSpecialPrize, false);
         }

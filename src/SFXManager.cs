@@ -4,7 +4,8 @@ using UnityEngine;
 
 /// <summary>
 /// Delayed sounds keyed by id. A new request with the same id replaces the pending one, and each id
-/// has its own token. A null or empty id shares the "__default" slot.
+/// has its own token. A null or empty id shares the "__default" slot. Cancelling an id also cancels
+/// the ids of its group, those that start with it and "_" ("freeze" takes "freeze_common_…").
 /// </summary>
 public class SFXManager : MonoBehaviour
 {
@@ -48,20 +49,26 @@ public class SFXManager : MonoBehaviour
     {
         if (string.IsNullOrEmpty(id)) id = "__default";
 
-        Coroutine cr;
-        if (_routines.TryGetValue(id, out cr))
-        {
-            if (cr != null)
-            {
-                StopCoroutine(cr);
-            }
-        }
-        // Tokens are kept on purpose. Only the routine entry is removed, so counters keep
-        // increasing across cancels.
-        _routines.Remove(id);
+        var ids = new List<string> { id };
+        foreach (var k in _routines.Keys) if (k.StartsWith(id + "_")) ids.Add(k);
 
-        // Bumping here voids any coroutine for this id that escaped StopCoroutine.
-        BumpToken(id);
+        foreach (var one in ids)
+        {
+            Coroutine cr;
+            if (_routines.TryGetValue(one, out cr))
+            {
+                if (cr != null)
+                {
+                    StopCoroutine(cr);
+                }
+            }
+            // Tokens are kept on purpose. Only the routine entry is removed, so counters keep
+            // increasing across cancels.
+            _routines.Remove(one);
+
+            // Bumping here voids any coroutine for this id that escaped StopCoroutine.
+            BumpToken(one);
+        }
 
         // stopAudio stops the whole shared delayedSource, including sounds from other ids.
         if (stopAudio && delayedSource != null)
