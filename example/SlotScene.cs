@@ -79,6 +79,12 @@ namespace Example
 
             BuildSlotReturns(s.Canvas);
 
+            var states = Kit.Add<StateManager>("StateManager");
+            Kit.Button("StateSingleChance", s.Canvas, "単発チャンス", states.OnSingleChance);
+            Kit.Button("StateCompositeChance", s.Canvas, "複合チャンス", states.OnCompositeChance);
+            Kit.Button("StateDirectST", s.Canvas, "ST直撃", states.OnDirectST);
+            Kit.Button("StateRewriteToST", s.Canvas, "やめ恐", () => states.RewriteToTrue(StateManager.GameState.ST));
+
             WireEffects(s);
             WireLampsAndLcds(s);
             WireAudio(s);
