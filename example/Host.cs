@@ -26,9 +26,9 @@ namespace Example
             string arg = words.Length > 1 ? words[1] : "";
             switch (words[0])
             {
-                case "click": Click(arg, output); Engine.RunFrames(2); break;
+                case "click": Click(arg, output); Settle(); break;
                 case "key":
-                    if (Enum.TryParse(arg, out KeyCode key)) { Input.Press(key); Engine.RunFrames(2); }
+                    if (Enum.TryParse(arg, out KeyCode key)) { Input.Press(key); Settle(); }
                     else output.WriteLine($"no key {arg}");
                     break;
                 case "slide":
@@ -43,6 +43,15 @@ namespace Example
                 default: output.WriteLine($"unknown command {words[0]}"); break;
             }
             return true;
+        }
+
+        /// <summary>The frames a press needs: down and up, then any scene it asked for, started.</summary>
+        static void Settle()
+        {
+            int loaded = Engine.ScenesLoaded;
+            Engine.RunFrames(2);
+            for (int i = 0; i < 10 && Engine.SceneLoadPending && !Engine.AsyncLoadPending; i++) Engine.RunFrames(1);
+            if (Engine.ScenesLoaded != loaded) Engine.RunFrames(1);
         }
 
         static void Click(string name, TextWriter output)

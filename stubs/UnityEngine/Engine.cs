@@ -34,6 +34,12 @@ namespace UnityEngine
         public static void RegisterScene(string sceneName, Action build) => builders[sceneName] = build;
         public static bool HasScene(string sceneName) => sceneName != null && builders.ContainsKey(sceneName);
         public static string ActiveSceneName => activeScene;
+        /// <summary>Whether a scene load waits for the end of a frame.</summary>
+        public static bool SceneLoadPending => pendingScene != null || pendingOperation != null;
+        /// <summary>Whether a scene loads in the background (LoadSceneAsync), which takes its own time.</summary>
+        public static bool AsyncLoadPending => pendingOperation != null;
+        /// <summary>How many scenes have been loaded since the start.</summary>
+        public static int ScenesLoaded { get; private set; }
 
         /// <summary>Destroys every object and clears the clock and input, for a fresh start.</summary>
         public static void Reset()
@@ -57,6 +63,7 @@ namespace UnityEngine
             foreach (var go in objects.ToArray())
                 if (go.transform.parent == null && !go.keptOnLoad && !go.destroyed) DestroyNow(go);
             activeScene = sceneName;
+            ScenesLoaded++;
             deferDepth++;
             try { builders[sceneName](); }
             finally { deferDepth--; }
