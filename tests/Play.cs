@@ -49,8 +49,10 @@ namespace Tests
         /// <summary>Stops the engine, as quitting the program would; the save file stays.</summary>
         public void Dispose()
         {
+            int exceptions = Engine.ExceptionCount;
             Engine.Reset();
             Console.SetOut(console);
+            Assert.True(exceptions == 0, $"{exceptions} exception(s) in the scripts:\n{Out}");
         }
     }
 }

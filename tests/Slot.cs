@@ -39,24 +39,42 @@ namespace Tests
         /// <summary>One game with the role forced as the Inspector's debugForceRole allows: MAX BET, then the three stops.</summary>
         public static void Round(this Play p, Role role)
         {
+            p.Bet(role);
+            p.StopAll();
+        }
+
+        /// <summary>MAX BET with the role forced, once the machine takes a bet.</summary>
+        public static void Bet(this Play p, Role role)
+        {
             p.WaitIdle();
             var gm = p.Game();
             gm.debugForceRole = true;
             gm.forceRole = role;
             p.Do("key Space");
-            p.WaitUntilSpinning();
-            p.Do("key LeftArrow", "key DownArrow", "key RightArrow");
-            p.WaitIdle();
         }
 
-        static void WaitUntilSpinning(this Play p)
+        /// <summary>The three stops, each pressed once the machine takes it (after a freeze, or the ST reel lock that holds a reel for seconds).</summary>
+        public static void StopAll(this Play p, bool idle = true)
         {
-            for (int i = 0; i < 3600; i++)
+            var gm = p.Game();
+            var reels = new[] { gm.reel1, gm.reel2, gm.reel3 };
+            var keys = new[] { "key LeftArrow", "key DownArrow", "key RightArrow" };
+            for (int i = 0; i < 3 && gm; i++)
             {
-                var gm = p.Game();
-                if (gm == null || (gm.Field<bool>("isSpinning") && !gm.Field<bool>("inputLocked") && Time.time >= gm.Field<float>("stopInputAllowedAt"))) return;
-                Engine.Step();
+                var reel = reels[i];
+                p.Until(() => !gm || gm.Field<bool>("isSpinning") && !gm.Field<bool>("inputLocked")
+                    && Time.time >= gm.Field<float>("stopInputAllowedAt") && !reel.IsReverseStopInputBlocked);
+                if (gm) p.Do(keys[i]);
             }
+            p.Until(() => !gm || !gm.Field<bool>("isSpinning") && !gm.Field<bool>("waitingThirdReleaseResolve"));
+            if (idle) p.WaitIdle();
+        }
+
+        /// <summary>Lets frames pass until done, at most that many seconds.</summary>
+        public static void Until(this Play p, System.Func<bool> done, float seconds = 20f)
+        {
+            for (int i = 0; i < seconds * 60 && !done(); i++) Engine.Step();
+            Xunit.Assert.True(done(), "timed out");
         }
 
         public static void Rounds(this Play p, Role role, int count)

@@ -15,24 +15,24 @@ namespace Tests
         {
             using var p = new Play();
             var gm = p.Enter();
-            Turn(p, Role.ThreeChance);
+            p.Round(Role.ThreeChance);
             Assert.Equal(S.Normal, gm.currentState); // only reserved: the switch comes with the next bet
             Assert.Equal(S.BonusPrepareRed, Bet(p, Role.RedSeven));
-            StopAll(p);
+            p.StopAll();
             Assert.Equal(S.Bonus, gm.currentState);
             Assert.Equal("226", p.Text("BonusRemain"));
             for (int g = 1; g <= 16; g++)
             {
                 int before = p.Session.medals;
-                Turn(p, Role.Bell);
+                p.Round(Role.Bell);
                 Assert.Equal(before - 3 + 15, p.Session.medals);
                 Assert.Equal(Math.Max(0, 226 - 15 * g).ToString(), p.Text("BonusRemain"));
                 Assert.Equal(S.Bonus, gm.currentState);
             }
             Assert.Equal(S.ST, Bet(p, Role.None)); // 240 >= 226: ST starts with the next bet
-            StopAll(p);
+            p.StopAll();
             Assert.Equal("9", p.Text("STRemain"));
-            for (int g = 0; g < 9; g++) Turn(p, Role.None);
+            for (int g = 0; g < 9; g++) p.Round(Role.None);
             Assert.Equal(S.ST, gm.currentState);
             Assert.Equal("stEndDefault", p.Get<Image>("SettingLCD").sprite.name); // the end screen
             Assert.Equal(S.Normal, Bet(p, Role.None));
@@ -44,17 +44,17 @@ namespace Tests
         {
             using var p = new Play();
             var gm = p.Enter();
-            Turn(p, Role.ThreeChance);
-            Turn(p, Role.RedSeven);
+            p.Round(Role.ThreeChance);
+            p.Round(Role.RedSeven);
             int before = p.Session.medals;
-            Turn(p, Role.BlueSeven);
+            p.Round(Role.BlueSeven);
             Assert.Equal((before - 3, 0), (p.Session.medals, gm.CurrentBonusMedal)); // a seven pays nothing
-            for (int g = 0; g < 16; g++) Turn(p, Role.Bell);
+            for (int g = 0; g < 16; g++) p.Round(Role.Bell);
             Assert.Equal(S.UpperST, Bet(p, Role.ChanceLeft));
             Assert.Equal(1, gm.GetSTLampStockCount()); // entering UpperST gives one stock
-            StopAll(p);
+            p.StopAll();
             Assert.Equal((2, "9"), (gm.GetSTLampStockCount(), p.Text("STRemain"))); // a chance adds one
-            for (int g = 0; g < 9; g++) Turn(p, Role.R1);
+            for (int g = 0; g < 9; g++) p.Round(Role.R1);
             Assert.Equal((S.UpperST, 2), (gm.currentState, gm.GetSTLampStockCount()));
             Assert.Equal(S.BonusPrepareRed, Bet(p, Role.RedSeven));
             Assert.Equal(1, gm.GetSTLampStockCount());
@@ -70,11 +70,11 @@ namespace Tests
             gm.czFinalSuccessPt = 11; // Inspector value: above the 10 points that plain games can reach
             Assert.Equal(S.CZ, EnterFromPre(p, S.PreCZ, role));
             Assert.Equal(("10", Color.white), (p.Text("CZRemain"), p.Get<Image>("SideLampLight").color));
-            StopAll(p);
+            p.StopAll();
             int tier = 0, point = 0;
             for (int g = 1; g <= 10; g++)
             {
-                if (g > 1) Turn(p, role);
+                if (g > 1) p.Round(role);
                 int pt = gm.GetCZPointForReelColor(), t = gm.GetCurrentCZSideLampTier();
                 Assert.InRange(pt - point, 0, role == Role.None ? 1 : 2);
                 Assert.InRange(t - tier, 0, 1); // a tier climbs one step at most each game...
@@ -99,8 +99,8 @@ namespace Tests
             p.Session.jealousPtB = 1000;
             Assert.Equal(S.UpperCZ, EnterFromPre(p, S.PreCZ));
             Assert.Equal((0, "5"), (p.Session.jealousPtB, p.Text("CZRemain")));
-            StopAll(p);
-            for (int g = 0; g < 4; g++) Turn(p, Role.None);
+            p.StopAll();
+            for (int g = 0; g < 4; g++) p.Round(Role.None);
             Assert.Equal(S.UpperCZ, gm.currentState);
             Assert.Equal(S.BonusPrepareBlue, Bet(p, Role.None)); // whatever the points
             Assert.True(gm.LastBonusFromUpperCZ);
@@ -118,9 +118,9 @@ namespace Tests
             var gm = p.Enter();
             gm.currentState = pre;
             gm.SetField("preGame", 2);
-            Turn(p, Role.None);
+            p.Round(Role.None);
             Assert.Equal((pre, 1), (gm.currentState, gm.Field<int>("preGame")));
-            Turn(p, Role.None);
+            p.Round(Role.None);
             // A fake ends at once; a true one switches with the next bet.
             Assert.Equal(pre == S.PreFake ? S.Normal : pre, gm.currentState);
             Assert.Equal(next, Bet(p, Role.None));
@@ -131,13 +131,13 @@ namespace Tests
         {
             using var p = new Play();
             var gm = p.Enter();
-            Turn(p, Role.ChanceLM);
+            p.Round(Role.ChanceLM);
             // True or fake pre (or a direct PreBonus of 24), whatever the draw.
             Assert.Contains(gm.currentState, new[] { S.PreFake, S.PreBonus, S.PreCZ, S.PreST });
             Assert.Contains(gm.Field<int>("preGame"), new[] { 8, 9, 16, 17, 24 });
             gm.currentState = S.PreFake;
             gm.SetField("preGame", 8);
-            Turn(p, Role.ThreeChance);
+            p.Round(Role.ThreeChance);
             Assert.Equal((S.BonusPrepareRed, 0), (gm.currentState, gm.Field<int>("preGame")));
         }
 
@@ -147,8 +147,8 @@ namespace Tests
             using var p = new Play();
             var gm = p.Enter();
             Assert.Equal(S.ST, EnterFromPre(p, S.PreST));
-            StopAll(p);
-            Turn(p, Role.ChanceLM); // a complex chance always hits in ST
+            p.StopAll();
+            p.Round(Role.ChanceLM); // a complex chance always hits in ST
             Assert.Equal((S.ST, 8), (gm.currentState, gm.Field<int>("stGame")));
             Assert.Contains(Bet(p, Role.RedSeven), new[] { S.BonusPrepareRed, S.BonusPrepareBlue });
         }
@@ -167,7 +167,7 @@ namespace Tests
             Assert.Equal(1997, p.Session.medals);
             Assert.False(gm.Field<bool>("betQueued"));
             Assert.False(gm.Field<bool>("isSpinning"));
-            Until(() => !gm.Field<bool>("inputLocked"));
+            p.Until(() => !gm.Field<bool>("inputLocked"));
             Assert.InRange(Time.time - start, 1.95f, 2.05f);
             Assert.True(gm.Field<bool>("isSpinning"));
         }
@@ -197,13 +197,13 @@ namespace Tests
             using var p = new Play();
             var gm = p.Enter();
             Bet(p, Role.None);
-            StopAll(p, idle: false);
+            p.StopAll(idle: false);
             float allowAt = gm.Field<float>("nextBetAllowedAt");
             Assert.True(Time.time < allowAt - 0.5f);
             p.Do("key Space");
             Assert.True(gm.Field<bool>("betQueued"));
             Assert.Equal((1997, false), (p.Session.medals, gm.Field<bool>("isSpinning")));
-            Until(() => gm.Field<bool>("isSpinning"));
+            p.Until(() => gm.Field<bool>("isSpinning"));
             Assert.InRange(Time.time, allowAt, allowAt + 0.02f);
             Assert.Equal((1994, false), (p.Session.medals, gm.Field<bool>("betQueued")));
         }
@@ -233,52 +233,15 @@ namespace Tests
             var gm = p.Game();
             gm.currentState = pre;
             gm.SetField("preGame", 1);
-            Turn(p, Role.None);
+            p.Round(Role.None);
             return Bet(p, first);
         }
 
         /// <summary>MAX BET with the role forced; returns the state the game is played in.</summary>
         static S Bet(Play p, Role role)
         {
-            p.WaitIdle();
-            var gm = p.Game();
-            gm.debugForceRole = true;
-            gm.forceRole = role;
-            p.Do("key Space");
-            return gm.currentState;
-        }
-
-        /// <summary>
-        /// The three stops, each pressed once the machine takes it: after a freeze, and after the ST
-        /// reel lock, which holds a reel for seconds (Slot.Round presses through both and is lost).
-        /// </summary>
-        static void StopAll(Play p, bool idle = true)
-        {
-            var gm = p.Game();
-            var reels = new[] { gm.reel1, gm.reel2, gm.reel3 };
-            var keys = new[] { "key LeftArrow", "key DownArrow", "key RightArrow" };
-            for (int i = 0; i < 3; i++)
-            {
-                var reel = reels[i];
-                Until(() => gm.Field<bool>("isSpinning") && !gm.Field<bool>("inputLocked")
-                    && Time.time >= gm.Field<float>("stopInputAllowedAt") && !reel.IsReverseStopInputBlocked);
-                p.Do(keys[i]);
-            }
-            Until(() => !gm.Field<bool>("isSpinning") && !gm.Field<bool>("waitingThirdReleaseResolve"));
-            if (idle) p.WaitIdle();
-            Assert.Equal(0, Engine.ExceptionCount);
-        }
-
-        static void Turn(Play p, Role role)
-        {
-            Bet(p, role);
-            StopAll(p);
-        }
-
-        static void Until(Func<bool> done, float seconds = 20f)
-        {
-            for (int i = 0; i < seconds * 60 && !done(); i++) Engine.Step();
-            Assert.True(done(), "timed out");
+            p.Bet(role);
+            return p.Game().currentState;
         }
     }
 }
