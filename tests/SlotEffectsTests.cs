@@ -1,0 +1,188 @@
+// The slot's presentation scripts, each doing its job when the state that drives it comes.
+using System.Linq;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+using State = GameManager.GameState;
+
+namespace Tests
+{
+    public class SlotEffectsTests
+    {
+        /// <summary>Puts the machine in a state as its own StartCZ_Immediate/StartST_Immediate do, for the next bet.</summary>
+        static void Enter(GameManager gm, State state, string gamesField, int games)
+        {
+            gm.currentState = state;
+            gm.SetField(gamesField, games);
+        }
+
+        /// <summary>MAX BET with the role forced, and the reels set going; the stops are left to the test.</summary>
+        static void Bet(Play p, Role role)
+        {
+            p.WaitIdle();
+            p.Game().debugForceRole = true;
+            p.Game().forceRole = role;
+            p.Do("key Space", "wait 0.3");
+        }
+
+        static void Stops(Play p) => p.Do("key LeftArrow", "key DownArrow", "key RightArrow");
+
+        static string SpriteOf(Play p, string name) => p.Get<Image>(name).sprite?.name ?? "";
+        static float Alpha(Play p, string name) => p.Get<Image>(name).color.a;
+
+        [Fact]
+        public void EffectsPlayBetThenStopFramesTheirDelayedSoundAndThePersistentBackground()
+        {
+            using var p = new Play();
+            p.Enter();
+            Bet(p, Role.ChanceLeft);
+            Assert.Matches("^normal_(weak|strong)_maxBet_0[0-2]$", SpriteOf(p, "EffectImage"));
+            Stops(p);
+            Assert.Matches("^normal_(weak|strong)_stop3_0[0-2]$", SpriteOf(p, "EffectImage"));
+            Assert.DoesNotContain("_stop3_se", p.Out.ToString());
+            p.Do("wait 0.5");
+            Assert.EndsWith("_stop3_02", SpriteOf(p, "EffectImage"));
+            Assert.Matches("normal_(weak|strong)_stop3_se on EffectSEDelayed", p.Out.ToString());
+            Assert.DoesNotContain("_stop1_se", p.Out.ToString()); // cut by the next stop's effect before its delay
+            var bg = p.Get<RawImage>("PersistentBG");
+            string frame = bg.texture.name;
+            p.Do("wait 0.1");
+            Assert.True(bg.enabled);
+            Assert.Matches("^bg_0[0-2]$", bg.texture.name);
+            Assert.NotEqual(frame, bg.texture.name);
+        }
+
+        [Fact]
+        public void CZKeyedEffectTurnsTheSpinningReelsBackAndDropsThePersistentBackground()
+        {
+            using var p = new Play();
+            var gm = p.Enter();
+            var reels = new[] { "Reel1", "Reel2", "Reel3" }.Select(p.Get<ReelController>).ToArray();
+            // A CZ game other than the fixed 6th/2nd/last plays its effect half the time.
+            for (int i = 0; i < 20 && !SpriteOf(p, "EffectImage").StartsWith("czKeyed_A"); i++)
+            {
+                if (i > 0) { Stops(p); p.WaitIdle(); }
+                Enter(gm, State.CZ, "czGame", 10);
+                Bet(p, Role.None);
+            }
+            Assert.StartsWith("czKeyed_A_maxBet", SpriteOf(p, "EffectImage"));
+            Assert.All(reels, r => Assert.True(r.IsReverseStopInputBlocked));
+            Assert.False(p.Get<RawImage>("PersistentBG").enabled);
+            p.Do("wait 1");
+            Assert.All(reels, r => Assert.False(r.IsReverseStopInputBlocked));
+        }
+
+        [Fact]
+        public void FirstSTGameHitPlaysTheNoticeVideoOnItsRawImageUntilTheClipEnds()
+        {
+            using var p = new Play();
+            var gm = p.Enter();
+            Enter(gm, State.ST, "stGame", 10);
+            Bet(p, Role.ChanceLM);
+            Assert.False(p.Get<RawImage>("EffectVideo").enabled);
+            Stops(p);
+            if (!p.Out.ToString().Contains("[video] stFirstGameNoticeEffect")) { p.Do("wait 5.1"); Stops(p); } // the hit's 5 s freeze came at stop 1 or 2
+            p.Do("wait 0.1");
+            Assert.Contains("[video] stFirstGameNoticeEffect on EffectVideoPlayer", p.Out.ToString());
+            Assert.Contains("[sound] stFirstGameNoticeEffect_se on EffectSE", p.Out.ToString());
+            Assert.Contains("EffectVideo: raw EffectVideoTexture #FFFFFFFF", p.Screen);
+            p.Do("wait 1.5");
+            Assert.False(p.Get<RawImage>("EffectVideo").enabled);
+        }
+
+        [Fact]
+        public void ReelLightShowsTheEffectLayerDuringTheGameThenTheRoleMaskAtTheThirdStop()
+        {
+            using var p = new Play();
+            p.Enter();
+            Bet(p, Role.ChanceRight);
+            Assert.All(Enumerable.Range(1, 9), c => Assert.Contains($"ReelLight{c}: image none #FFEB0480", p.Screen)); // yellow, half
+            Stops(p);
+            p.WaitIdle();
+            var lit = new[] { 3, 6, 9 };
+            Assert.All(Enumerable.Range(1, 9), c => Assert.Equal(lit.Contains(c) ? 0f : 0.6f, Alpha(p, $"ReelLight{c}"), 3));
+            Bet(p, Role.None);
+            Assert.All(Enumerable.Range(1, 9), c => Assert.NotEqual(0.6f, Alpha(p, $"ReelLight{c}"), 3)); // the next game lifts it
+        }
+
+        [Fact]
+        public void FrameLampHoldsBlueAfterAReplayAndPulsesPinkInST()
+        {
+            using var p = new Play();
+            var gm = p.Enter();
+            p.Round(Role.Replay);
+            Assert.Equal(new Color(0f, 0f, 1f, 0.65f), p.Get<Image>("FrameLampFlashLeft").color);
+            Assert.Equal(0.25f, Alpha(p, "FrameLampDimRight"), 3);
+            Enter(gm, State.ST, "stGame", 10);
+            p.Round(Role.None);
+            var flash = p.Get<Image>("FrameLampFlashRight").color;
+            Assert.Equal((1f, 0.35f), (flash.r, flash.g));
+            Assert.InRange(flash.a, 0.08f, 0.45f);
+            Assert.Equal(0.32f, Alpha(p, "FrameLampDimLeft"), 3);
+        }
+
+        [Fact]
+        public void SubLcdPlaysTheKeysFramesFallsBackToTheBaseFolderAndPlaysTheCZVideos()
+        {
+            using var p = new Play();
+            var gm = p.Enter();
+            string first = SpriteOf(p, "SubLCDImage");
+            Assert.Matches("^lcd_a_0[0-2]$", first);
+            p.Do("wait 0.1");
+            Assert.NotEqual(first, SpriteOf(p, "SubLCDImage"));
+            p.Session.SetSelectedKey(GameSession.CharacterKey.B); // no SubLCD/NormalLCD/B folder
+            Bet(p, Role.None);
+            Assert.Matches("^lcd_0[0-2]$", SpriteOf(p, "SubLCDImage"));
+            Stops(p);
+            Enter(gm, State.CZ, "czGame", 10);
+            Bet(p, Role.None);
+            Assert.Contains("[video] czBG_B on SubLCDBgVideoPlayer", p.Out.ToString());
+            Assert.Contains("[video] czLCD_B on SubLCDVideoPlayer", p.Out.ToString());
+            Assert.Equal((0f, 1f), (Alpha(p, "SubLCDImage"), p.Get<RawImage>("SubLCDVideo").color.a));
+        }
+
+        [Fact]
+        public void TickerScrollsItsTextInCZAndHidesInNormal()
+        {
+            using var p = new Play();
+            var gm = p.Enter();
+            var text = p.Get<TMPro.TextMeshProUGUI>("TickerText");
+            Assert.False(text.enabled);
+            Enter(gm, State.CZ, "czGame", 10);
+            Bet(p, Role.None);
+            float y = text.rectTransform.anchoredPosition.y;
+            p.Do("wait 0.1");
+            Assert.True(text.enabled && p.Get<TMPro.TextMeshProUGUI>("TickerText_B").enabled);
+            Assert.Equal(p.Get<VerticalTickerManager>("Ticker").alwaysText, text.text);
+            Assert.NotEqual(y, text.rectTransform.anchoredPosition.y);
+            Assert.True(p.Get<Image>("TickerBG").enabled);
+            gm.currentState = State.Normal;
+            p.Do("wait 0.3");
+            Assert.False(text.enabled || p.Get<Image>("TickerBG").enabled);
+        }
+
+        [Fact]
+        public void StateImageShowsItsSpriteOnlyInItsStates()
+        {
+            using var p = new Play();
+            var gm = p.Enter();
+            Assert.False(p.Get<Image>("StateImage").enabled);
+            Enter(gm, State.ST, "stGame", 10);
+            p.Round(Role.None);
+            Assert.True(p.Get<Image>("StateImage").enabled);
+            Assert.Equal("displaySprite", SpriteOf(p, "StateImage"));
+        }
+
+        [Fact]
+        public void CZImageShowsOnlyInCZ()
+        {
+            using var p = new Play();
+            var gm = p.Enter();
+            Assert.False(p.Get<Image>("CZImage").enabled);
+            Enter(gm, State.CZ, "czGame", 10);
+            Bet(p, Role.None);
+            Assert.True(p.Get<Image>("CZImage").enabled);
+            Assert.Equal("czSprite", SpriteOf(p, "CZImage"));
+        }
+    }
+}
