@@ -92,12 +92,13 @@ namespace UnityEngine
         {
             Time.Advance(FrameStep);
             Input.BeginFrame();
-            foreach (var c in Behaviours()) if (c is IEngineTick t && live.Contains(c)) t.EngineTick();
-            RunStarts();
-            foreach (var b in Behaviours()) if (IsRunning(b)) Call(b, "Update");
-            RunCoroutines(false);
-            foreach (var b in Behaviours()) if (IsRunning(b)) Call(b, "LateUpdate");
-            RunCoroutines(true);
+            var frame = Behaviours();
+            foreach (var c in frame) if (c is IEngineTick t && live.Contains(c)) t.EngineTick();
+            RunStarts(frame);
+            foreach (var b in frame) if (IsRunning(b)) Call(b, "Update");
+            RunCoroutines(frame, false);
+            foreach (var b in frame) if (IsRunning(b)) Call(b, "LateUpdate");
+            RunCoroutines(frame, true);
             ProcessDestroyQueue();
             if (pendingOperation != null)
             {
@@ -131,9 +132,9 @@ namespace UnityEngine
 
         static bool IsRunning(Component b) => !b.destroyed && live.Contains(b) && started.Contains(b);
 
-        static void RunStarts()
+        static void RunStarts(List<Component> frame)
         {
-            foreach (var b in Behaviours())
+            foreach (var b in frame)
             {
                 if (b.destroyed || !live.Contains(b) || started.Contains(b)) continue;
                 started.Add(b);
@@ -142,9 +143,9 @@ namespace UnityEngine
             }
         }
 
-        static void RunCoroutines(bool endOfFrame)
+        static void RunCoroutines(List<Component> frame, bool endOfFrame)
         {
-            foreach (var b in Behaviours())
+            foreach (var b in frame)
             {
                 if (!(b is MonoBehaviour mb) || mb.destroyed) continue;
                 foreach (var co in mb.coroutines.ToArray())
