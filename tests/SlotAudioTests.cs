@@ -1,0 +1,149 @@
+// The slot's sound, as the scene wires it: state BGM, its cuts and fades, freeze sounds queued by id,
+// bus volumes, GameManager's own sound effects and the BGM paused by a ThreeChance freeze.
+using UnityEngine;
+using Xunit;
+using State = GameManager.GameState;
+
+namespace Tests
+{
+    public class SlotAudioTests
+    {
+        /// <summary>MAX BET with the role forced, as Round does, without the stops.</summary>
+        static void Bet(Play p, Role role)
+        {
+            p.WaitIdle();
+            var gm = p.Game();
+            gm.debugForceRole = true;
+            gm.forceRole = role;
+            p.Do("key Space");
+        }
+
+        /// <summary>Presses a stop key once the reels take stops (after a freeze or an ST reel lock step).</summary>
+        static void Stop(Play p, string key)
+        {
+            var gm = p.Game();
+            for (int i = 0; i < 3600 && (gm.Field<bool>("inputLocked") || !gm.Field<bool>("isSpinning") || Time.time < gm.Field<float>("stopInputAllowedAt")
+                || gm.reel1.IsReverseStopInputBlocked || gm.reel2.IsReverseStopInputBlocked || gm.reel3.IsReverseStopInputBlocked); i++) Engine.Step();
+            p.Do("key " + key);
+        }
+
+        static void Stops(Play p)
+        {
+            foreach (var k in new[] { "LeftArrow", "DownArrow", "RightArrow" }) Stop(p, k);
+        }
+
+        /// <summary>Enters the slot and puts the machine in a state as the game's own Start*_Immediate does.</summary>
+        static AudioSource InState(Play p, State state, string counter, int games)
+        {
+            var gm = p.Enter();
+            gm.currentState = state;
+            gm.SetField(counter, games);
+            p.Do("wait 0.1");
+            return p.Get<AudioSource>("StateBGM");
+        }
+
+        [Theory]
+        [InlineData(State.CZ, "czGame")]
+        [InlineData(State.ST, "stGame")]
+        public void TheStatesBgmPlaysAndFadesOutAtTheLastGamesThirdStop(State state, string counter)
+        {
+            using var p = new Play();
+            var bgm = InState(p, state, counter, 1);
+            Assert.Contains($"StateBGM: plays bgm{state} vol 1", p.Screen);
+            Bet(p, Role.None);
+            Stops(p);
+            p.Do("wait 1");
+            Assert.True(bgm.isPlaying && bgm.volume > 0.2f && bgm.volume < 0.8f, $"fading, vol {bgm.volume}");
+            p.Do("wait 1.2");
+            Assert.False(bgm.isPlaying);
+            Assert.Null(bgm.clip);
+        }
+
+        [Fact]
+        public void AHitInTheFirstSTGameCutsTheBgmAtTheThirdStop()
+        {
+            using var p = new Play();
+            var bgm = InState(p, State.ST, "stGame", 10);
+            p.Game().SetField("stJustStarted", true);
+            Bet(p, Role.ChanceLM);
+            Stop(p, "LeftArrow");
+            Stop(p, "DownArrow");
+            Assert.Contains("StateBGM: plays bgmST", p.Screen);
+            Stop(p, "RightArrow");
+            Assert.False(bgm.isPlaying);
+        }
+
+        [Fact]
+        public void AnSTHitFreezeCutsTheBgmThreeSecondsAfterItFires()
+        {
+            using var p = new Play();
+            var bgm = InState(p, State.ST, "stGame", 5);
+            Bet(p, Role.ChanceLM);
+            foreach (var k in new[] { "LeftArrow", "DownArrow", "RightArrow" })
+            {
+                Stop(p, k);
+                if (p.Game().Field<object>("pendingFreezeTiming").ToString() == "None") break;
+            }
+            p.Do("wait 2.8");
+            Assert.True(bgm.isPlaying);
+            p.Do("wait 0.4");
+            Assert.False(bgm.isPlaying);
+        }
+
+        [Fact]
+        public void FreezeSoundsPlayOnTheDelayedSourceEachAfterItsOwnDelay()
+        {
+            using var p = new Play();
+            InState(p, State.PreFake, "preGame", 1);
+            Bet(p, Role.None);
+            Stops(p);
+            Assert.DoesNotContain("freezePreLastSound", p.Out.ToString());
+            p.Do("wait 0.5");
+            Assert.Contains("[sound] freezePreLastSound1 on SEDelayed", p.Out.ToString());
+            Assert.DoesNotContain("freezePreLastSound2", p.Out.ToString());
+            p.Do("wait 0.7");
+            Assert.Contains("[sound] freezePreLastSound2 on SEDelayed", p.Out.ToString());
+        }
+
+        [Fact]
+        public void TheBinderPutsTheSlotsSourcesOnTheirBusVolumes()
+        {
+            using var p = new Play();
+            p.Enter();
+            Assert.Contains("StateBGM: plays bgmNormal vol 0.8", p.Screen);
+            Assert.Equal(0.9f, p.Get<AudioSource>("SE").volume);
+            Assert.Equal(0.9f, p.Get<AudioSource>("SEDelayed").volume);
+        }
+
+        [Fact]
+        public void ARoundPlaysTheBetReelStopAndRoleSounds()
+        {
+            using var p = new Play();
+            p.Enter();
+            int from = p.Out.ToString().Length;
+            p.Round(Role.Bell);
+            var log = p.Out.ToString().Substring(from);
+            int at = 0;
+            foreach (var clip in new[] { "seMaxBet", "seReelStart", "seStop1", "seStop2", "seStop3", "seBell" })
+            {
+                at = log.IndexOf($"[sound] {clip} on SE\n", at);
+                Assert.True(at >= 0, clip);
+            }
+        }
+
+        [Fact]
+        public void AThreeChanceFreezePausesTheBgmUntilTheNextBet()
+        {
+            using var p = new Play();
+            p.Enter();
+            var bgm = p.Get<AudioSource>("StateBGM");
+            Bet(p, Role.ThreeChance);
+            Assert.False(bgm.isPlaying);
+            Assert.Equal("bgmNormal", bgm.clip.name);
+            Stops(p);
+            Bet(p, Role.None);
+            Assert.Contains("resume BGM count=1", p.Out.ToString());
+            Assert.Contains("StateBGM: plays bgmBonusPrepareRed", p.Screen);
+        }
+    }
+}
