@@ -1,3 +1,4 @@
+using System.Collections;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -32,8 +33,9 @@ public class ReelController : MonoBehaviour
     float target;
     int maxSlip = 6;
 
-    float pauseUntil = -1f;
-    float reverseUntil = -1f;
+    bool paused;
+    bool reversing;
+    Coroutine pauseCo, reverseCo;
     float reverseSpeedMultiplier = 1f;
 
     bool effectSpinning;
@@ -44,7 +46,7 @@ public class ReelController : MonoBehaviour
 
     public bool IsSpinningNow => spinning;
     public bool HasStopRequest => spinning && hasTarget;
-    public bool IsReverseStopInputBlocked => Time.time < pauseUntil || Time.time < reverseUntil;
+    public bool IsReverseStopInputBlocked => paused || reversing;
 
     void Start()
     {
@@ -142,14 +144,25 @@ public class ReelController : MonoBehaviour
     public void ReverseStepAndPause(float seconds)
     {
         position -= 1f;
-        pauseUntil = Time.time + Mathf.Max(0f, seconds);
         Refresh();
+        if (pauseCo != null) StopCoroutine(pauseCo);
+        pauseCo = StartCoroutine(Hold(seconds, false));
     }
 
     public void ReverseForSeconds(float seconds, float speedMultiplier)
     {
         reverseSpeedMultiplier = Mathf.Max(0f, speedMultiplier);
-        reverseUntil = Time.time + Mathf.Max(0f, seconds);
+        if (reverseCo != null) StopCoroutine(reverseCo);
+        reverseCo = StartCoroutine(Hold(seconds, true));
+    }
+
+    // The pause or the reverse lasts until its time has passed; a lock that follows another in the
+    // same frame keeps the stop input blocked without a gap.
+    IEnumerator Hold(float seconds, bool reverse)
+    {
+        if (reverse) reversing = true; else paused = true;
+        yield return new WaitForSeconds(Mathf.Max(0f, seconds));
+        if (reverse) { reversing = false; reverseCo = null; } else { paused = false; pauseCo = null; }
     }
 
     void Update()
@@ -165,11 +178,11 @@ public class ReelController : MonoBehaviour
                 position = Wrap(Mathf.RoundToInt(effectTo));
             }
         }
-        else if (Time.time < pauseUntil)
+        else if (paused)
         {
             // held still by the ST lock
         }
-        else if (Time.time < reverseUntil)
+        else if (reversing)
         {
             position -= symbolsPerSecond * reverseSpeedMultiplier * Time.deltaTime;
             if (hasTarget && target - position > SymbolCount) target -= SymbolCount;

@@ -190,6 +190,8 @@ namespace Tests
             p.Do("wait 6");
             Assert.False(Locked(gm));
             Assert.Equal(1.7f, lcd.localScale.x, 3);
+            Assert.Contains("commonStage2SEs", p.Out.ToString()); // the lock LCD's second stage
+            Assert.Single(p.Out.ToString().Split('\n'), l => l.Contains("[sound] commonStage1SEs"));
             p.Do("key LeftArrow", "key DownArrow", "key RightArrow", "wait 0.3");
             Assert.Equal(Vector3.one, lcd.localScale);
             Assert.Equal(new Vector2(0.5f, 0.5f), lcd.pivot);
