@@ -130,9 +130,11 @@ namespace Tests
             Assert.Matches("^lcd_a_0[0-2]$", first);
             p.Do("wait 0.1");
             Assert.NotEqual(first, SpriteOf(p, "SubLCDImage"));
-            p.Session.SetSelectedKey(GameSession.CharacterKey.B); // no SubLCD/NormalLCD/B folder
+            p.Session.SetSelectedKey(GameSession.CharacterKey.B); // no SubLCD/NormalLCD/B folder: the base folder's frames, its subfolders' with them
             Bet(p, Role.None);
-            Assert.Matches("^lcd_0[0-2]$", SpriteOf(p, "SubLCDImage"));
+            var seen = new System.Collections.Generic.HashSet<string>();
+            for (int i = 0; i < 12; i++) { seen.Add(SpriteOf(p, "SubLCDImage")); p.Do("wait 0.05"); }
+            Assert.Contains("lcd_00", seen);
             Stops(p);
             Enter(gm, State.CZ, "czGame", 10);
             Bet(p, Role.None);

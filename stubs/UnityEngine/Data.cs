@@ -138,6 +138,7 @@ namespace UnityEngine
         }
     }
 
+    /// <summary>Resources.LoadAll takes the files of the folder and of its subfolders.</summary>
     public static class Resources
     {
         static readonly string[] imageExtensions = { ".png", ".jpg", ".jpeg" };
@@ -150,7 +151,7 @@ namespace UnityEngine
             var dir = Path.Combine(Root, path ?? "");
             if (!Directory.Exists(dir)) return new T[0];
             var found = new List<T>();
-            foreach (var file in Directory.GetFiles(dir).OrderBy(f => f, StringComparer.Ordinal))
+            foreach (var file in Directory.GetFiles(dir, "*", SearchOption.AllDirectories).OrderBy(f => f, StringComparer.Ordinal))
             {
                 var obj = LoadFile(file, typeof(T));
                 if (obj is T t) found.Add(t);
