@@ -23,6 +23,7 @@ namespace Tests
             if (!keepSaves) File.Delete(PrefsFile);
             PlayerPrefs.Reload();
             Engine.Reset();
+            UnityEngine.Random.InitState(1);
             Host.Boot();
         }
 

@@ -43,29 +43,38 @@ namespace Tests
             p.StopAll();
         }
 
-        /// <summary>MAX BET with the role forced, once the machine takes a bet.</summary>
-        public static void Bet(this Play p, Role role)
+        /// <summary>MAX BET with the role forced, once the machine takes a bet; then the command given, if any.</summary>
+        public static void Bet(this Play p, Role role, string then = null)
         {
             p.WaitIdle();
             var gm = p.Game();
             gm.debugForceRole = true;
             gm.forceRole = role;
             p.Do("key Space");
+            if (then != null) p.Do(then);
         }
 
-        /// <summary>The three stops, each pressed once the machine takes it (after a freeze, or the ST reel lock that holds a reel for seconds).</summary>
+        /// <summary>Presses the stop of reel 0, 1 or 2 once the machine takes it (after a freeze, or the ST reel lock that holds a reel for seconds).</summary>
+        public static void Stop(this Play p, int reel)
+        {
+            var gm = p.Game();
+            p.Until(() => !gm || gm.Field<bool>("isSpinning") && !gm.Field<bool>("inputLocked") && Time.time >= gm.Field<float>("stopInputAllowedAt")
+                && !gm.reel1.IsReverseStopInputBlocked && !gm.reel2.IsReverseStopInputBlocked && !gm.reel3.IsReverseStopInputBlocked);
+            if (gm) p.Do(new[] { "key LeftArrow", "key DownArrow", "key RightArrow" }[reel]);
+        }
+
+        /// <summary>Puts the machine in a state with its game counter, as its own Start*_Immediate do, for the next bet.</summary>
+        public static void InState(this GameManager gm, GameManager.GameState state, string counter, int games)
+        {
+            gm.currentState = state;
+            gm.SetField(counter, games);
+        }
+
+        /// <summary>The three stops, each pressed once the machine takes it.</summary>
         public static void StopAll(this Play p, bool idle = true)
         {
             var gm = p.Game();
-            var reels = new[] { gm.reel1, gm.reel2, gm.reel3 };
-            var keys = new[] { "key LeftArrow", "key DownArrow", "key RightArrow" };
-            for (int i = 0; i < 3 && gm; i++)
-            {
-                var reel = reels[i];
-                p.Until(() => !gm || gm.Field<bool>("isSpinning") && !gm.Field<bool>("inputLocked")
-                    && Time.time >= gm.Field<float>("stopInputAllowedAt") && !reel.IsReverseStopInputBlocked);
-                if (gm) p.Do(keys[i]);
-            }
+            for (int i = 0; i < 3 && gm; i++) p.Stop(i);
             p.Until(() => !gm || !gm.Field<bool>("isSpinning") && !gm.Field<bool>("waitingThirdReleaseResolve"));
             if (idle) p.WaitIdle();
         }

@@ -8,36 +8,11 @@ namespace Tests
 {
     public class SlotAudioTests
     {
-        /// <summary>MAX BET with the role forced, as Round does, without the stops.</summary>
-        static void Bet(Play p, Role role)
-        {
-            p.WaitIdle();
-            var gm = p.Game();
-            gm.debugForceRole = true;
-            gm.forceRole = role;
-            p.Do("key Space");
-        }
-
-        /// <summary>Presses a stop key once the reels take stops (after a freeze or an ST reel lock step).</summary>
-        static void Stop(Play p, string key)
-        {
-            var gm = p.Game();
-            for (int i = 0; i < 3600 && (gm.Field<bool>("inputLocked") || !gm.Field<bool>("isSpinning") || Time.time < gm.Field<float>("stopInputAllowedAt")
-                || gm.reel1.IsReverseStopInputBlocked || gm.reel2.IsReverseStopInputBlocked || gm.reel3.IsReverseStopInputBlocked); i++) Engine.Step();
-            p.Do("key " + key);
-        }
-
-        static void Stops(Play p)
-        {
-            foreach (var k in new[] { "LeftArrow", "DownArrow", "RightArrow" }) Stop(p, k);
-        }
-
         /// <summary>Enters the slot and puts the machine in a state as the game's own Start*_Immediate does.</summary>
         static AudioSource InState(Play p, State state, string counter, int games)
         {
             var gm = p.Enter();
-            gm.currentState = state;
-            gm.SetField(counter, games);
+            gm.InState(state, counter, games);
             p.Do("wait 0.1");
             return p.Get<AudioSource>("StateBGM");
         }
@@ -50,8 +25,8 @@ namespace Tests
             using var p = new Play();
             var bgm = InState(p, state, counter, 1);
             Assert.Contains($"StateBGM: plays bgm{state} vol 1", p.Screen);
-            Bet(p, Role.None);
-            Stops(p);
+            p.Bet(Role.None);
+            p.StopAll(idle: false);
             p.Do("wait 1");
             Assert.True(bgm.isPlaying && bgm.volume > 0.2f && bgm.volume < 0.8f, $"fading, vol {bgm.volume}");
             p.Do("wait 1.2");
@@ -65,11 +40,11 @@ namespace Tests
             using var p = new Play();
             var bgm = InState(p, State.ST, "stGame", 10);
             p.Game().SetField("stJustStarted", true);
-            Bet(p, Role.ChanceLM);
-            Stop(p, "LeftArrow");
-            Stop(p, "DownArrow");
+            p.Bet(Role.ChanceLM);
+            p.Stop(0);
+            p.Stop(1);
             Assert.Contains("StateBGM: plays bgmST", p.Screen);
-            Stop(p, "RightArrow");
+            p.Stop(2);
             Assert.False(bgm.isPlaying);
         }
 
@@ -78,10 +53,10 @@ namespace Tests
         {
             using var p = new Play();
             var bgm = InState(p, State.ST, "stGame", 5);
-            Bet(p, Role.ChanceLM);
-            foreach (var k in new[] { "LeftArrow", "DownArrow", "RightArrow" })
+            p.Bet(Role.ChanceLM);
+            for (int reel = 0; reel < 3; reel++)
             {
-                Stop(p, k);
+                p.Stop(reel);
                 if (p.Game().Field<object>("pendingFreezeTiming").ToString() == "None") break;
             }
             p.Do("wait 2.8");
@@ -95,8 +70,8 @@ namespace Tests
         {
             using var p = new Play();
             InState(p, State.PreFake, "preGame", 1);
-            Bet(p, Role.None);
-            Stops(p);
+            p.Bet(Role.None);
+            p.StopAll(idle: false);
             Assert.DoesNotContain("freezePreLastSound", p.Out.ToString());
             p.Do("wait 0.5");
             Assert.Contains("[sound] freezePreLastSound1 on SEDelayed", p.Out.ToString());
@@ -137,11 +112,11 @@ namespace Tests
             using var p = new Play();
             p.Enter();
             var bgm = p.Get<AudioSource>("StateBGM");
-            Bet(p, Role.ThreeChance);
+            p.Bet(Role.ThreeChance);
             Assert.False(bgm.isPlaying);
             Assert.Equal("bgmNormal", bgm.clip.name);
-            Stops(p);
-            Bet(p, Role.None);
+            p.StopAll(idle: false);
+            p.Bet(Role.None);
             Assert.Contains("resume BGM count=1", p.Out.ToString());
             Assert.Contains("StateBGM: plays bgmBonusPrepareRed", p.Screen);
         }

@@ -10,34 +10,6 @@ namespace Tests
 {
     public class SlotBonusHudTests
     {
-        /// <summary>MAX BET with the role forced, then the frames until the reels take a stop (an ST reel lock waited out).</summary>
-        static void Bet(Play p, Role role)
-        {
-            p.WaitIdle();
-            var gm = p.Game();
-            gm.debugForceRole = true;
-            gm.forceRole = role;
-            p.Do("key Space", "wait 0.05");
-            Until(() => gm.Field<bool>("isSpinning") && Time.time >= gm.Field<float>("stopInputAllowedAt")
-                && !(gm.reel1.IsReverseStopInputBlocked || gm.reel2.IsReverseStopInputBlocked || gm.reel3.IsReverseStopInputBlocked));
-        }
-
-        /// <summary>The three stops, each waiting out a freeze that an earlier stop started, as a player would.</summary>
-        static void Stops(Play p)
-        {
-            foreach (var key in new[] { "LeftArrow", "DownArrow", "RightArrow" })
-            {
-                Until(() => !p.Game().Field<bool>("inputLocked"));
-                p.Do("key " + key);
-            }
-            p.WaitIdle();
-        }
-
-        static void Until(System.Func<bool> done)
-        {
-            for (int i = 0; i < 3600 && !done(); i++) Engine.Step();
-        }
-
         /// <summary>ThreeChance, then the red seven of BonusPrepareRed: the bonus.</summary>
         static GameManager IntoBonus(Play p, GameManager gm)
         {
@@ -64,8 +36,8 @@ namespace Tests
             Assert.StartsWith("loop_", img.sprite.name);
             Assert.Equal("sceneAudioSets0_level3B_loopVoice", p.Get<AudioSource>("BonusLoopVoice").clip.name);
 
-            Bet(p, Role.Bell);
-            p.Do("key LeftArrow");
+            p.Bet(Role.Bell);
+            p.Stop(0);
             Assert.StartsWith("stop1_", img.sprite.name);
             Assert.Contains("[sound] sceneAudioSets0_level3B_stop1Voice on BonusVoice", p.Out.ToString());
             Assert.Contains("[sound] sceneAudioSets0_level3B_stop1Se on BonusSE", p.Out.ToString());
@@ -74,8 +46,9 @@ namespace Tests
             Assert.StartsWith("loop_", img.sprite.name);
 
             gm.SetField("bonusMedal", 211);
-            Bet(p, Role.Bell);
-            p.Do("key LeftArrow", "wait 0.1");
+            p.Bet(Role.Bell);
+            p.Stop(0);
+            p.Do("wait 0.1");
             Assert.StartsWith("final_", img.sprite.name);
             Assert.Contains("[sound] sceneAudioSets0_finalLevel3B_stop1Voice on BonusVoice", p.Out.ToString());
             p.Do("wait 0.3", "key DownArrow", "key RightArrow");
@@ -123,7 +96,7 @@ namespace Tests
             var loops = p.Get<UpperSTAudioByBonusHitKey>("UpperSTAudio").GetComponents<AudioSource>();
             Assert.Equal(new[] { "commonSE", "commonVoice", "keyedAudioSetsC_seList", "keyedAudioSetsC_voiceList" },
                 loops.Where(a => a.isPlaying && a.loop).Select(a => a.clip.name).OrderBy(n => n));
-            for (int i = 0; i < 2; i++) { Bet(p, Role.None); Stops(p); }
+            for (int i = 0; i < 2; i++) { p.Bet(Role.None); p.StopAll(); }
             Assert.NotEqual(State.UpperST, gm.currentState); // Normal, or a red bonus if the game won a stock
             Assert.Single(p.Get<UpperSTAudioByBonusHitKey>("UpperSTAudio").GetComponents<AudioSource>());
         }
@@ -297,10 +270,10 @@ namespace Tests
             var gm = p.Enter();
             gm.currentState = State.ST;
             gm.SetField("stGame", 1);
-            Bet(p, Role.None);
+            p.Bet(Role.None);
             Assert.Equal("stKeyVideosA", gm.backgroundVideoPlayer.clip.name);
             Assert.True(gm.backgroundVideoPlayer.isPlaying);
-            Stops(p);
+            p.StopAll();
             var lcd = p.Get<Image>("SettingLCD");
             Assert.True(lcd.enabled);
             Assert.Equal(5, gm.setting);
@@ -317,8 +290,9 @@ namespace Tests
         {
             using var p = new Play();
             var gm = IntoBonus(p, p.Enter());
-            Bet(p, Role.BlueSeven);
-            p.Do("key LeftArrow", "wait 3.1");
+            p.Bet(Role.BlueSeven);
+            p.Stop(0);
+            p.Do("wait 3.1");
             Assert.Equal("invertImageMaterial", gm.lcdImage.material?.name);
             Assert.Equal("invertImageMaterial", p.Get<Image>("Reel2Middle").material?.name);
             Assert.Equal("invertRawImageMaterial", gm.backgroundVideoRawImage.material?.name);

@@ -9,24 +9,6 @@ namespace Tests
 {
     public class SlotEffectsTests
     {
-        /// <summary>Puts the machine in a state as its own StartCZ_Immediate/StartST_Immediate do, for the next bet.</summary>
-        static void Enter(GameManager gm, State state, string gamesField, int games)
-        {
-            gm.currentState = state;
-            gm.SetField(gamesField, games);
-        }
-
-        /// <summary>MAX BET with the role forced, and the reels set going; the stops are left to the test.</summary>
-        static void Bet(Play p, Role role)
-        {
-            p.WaitIdle();
-            p.Game().debugForceRole = true;
-            p.Game().forceRole = role;
-            p.Do("key Space", "wait 0.3");
-        }
-
-        static void Stops(Play p) => p.Do("key LeftArrow", "key DownArrow", "key RightArrow");
-
         static string SpriteOf(Play p, string name) => p.Get<Image>(name).sprite?.name ?? "";
         static float Alpha(Play p, string name) => p.Get<Image>(name).color.a;
 
@@ -35,9 +17,9 @@ namespace Tests
         {
             using var p = new Play();
             p.Enter();
-            Bet(p, Role.ChanceLeft);
+            p.Bet(Role.ChanceLeft, "wait 0.3");
             Assert.Matches("^normal_(weak|strong)_maxBet_0[0-2]$", SpriteOf(p, "EffectImage"));
-            Stops(p);
+            p.StopAll(idle: false);
             Assert.Matches("^normal_(weak|strong)_stop3_0[0-2]$", SpriteOf(p, "EffectImage"));
             Assert.DoesNotContain("_stop3_se", p.Out.ToString());
             p.Do("wait 0.5");
@@ -61,9 +43,9 @@ namespace Tests
             // A CZ game other than the fixed 6th/2nd/last plays its effect half the time.
             for (int i = 0; i < 20 && !SpriteOf(p, "EffectImage").StartsWith("czKeyed_A"); i++)
             {
-                if (i > 0) { Stops(p); p.WaitIdle(); }
-                Enter(gm, State.CZ, "czGame", 10);
-                Bet(p, Role.None);
+                if (i > 0) { p.StopAll(idle: false); p.WaitIdle(); }
+                gm.InState(State.CZ, "czGame", 10);
+                p.Bet(Role.None, "wait 0.3");
             }
             Assert.StartsWith("czKeyed_A_maxBet", SpriteOf(p, "EffectImage"));
             Assert.All(reels, r => Assert.True(r.IsReverseStopInputBlocked));
@@ -77,11 +59,11 @@ namespace Tests
         {
             using var p = new Play();
             var gm = p.Enter();
-            Enter(gm, State.ST, "stGame", 10);
-            Bet(p, Role.ChanceLM);
+            gm.InState(State.ST, "stGame", 10);
+            p.Bet(Role.ChanceLM, "wait 0.3");
             Assert.False(p.Get<RawImage>("EffectVideo").enabled);
-            Stops(p);
-            if (!p.Out.ToString().Contains("[video] stFirstGameNoticeEffect")) { p.Do("wait 5.1"); Stops(p); } // the hit's 5 s freeze came at stop 1 or 2
+            p.StopAll(idle: false);
+            if (!p.Out.ToString().Contains("[video] stFirstGameNoticeEffect")) { p.Do("wait 5.1"); p.StopAll(idle: false); } // the hit's 5 s freeze came at stop 1 or 2
             p.Do("wait 0.1");
             Assert.Contains("[video] stFirstGameNoticeEffect on EffectVideoPlayer", p.Out.ToString());
             Assert.Contains("[sound] stFirstGameNoticeEffect_se on EffectSE", p.Out.ToString());
@@ -95,13 +77,13 @@ namespace Tests
         {
             using var p = new Play();
             p.Enter();
-            Bet(p, Role.ChanceRight);
+            p.Bet(Role.ChanceRight, "wait 0.3");
             Assert.All(Enumerable.Range(1, 9), c => Assert.Contains($"ReelLight{c}: image none #FFEB0480", p.Screen)); // yellow, half
-            Stops(p);
+            p.StopAll(idle: false);
             p.WaitIdle();
             var lit = new[] { 3, 6, 9 };
             Assert.All(Enumerable.Range(1, 9), c => Assert.Equal(lit.Contains(c) ? 0f : 0.6f, Alpha(p, $"ReelLight{c}"), 3));
-            Bet(p, Role.None);
+            p.Bet(Role.None, "wait 0.3");
             Assert.All(Enumerable.Range(1, 9), c => Assert.NotEqual(0.6f, Alpha(p, $"ReelLight{c}"), 3)); // the next game lifts it
         }
 
@@ -113,7 +95,7 @@ namespace Tests
             p.Round(Role.Replay);
             Assert.Equal(new Color(0f, 0f, 1f, 0.65f), p.Get<Image>("FrameLampFlashLeft").color);
             Assert.Equal(0.25f, Alpha(p, "FrameLampDimRight"), 3);
-            Enter(gm, State.ST, "stGame", 10);
+            gm.InState(State.ST, "stGame", 10);
             p.Round(Role.None);
             var flash = p.Get<Image>("FrameLampFlashRight").color;
             Assert.Equal((1f, 0.35f), (flash.r, flash.g));
@@ -131,13 +113,13 @@ namespace Tests
             p.Do("wait 0.1");
             Assert.NotEqual(first, SpriteOf(p, "SubLCDImage"));
             p.Session.SetSelectedKey(GameSession.CharacterKey.B); // no SubLCD/NormalLCD/B folder: the base folder's frames, its subfolders' with them
-            Bet(p, Role.None);
+            p.Bet(Role.None, "wait 0.3");
             var seen = new System.Collections.Generic.HashSet<string>();
             for (int i = 0; i < 12; i++) { seen.Add(SpriteOf(p, "SubLCDImage")); p.Do("wait 0.05"); }
             Assert.Contains("lcd_00", seen);
-            Stops(p);
-            Enter(gm, State.CZ, "czGame", 10);
-            Bet(p, Role.None);
+            p.StopAll(idle: false);
+            gm.InState(State.CZ, "czGame", 10);
+            p.Bet(Role.None, "wait 0.3");
             Assert.Contains("[video] czBG_B on SubLCDBgVideoPlayer", p.Out.ToString());
             Assert.Contains("[video] czLCD_B on SubLCDVideoPlayer", p.Out.ToString());
             Assert.Equal((0f, 1f), (Alpha(p, "SubLCDImage"), p.Get<RawImage>("SubLCDVideo").color.a));
@@ -150,8 +132,8 @@ namespace Tests
             var gm = p.Enter();
             var text = p.Get<TMPro.TextMeshProUGUI>("TickerText");
             Assert.False(text.enabled);
-            Enter(gm, State.CZ, "czGame", 10);
-            Bet(p, Role.None);
+            gm.InState(State.CZ, "czGame", 10);
+            p.Bet(Role.None, "wait 0.3");
             float y = text.rectTransform.anchoredPosition.y;
             p.Do("wait 0.1");
             Assert.True(text.enabled && p.Get<TMPro.TextMeshProUGUI>("TickerText_B").enabled);
@@ -169,7 +151,7 @@ namespace Tests
             using var p = new Play();
             var gm = p.Enter();
             Assert.False(p.Get<Image>("StateImage").enabled);
-            Enter(gm, State.ST, "stGame", 10);
+            gm.InState(State.ST, "stGame", 10);
             p.Round(Role.None);
             Assert.True(p.Get<Image>("StateImage").enabled);
             Assert.Equal("displaySprite", SpriteOf(p, "StateImage"));
@@ -181,8 +163,8 @@ namespace Tests
             using var p = new Play();
             var gm = p.Enter();
             Assert.False(p.Get<Image>("CZImage").enabled);
-            Enter(gm, State.CZ, "czGame", 10);
-            Bet(p, Role.None);
+            gm.InState(State.CZ, "czGame", 10);
+            p.Bet(Role.None, "wait 0.3");
             Assert.True(p.Get<Image>("CZImage").enabled);
             Assert.Equal("czSprite", SpriteOf(p, "CZImage"));
         }

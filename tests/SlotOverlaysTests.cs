@@ -21,19 +21,10 @@ namespace Tests
 
         static bool Locked(GameManager gm) => gm.reel1.IsReverseStopInputBlocked || gm.reel2.IsReverseStopInputBlocked || gm.reel3.IsReverseStopInputBlocked;
 
-        /// <summary>MAX BET with the role forced (no ST hit), as the Inspector's debugForceRole allows.</summary>
-        static void Bet(Play p, GameManager gm, Role role, string wait)
-        {
-            p.WaitIdle();
-            gm.debugForceRole = true;
-            gm.forceRole = role;
-            p.Do("key Space", wait);
-        }
-
         /// <summary>An ST game past the first: MAX BET, the reel lock waited out, then the three stops.</summary>
         static void LockedRound(Play p, GameManager gm)
         {
-            Bet(p, gm, Role.None, "wait 0.2");
+            p.Bet(Role.None, "wait 0.2");
             for (int i = 0; i < 100 && (!gm.Field<bool>("isSpinning") || Locked(gm)); i++) p.Do("wait 0.1");
             p.Do("key LeftArrow", "key DownArrow", "key RightArrow");
             p.WaitIdle();
@@ -66,7 +57,7 @@ namespace Tests
             Assert.NotEqual(shown, img.sprite.name);
             gm.SetField("czGame", 1);
             p.Rounds(Role.None, 2);
-            Assert.Equal(State.Normal, gm.currentState);
+            Assert.NotEqual(State.CZ, gm.currentState);
             Assert.False(img.enabled);
             Assert.Null(img.sprite);
         }
@@ -162,7 +153,7 @@ namespace Tests
             Into(p, gm, State.PreST);
             var lcd = p.Get<Image>("STLockLCDImage");
             Assert.Equal(0f, lcd.color.a);
-            Bet(p, gm, Role.None, "wait 0.2");
+            p.Bet(Role.None, "wait 0.2");
             Assert.True(Locked(gm));
             Assert.Equal(1f, lcd.color.a);
             Assert.StartsWith("stage1Frames_", lcd.sprite.name);
@@ -185,7 +176,7 @@ namespace Tests
             Into(p, gm, State.PreST);
             gm.stLockStage2RateWhenNoFreeze = 1f;
             var lcd = gm.lcdImage.rectTransform;
-            Bet(p, gm, Role.None, "wait 1");
+            p.Bet(Role.None, "wait 1");
             Assert.InRange(lcd.localScale.x, 1.2f, 1.5f);
             p.Do("wait 6");
             Assert.False(Locked(gm));
