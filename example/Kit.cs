@@ -22,6 +22,14 @@ namespace Example
         public static T Add<T>(string name, Transform parent = null) where T : Component
             => Obj(name, parent).AddComponent<T>();
 
+        /// <summary>A script on its own object, its Inspector fields set by the action.</summary>
+        public static T Add<T>(string name, Transform parent, System.Action<T> inspector) where T : Component
+        {
+            var c = Add<T>(name, parent);
+            inspector(c);
+            return c;
+        }
+
         public static TextMeshProUGUI Text(string name, Transform parent, string text = "")
         {
             var t = Add<TextMeshProUGUI>(name, parent);

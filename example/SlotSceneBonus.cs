@@ -20,7 +20,7 @@ namespace Example
             var gm = s.Game;
             var gs = GameSession.Instance;
 
-            HudScript<BonusPngSequenceManager>("BonusSequence", s.Canvas, b =>
+            Kit.Add<BonusPngSequenceManager>("BonusSequence", s.Canvas, b =>
             {
                 Kit.Set(b, "gameManager", gm);
                 Kit.Set(b, "targetImage", b.gameObject.AddComponent<Image>());
@@ -44,7 +44,7 @@ namespace Example
                 Kit.Set(b, "sceneAudioSets", scenes);
             });
 
-            gm.upperCzEnterAnim = HudScript<UpperCZEnterAnimManager>("UpperCZEnter", s.Canvas, u =>
+            gm.upperCzEnterAnim = Kit.Add<UpperCZEnterAnimManager>("UpperCZEnter", s.Canvas, u =>
             {
                 u.fullScreenImage = Kit.Image("UpperCZEnterImage", u.transform);
                 u.seSource = Kit.Source("UpperCZEnterSE", u.transform);
@@ -52,7 +52,7 @@ namespace Example
                 AutoFill(u.defaultAnim);
             });
 
-            HudScript<UpperSTAudioByBonusHitKey>("UpperSTAudio", s.Canvas, u =>
+            Kit.Add<UpperSTAudioByBonusHitKey>("UpperSTAudio", s.Canvas, u =>
             {
                 Kit.Set(u, "gm", gm);
                 Kit.Set(u, "baseAudioSource", u.gameObject.AddComponent<AudioSource>());
@@ -72,27 +72,27 @@ namespace Example
             gm.bonusPrepareStop3BlueFrames = Kit.Sprites("bonusPrepareStop3BlueFrames", 6);
             gm.upperStockRainbowTargetImage = Kit.Image("UpperStockRainbow", s.Canvas);
             gm.upperStockRainbowTargetImage.enabled = false;
-            gm.stateDimmer = HudScript<StateDimmer>("StateDim", s.Canvas, d => { d.gameManager = gm; d.dimImage = d.gameObject.AddComponent<Image>(); });
+            gm.stateDimmer = Kit.Add<StateDimmer>("StateDim", s.Canvas, d => { d.gameManager = gm; d.dimImage = d.gameObject.AddComponent<Image>(); });
 
             // The slot HUD: clock, blackboard, character colour, intimacy art and meters, bobbing UI.
-            var hud = HudScript<ClockUIBinder>("SlotHUD", s.Canvas, c =>
+            var hud = Kit.Add<ClockUIBinder>("SlotHUD", s.Canvas, c =>
             {
                 c.dayText = Kit.Text("HUDDay", c.transform);
                 c.timeText = Kit.Text("HUDTime", c.transform);
             }).transform;
-            HudScript<ThreeChanceBlackoutUI>("Blackboard", hud, b =>
+            Kit.Add<ThreeChanceBlackoutUI>("Blackboard", hud, b =>
             {
                 b.gameObject.AddComponent<Image>().sprite = Kit.Sprite("Blackboard");
                 b.gameManager = gm;
             });
-            HudScript<CharacterKeyColorFadeUI>("CharacterColor", hud, c =>
+            Kit.Add<CharacterKeyColorFadeUI>("CharacterColor", hud, c =>
             {
                 c.gameManager = gm;
                 c.gameSession = gs;
                 c.targetImage = c.gameObject.AddComponent<Image>();
                 c.targetImage.sprite = Kit.Sprite("CharacterColor");
             });
-            HudScript<IntimacyHUD_SlotUIObjects>("IntimacyHUD", hud, h =>
+            Kit.Add<IntimacyHUD_SlotUIObjects>("IntimacyHUD", hud, h =>
             {
                 h.gameManager = gm;
                 foreach (var (k, set, dims) in new[] { ("A", h.uiA, h.dimA), ("B", h.uiB, h.dimB), ("C", h.uiC, h.dimC) })
@@ -104,18 +104,18 @@ namespace Example
                 }
             });
             foreach (var k in new[] { GameSession.CharacterKey.A, GameSession.CharacterKey.B, GameSession.CharacterKey.C })
-                HudScript<IntimacyLoopColorVisibleByState>($"IntimacyLoop{k}", hud, l =>
+                Kit.Add<IntimacyLoopColorVisibleByState>($"IntimacyLoop{k}", hud, l =>
                 {
                     l.gameManager = gm;
                     l.targetKey = k;
                     Kit.Image($"IntimacyLoop{k}Heart", l.transform, $"IntimacyLoop{k}Heart");
                 });
-            HudScript<UIUpDownMove>("UpDownArrow", hud, m =>
+            Kit.Add<UIUpDownMove>("UpDownArrow", hud, m =>
             {
                 m.gameObject.AddComponent<Image>().sprite = Kit.Sprite("UpDownArrow");
                 m.gameManager = gm;
             });
-            HudScript<UIUpDownColorMove>("UpDownColorLabel", hud, m =>
+            Kit.Add<UIUpDownColorMove>("UpDownColorLabel", hud, m =>
             {
                 m.gameObject.AddComponent<TextMeshProUGUI>().text = "PUSH";
                 m.gameManager = gm;
@@ -145,16 +145,6 @@ namespace Example
             foreach (var reel in s.Reels) negatives.AddRange(reel.symbolCells);
             gm.negativeTargetImages = negatives.ToArray();
             gm.negativeTargetRawImages = new[] { gm.backgroundVideoRawImage };
-        }
-
-        /// <summary>A script on its own object, its Inspector fields set before Awake and OnEnable, as a scene loads it.</summary>
-        static T HudScript<T>(string name, Transform parent, System.Action<T> inspector) where T : Component
-        {
-            var go = Kit.Obj(name, parent, false);
-            var c = go.AddComponent<T>();
-            inspector(c);
-            go.SetActive(true);
-            return c;
         }
 
         static UpperSTAudioByBonusHitKey.AudioEvent[] UpperSTEvents(string field)

@@ -12,23 +12,23 @@ namespace Example
         {
             var gm = s.Game;
 
-            var czOverlay = Scripted<CZOverlayByKey>("CZOverlay", s.Canvas, o => Kit.Set(o, "img", Kit.Image("CZOverlayImage", o.transform)));
-            Scripted<CZOverlayAutoBinder>("CZOverlayBinder", s.Canvas, b => { b.gm = gm; b.overlay = czOverlay; });
+            var czOverlay = Kit.Add<CZOverlayByKey>("CZOverlay", s.Canvas, o => Kit.Set(o, "img", Kit.Image("CZOverlayImage", o.transform)));
+            Kit.Add<CZOverlayAutoBinder>("CZOverlayBinder", s.Canvas, b => { b.gm = gm; b.overlay = czOverlay; });
 
-            Scripted<STOverlayByKey>("STOverlay", s.Canvas, o =>
+            Kit.Add<STOverlayByKey>("STOverlay", s.Canvas, o =>
             {
                 Kit.Set(o, "gm", gm);
                 Kit.Set(o, "img", Kit.Image("STOverlayImage", o.transform));
             });
 
-            Scripted<STLampManager>("STLamp", s.Canvas, l =>
+            Kit.Add<STLampManager>("STLamp", s.Canvas, l =>
             {
                 l.gm = gm;
                 l.glowImage = Kit.Image("STLampGlow", l.transform, "glowImage");
                 l.stLampImage = Kit.Image("STLampLight", l.transform, "stLampImage");
             });
 
-            var pre = gm.preNoticeLampManager = Scripted<PreNoticeAndSTLampManager>("PreNoticeLamp", s.Canvas, m =>
+            var pre = gm.preNoticeLampManager = Kit.Add<PreNoticeAndSTLampManager>("PreNoticeLamp", s.Canvas, m =>
             {
                 m.gm = gm;
                 m.preNoticeLamp = Kit.Image("PreNoticeLampLight", m.transform, "preNoticeLamp");
@@ -40,14 +40,14 @@ namespace Example
             pre.rate50ButtonImage = Kit.Button("PreNotice50", s.Canvas, "50%", pre.SetPreNoticeRate50).GetComponent<Image>();
             pre.rate100ButtonImage = Kit.Button("PreNotice100", s.Canvas, "100%", pre.SetPreNoticeRate100).GetComponent<Image>();
 
-            Scripted<PreNoticePercentImageTint>("PreNoticePercent", s.Canvas, t =>
+            Kit.Add<PreNoticePercentImageTint>("PreNoticePercent", s.Canvas, t =>
             {
                 t.gm = gm;
                 t.preNoticeManager = pre;
                 t.targetImage = Kit.Image("PreNoticePercentImage", t.transform, "targetImage");
             });
 
-            Scripted<PreNoticeTextRing>("PreNoticeRing", s.Canvas, r =>
+            Kit.Add<PreNoticeTextRing>("PreNoticeRing", s.Canvas, r =>
             {
                 r.gm = gm;
                 r.preNoticeManager = pre;
@@ -57,7 +57,7 @@ namespace Example
                 r.letterPrefab.gameObject.SetActive(false);
             });
 
-            gm.stLockLcdManager = Scripted<STReelLockLCDManager>("STLockLCD", s.Canvas, m =>
+            gm.stLockLcdManager = Kit.Add<STReelLockLCDManager>("STLockLCD", s.Canvas, m =>
             {
                 m.gameManager = gm;
                 m.lockLcdImage = Kit.Image("STLockLCDImage", m.transform);
@@ -75,24 +75,14 @@ namespace Example
                 m.stage1GameKeySEs = perGame.ToArray();
             });
 
-            gm.stLcdPunchZoom = Scripted<LCDPunchZoom>("STLCDPunchZoom", s.Canvas, z => z.target = gm.lcdImage.rectTransform);
+            gm.stLcdPunchZoom = Kit.Add<LCDPunchZoom>("STLCDPunchZoom", s.Canvas, z => z.target = gm.lcdImage.rectTransform);
 
-            Scripted<STDarkRedLoopUI>("STDarkRedLoop", s.Canvas, d =>
+            Kit.Add<STDarkRedLoopUI>("STDarkRedLoop", s.Canvas, d =>
             {
                 d.gameManager = gm;
                 d.gameSession = GameSession.Instance;
                 d.targetImage = Kit.Image("STDarkRedLoopImage", d.transform, "targetImage");
             });
-        }
-
-        /// <summary>A script on its own object, its fields set before it wakes, as a scene loads it.</summary>
-        static T Scripted<T>(string name, Transform parent, System.Action<T> inspector) where T : Component
-        {
-            var go = Kit.Obj(name, parent, false);
-            var c = go.AddComponent<T>();
-            inspector(c);
-            go.SetActive(true);
-            return c;
         }
 
         static STReelLockLCDManager.LockSE[] LockSEs(string field)
