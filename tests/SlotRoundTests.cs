@@ -18,5 +18,22 @@ namespace Tests
             Assert.Contains(int.Parse(p.Get<UnityEngine.UI.Image>("Reel1Top").sprite.name.Substring(6)), new[] { 1, 6, 11, 16 });
             Assert.Contains(int.Parse(p.Get<UnityEngine.UI.Image>("Reel3Top").sprite.name.Substring(6)), new[] { 2, 7, 12, 17 });
         }
+
+        [Fact]
+        public void TheRoomButtonAsksFirstAndTheShopButtonGoesBackToTheShop()
+        {
+            using var p = new Play();
+            p.Enter();
+            p.Do("click ToRoomButton");
+            Assert.Contains("ConfirmMessage: \"部屋に戻りますか？", p.Screen);
+            p.Do("click No");
+            Assert.DoesNotContain("ConfirmMessage", p.Screen);
+            Assert.Equal("SlotScene", p.Scene);
+            p.Do("click ToRoomButton", "click Yes");
+            Assert.Equal("ReturnHub", p.Scene);
+
+            p.Do("click ToMap", "click Shop1", "click Shop1Machine0", "wait 1.5", "click ToShopButton");
+            Assert.Equal(("Hub", "Hub"), (p.Scene, p.Session.lastShopSceneName));
+        }
     }
 }
