@@ -39,10 +39,14 @@ namespace Tests
 
         /// <summary>The named object's component, as the scene built it.</summary>
         public T Get<T>(string name) where T : Component
+            => Find<T>(name) ?? throw new InvalidOperationException($"no {typeof(T).Name} on {name} in {Scene}");
+
+        /// <summary>The named object's component, or null when the scene has none.</summary>
+        public T Find<T>(string name) where T : Component
         {
             foreach (var go in Engine.Hierarchy())
                 if (go.name == name && go.GetComponent<T>() != null) return go.GetComponent<T>();
-            throw new InvalidOperationException($"no {typeof(T).Name} on {name} in {Scene}");
+            return null;
         }
 
         public string Text(string name) => Get<TMPro.TMP_Text>(name).text;

@@ -14,7 +14,7 @@ namespace Tests
             return p.Game();
         }
 
-        public static GameManager Game(this Play p) => Object.FindObjectOfType<GameManager>();
+        public static GameManager Game(this Play p) => p.Find<GameManager>("GameManager");
 
         /// <summary>A private field of the GameManager (the state that the code keeps for itself).</summary>
         public static T Field<T>(this GameManager gm, string name)

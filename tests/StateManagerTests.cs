@@ -8,7 +8,7 @@ namespace Tests
         static StateManager Enter(Play p)
         {
             p.Enter();
-            return Object.FindObjectOfType<StateManager>();
+            return p.Get<StateManager>("StateManager");
         }
 
         [Fact]

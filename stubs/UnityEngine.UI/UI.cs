@@ -17,11 +17,7 @@ namespace UnityEngine.UI
 
     public class Image : MaskableGraphic
     {
-        public enum Type { Simple, Sliced, Tiled, Filled }
         public Sprite sprite { get; set; }
-        public Type type { get; set; }
-        public float fillAmount { get; set; } = 1f;
-        public bool preserveAspect { get; set; }
         public float alphaHitTestMinimumThreshold { get; set; }
     }
 
@@ -77,15 +73,13 @@ namespace UnityEngine.UI
     {
         public class SliderEvent : UnityEvent<float> { }
         float current;
-        public float minValue { get; set; }
-        public float maxValue { get; set; } = 1f;
         public SliderEvent onValueChanged { get; set; } = new SliderEvent();
         public float value
         {
             get => current;
             set
             {
-                float v = Mathf.Clamp(value, minValue, maxValue);
+                float v = Mathf.Clamp01(value);
                 if (v == current) return;
                 current = v;
                 onValueChanged.Invoke(v);

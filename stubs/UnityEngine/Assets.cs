@@ -40,20 +40,15 @@ namespace UnityEngine
 
     public class Material : Object
     {
-        public Color color { get; set; } = Color.white;
-        public Material(Material source) { name = source.name; color = source.color; }
         public Material(Shader shader) { }
     }
 
     public class AudioClip : Object
     {
         public float length { get; private set; }
-        public int samples { get; private set; }
-        public int frequency { get; private set; }
-        public int channels { get; private set; }
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
-            => new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, length = (float)lengthSamples / Math.Max(1, frequency) };
+            => new AudioClip { name = name, length = (float)lengthSamples / Math.Max(1, frequency) };
     }
 
     public class AudioSource : Behaviour, IEngineTick

@@ -14,7 +14,6 @@ namespace UnityEngine
         public static float deltaTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
         public static int frameCount { get; private set; }
-        public static float realtimeSinceStartup => unscaledTime;
 
         internal static void Advance(float step)
         {
@@ -65,34 +64,22 @@ namespace UnityEngine
         }
 
         public static bool GetKeyDown(KeyCode key) => held.Contains(key);
-        public static bool GetKey(KeyCode key) => held.Contains(key);
         public static bool GetKeyUp(KeyCode key) => released.Contains(key);
-        public static bool GetMouseButtonDown(int button) => held.Contains(KeyCode.Mouse0 + button);
         public static bool GetMouseButton(int button) => held.Contains(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => released.Contains(KeyCode.Mouse0 + button);
         public static bool anyKey => held.Count > 0;
-        public static bool anyKeyDown => held.Count > 0;
         public static int touchCount => 0;
-        public static Vector3 mousePosition => Vector3.zero;
     }
 
     public static class Debug
     {
         public static void Log(object message) => Console.WriteLine(message);
-        public static void Log(object message, Object context) => Log(message);
         public static void LogWarning(object message) => Console.WriteLine("[warning] " + message);
-        public static void LogWarning(object message, Object context) => LogWarning(message);
         public static void LogError(object message) => Console.WriteLine("[error] " + message);
-        public static void LogError(object message, Object context) => LogError(message);
-        public static void LogException(Exception exception) => Engine.ReportException(exception);
     }
 
     public static class Application
     {
         public static bool CanStreamedLevelBeLoaded(string levelName) => Engine.HasScene(levelName);
-        public static bool isPlaying => true;
-        public static int targetFrameRate { get; set; } = 60;
-        public static void Quit() { }
     }
 
     [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)]
@@ -111,12 +98,6 @@ namespace UnityEngine
         public TextAreaAttribute() { }
         public TextAreaAttribute(int minLines, int maxLines) { }
     }
-    [AttributeUsage(AttributeTargets.Field)]
-    public class SpaceAttribute : Attribute
-    {
-        public SpaceAttribute() { }
-        public SpaceAttribute(float height) { }
-    }
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true, Inherited = true)]
     public class RequireComponent : Attribute
     {
@@ -127,13 +108,9 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Class)]
     public class ExecuteAlways : Attribute { }
     [AttributeUsage(AttributeTargets.Class)]
-    public class DisallowMultipleComponent : Attribute { }
-    [AttributeUsage(AttributeTargets.Class)]
     public class CreateAssetMenuAttribute : Attribute
     {
         public string menuName { get; set; }
-        public string fileName { get; set; }
-        public int order { get; set; }
     }
     [AttributeUsage(AttributeTargets.Method)]
     public class ContextMenu : Attribute { public ContextMenu(string itemName) { } }

@@ -21,8 +21,6 @@ namespace UnityEngine
         public WaitForSeconds(float seconds) { this.seconds = seconds; }
     }
 
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-
     public class WaitForSecondsRealtime : CustomYieldInstruction
     {
         readonly double until;
@@ -35,13 +33,6 @@ namespace UnityEngine
         readonly Func<bool> predicate;
         public WaitUntil(Func<bool> predicate) { this.predicate = predicate; }
         public override bool keepWaiting => !predicate();
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> predicate;
-        public WaitWhile(Func<bool> predicate) { this.predicate = predicate; }
-        public override bool keepWaiting => predicate();
     }
 
     public class AsyncOperation : YieldInstruction
@@ -59,7 +50,6 @@ namespace UnityEngine
         internal bool done;
         int resumeFrame;
         double resumeTime;
-        bool atEndOfFrame;
         object waitingOn;
 
         internal Coroutine(MonoBehaviour owner, IEnumerator routine)
@@ -76,12 +66,10 @@ namespace UnityEngine
             owner.coroutines.Remove(this);
         }
 
-        // Whether the thing it waits on lets it go on in this phase of the frame.
-        internal bool Ready(bool endOfFramePhase)
+        // Whether the thing it waits on lets it go on in this frame.
+        internal bool Ready()
         {
             if (done) return false;
-            if (atEndOfFrame) return endOfFramePhase;
-            if (endOfFramePhase) return false;
             if (Time.frameCount < resumeFrame) return false;
             if (Time.timeExact < resumeTime) return false;
             switch (waitingOn)
@@ -96,7 +84,6 @@ namespace UnityEngine
         internal void Step()
         {
             waitingOn = null;
-            atEndOfFrame = false;
             resumeTime = 0;
             while (stack.Count > 0 && !done)
             {
@@ -117,7 +104,6 @@ namespace UnityEngine
                 {
                     case null: return;
                     case WaitForSeconds w: resumeTime = Time.timeExact + w.seconds; return;
-                    case WaitForEndOfFrame _: atEndOfFrame = true; return;
                     case Coroutine c: waitingOn = c; if (c.done) continue; return;
                     case CustomYieldInstruction y: waitingOn = y; return;
                     case IEnumerator nested: stack.Push(nested); continue;

@@ -38,11 +38,6 @@ namespace UnityEngine
         public static bool HasKey(string key) => Values.ContainsKey(key);
         public static string GetString(string key, string defaultValue = "") => Values.TryGetValue(key, out var v) ? v : defaultValue;
         public static void SetString(string key, string value) => Values[key] = value ?? "";
-        public static int GetInt(string key, int defaultValue = 0) => Values.TryGetValue(key, out var v) && int.TryParse(v, out var i) ? i : defaultValue;
-        public static void SetInt(string key, int value) => Values[key] = value.ToString(CultureInfo.InvariantCulture);
-        public static float GetFloat(string key, float defaultValue = 0f)
-            => Values.TryGetValue(key, out var v) && float.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out var f) ? f : defaultValue;
-        public static void SetFloat(string key, float value) => Values[key] = value.ToString(CultureInfo.InvariantCulture);
         public static void DeleteKey(string key) => Values.Remove(key);
         public static void Save() => File.WriteAllText(FilePath, JsonSerializer.Serialize(Values));
         /// <summary>Host side: forgets what was read, so the file is read again.</summary>
@@ -57,13 +52,9 @@ namespace UnityEngine
         {
             if (string.IsNullOrEmpty(json)) return null;
             var target = typeof(ScriptableObject).IsAssignableFrom(type) ? ScriptableObject.CreateInstance(type) : Activator.CreateInstance(type, true);
-            FromJsonOverwrite(json, target);
-            return target;
-        }
-        public static void FromJsonOverwrite(string json, object target)
-        {
             using var doc = JsonDocument.Parse(json);
             Fill(target, doc.RootElement);
+            return target;
         }
 
         static IEnumerable<FieldInfo> Fields(Type type)

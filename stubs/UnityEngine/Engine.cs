@@ -96,9 +96,8 @@ namespace UnityEngine
             foreach (var c in frame) if (c is IEngineTick t && live.Contains(c)) t.EngineTick();
             RunStarts(frame);
             foreach (var b in frame) if (IsRunning(b)) Call(b, "Update");
-            RunCoroutines(frame, false);
+            RunCoroutines(frame);
             foreach (var b in frame) if (IsRunning(b)) Call(b, "LateUpdate");
-            RunCoroutines(frame, true);
             ProcessDestroyQueue();
             if (pendingOperation != null)
             {
@@ -143,13 +142,13 @@ namespace UnityEngine
             }
         }
 
-        static void RunCoroutines(List<Component> frame, bool endOfFrame)
+        static void RunCoroutines(List<Component> frame)
         {
             foreach (var b in frame)
             {
                 if (!(b is MonoBehaviour mb) || mb.destroyed) continue;
                 foreach (var co in mb.coroutines.ToArray())
-                    if (co.Ready(endOfFrame) && mb.gameObject.activeInHierarchy) co.Step();
+                    if (co.Ready() && mb.gameObject.activeInHierarchy) co.Step();
             }
         }
 
@@ -318,7 +317,6 @@ namespace UnityEngine
             var copy = new GameObject(original.name);
             map[original] = copy;
             map[original.transform] = copy.transform;
-            copy.tag = original.tag;
             var from = (RectTransform)original.transform;
             var to = (RectTransform)copy.transform;
             to.localPosition = from.localPosition; to.localScale = from.localScale; to.localRotation = from.localRotation;

@@ -12,7 +12,6 @@ namespace UnityEngine
         public const float Epsilon = float.Epsilon;
 
         public static float Abs(float f) => Math.Abs(f);
-        public static int Abs(int v) => Math.Abs(v);
         public static float Min(float a, float b) => a < b ? a : b;
         public static int Min(int a, int b) => a < b ? a : b;
         public static float Max(float a, float b) => a > b ? a : b;
@@ -21,7 +20,6 @@ namespace UnityEngine
         public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
         public static float Clamp01(float value) => Clamp(value, 0f, 1f);
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-        public static float InverseLerp(float a, float b, float value) => a != b ? Clamp01((value - a) / (b - a)) : 0f;
         public static float SmoothStep(float from, float to, float t)
         {
             t = Clamp01(t);
@@ -37,7 +35,6 @@ namespace UnityEngine
         public static float Sin(float f) => (float)Math.Sin(f);
         public static float Cos(float f) => (float)Math.Cos(f);
         public static float Pow(float f, float p) => (float)Math.Pow(f, p);
-        public static float Sqrt(float f) => (float)Math.Sqrt(f);
         public static float Floor(float f) => (float)Math.Floor(f);
         public static int FloorToInt(float f) => (int)Math.Floor(f);
         public static int CeilToInt(float f) => (int)Math.Ceiling(f);
@@ -45,8 +42,6 @@ namespace UnityEngine
         public static float Round(float f) => (float)Math.Round(f, MidpointRounding.ToEven);
         public static bool Approximately(float a, float b)
             => Abs(b - a) < Max(1E-06f * Max(Abs(a), Abs(b)), Epsilon * 8f);
-        public static float MoveTowards(float current, float target, float maxDelta)
-            => Abs(target - current) <= maxDelta ? target : current + Math.Sign(target - current) * maxDelta;
     }
 
     public struct Vector2
@@ -63,14 +58,10 @@ namespace UnityEngine
         public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
         public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
-        public static Vector2 operator *(float d, Vector2 a) => a * d;
         public static bool operator ==(Vector2 a, Vector2 b) => a.x == b.x && a.y == b.y;
         public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
-        public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0f);
-        public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
         public override bool Equals(object o) => o is Vector2 v && v == this;
         public override int GetHashCode() => (x, y).GetHashCode();
-        public override string ToString() => $"({x:0.##}, {y:0.##})";
     }
 
     public struct Vector3
@@ -78,7 +69,6 @@ namespace UnityEngine
         public float x, y, z;
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
         public Vector3(float x, float y) : this(x, y, 0f) { }
-        public static Vector3 zero => new Vector3(0f, 0f, 0f);
         public static Vector3 one => new Vector3(1f, 1f, 1f);
         public static Vector3 LerpUnclamped(Vector3 a, Vector3 b, float t)
             => new Vector3(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t);
@@ -86,12 +76,10 @@ namespace UnityEngine
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
         public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
-        public static Vector3 operator *(float d, Vector3 a) => a * d;
         public static bool operator ==(Vector3 a, Vector3 b) => a.x == b.x && a.y == b.y && a.z == b.z;
         public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
         public override bool Equals(object o) => o is Vector3 v && v == this;
         public override int GetHashCode() => (x, y, z).GetHashCode();
-        public override string ToString() => $"({x:0.##}, {y:0.##}, {z:0.##})";
     }
 
     public struct Quaternion
@@ -108,24 +96,11 @@ namespace UnityEngine
             var qz = Axis(0, 0, 1, ez);
             return qy * qx * qz;
         }
-        public static Quaternion Euler(Vector3 e) => Euler(e.x, e.y, e.z);
         static Quaternion Axis(float ax, float ay, float az, float degrees)
         {
             float half = degrees * Mathf.Deg2Rad * 0.5f;
             float s = Mathf.Sin(half);
             return new Quaternion(ax * s, ay * s, az * s, Mathf.Cos(half));
-        }
-
-        public Vector3 eulerAngles
-        {
-            get
-            {
-                float sinx = 2f * (w * x - y * z);
-                float ex = Math.Abs(sinx) >= 1f ? Math.Sign(sinx) * 90f : (float)Math.Asin(sinx) * Mathf.Rad2Deg;
-                float ey = (float)Math.Atan2(2f * (w * y + x * z), 1f - 2f * (x * x + y * y)) * Mathf.Rad2Deg;
-                float ez = (float)Math.Atan2(2f * (w * z + x * y), 1f - 2f * (x * x + z * z)) * Mathf.Rad2Deg;
-                return new Vector3(Mathf.Repeat(ex, 360f), Mathf.Repeat(ey, 360f), Mathf.Repeat(ez, 360f));
-            }
         }
 
         public static Quaternion operator *(Quaternion a, Quaternion b) => new Quaternion(
@@ -175,12 +150,10 @@ namespace UnityEngine
         }
 
         public static Color operator *(Color c, float d) => new Color(c.r * d, c.g * d, c.b * d, c.a * d);
-        public static Color operator *(Color a, Color b) => new Color(a.r * b.r, a.g * b.g, a.b * b.b, a.a * b.a);
         public static bool operator ==(Color a, Color b) => a.r == b.r && a.g == b.g && a.b == b.b && a.a == b.a;
         public static bool operator !=(Color a, Color b) => !(a == b);
         public override bool Equals(object o) => o is Color c && c == this;
         public override int GetHashCode() => (r, g, b, a).GetHashCode();
-        public override string ToString() => $"RGBA({r:0.00}, {g:0.00}, {b:0.00}, {a:0.00})";
     }
 
     public struct Color32
@@ -198,7 +171,6 @@ namespace UnityEngine
         public float x, y, width, height;
         public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
         public Vector2 size => new Vector2(width, height);
-        public override string ToString() => $"(x:{x:0.##}, y:{y:0.##}, width:{width:0.##}, height:{height:0.##})";
     }
 
     public struct Keyframe

@@ -15,7 +15,6 @@ namespace UnityEngine
         internal bool destroyed;
 
         public virtual string name { get => objectName; set => objectName = value ?? ""; }
-        public int GetInstanceID() => instanceId;
 
         public static implicit operator bool(Object o) => !ReferenceEquals(o, null) && !o.destroyed;
         public static bool operator ==(Object a, Object b)
@@ -30,14 +29,12 @@ namespace UnityEngine
         public override string ToString() => name;
 
         public static void Destroy(Object obj, float t = 0f) => Engine.ScheduleDestroy(obj, t);
-        public static void DestroyImmediate(Object obj) => Engine.DestroyNow(obj);
         public static void DontDestroyOnLoad(Object target)
         {
             var go = target as GameObject ?? (target as Component)?.gameObject;
             if (go != null) go.transform.root.gameObject.keptOnLoad = true;
         }
 
-        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object
         {
             if (original is GameObject g) return Engine.CloneObject(g, parent) as T;
@@ -51,23 +48,6 @@ namespace UnityEngine
             clone.name = original.name + "(Clone)";
             return clone;
         }
-
-        public static T FindObjectOfType<T>() where T : Object
-        {
-            foreach (var o in FindObjectsOfType<T>()) return o;
-            return null;
-        }
-        public static T[] FindObjectsOfType<T>() where T : Object
-        {
-            var list = new List<T>();
-            foreach (var go in Engine.AllObjects())
-            {
-                if (!go.activeInHierarchy) continue;
-                if (go is T t) list.Add(t);
-                foreach (var c in go.components) if (c is T ct && (!(c is Behaviour b) || b.enabled)) list.Add(ct);
-            }
-            return list.ToArray();
-        }
     }
 
     public sealed class GameObject : Object
@@ -76,8 +56,6 @@ namespace UnityEngine
         internal bool keptOnLoad;
         bool active = true;
         public Transform transform { get; }
-        public string tag { get; set; } = "Untagged";
-        public int layer { get; set; }
 
         public GameObject() : this("New Game Object") { }
         public GameObject(string name, params Type[] componentTypes)
@@ -90,7 +68,6 @@ namespace UnityEngine
             foreach (var t in componentTypes) AddComponent(t);
         }
 
-        public GameObject gameObject => this;
         public bool activeSelf => active;
         public bool activeInHierarchy => active && !destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
@@ -123,11 +100,6 @@ namespace UnityEngine
             foreach (var c in components) if (type.IsInstanceOfType(c) && !c.destroyed) return c;
             return null;
         }
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
-        }
         public T[] GetComponents<T>()
         {
             var list = new List<T>();
@@ -151,23 +123,6 @@ namespace UnityEngine
             foreach (var c in go.components) if (c is T t && !c.destroyed) list.Add(t);
             foreach (var child in go.transform.children) Collect(child.gameObject, includeInactive, list);
         }
-        public T GetComponentInParent<T>()
-        {
-            for (var t = transform; t != null; t = t.parent)
-            {
-                var c = t.gameObject.GetComponent<T>();
-                if (c != null) return c;
-            }
-            return default;
-        }
-        public bool CompareTag(string value) => tag == value;
-
-        public static GameObject Find(string name)
-        {
-            foreach (var go in Engine.AllObjects())
-                if (go.name == name && go.activeInHierarchy) return go;
-            return null;
-        }
     }
 
     public class Component : Object
@@ -177,15 +132,9 @@ namespace UnityEngine
         public GameObject gameObject => owner;
         public Transform transform => owner.transform;
         public override string name { get => owner != null ? owner.name : base.name; set { if (owner != null) owner.name = value; else base.name = value; } }
-        public string tag { get => owner.tag; set => owner.tag = value; }
         public T GetComponent<T>() => owner.GetComponent<T>();
-        public Component GetComponent(Type type) => owner.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => owner.TryGetComponent(out component);
         public T[] GetComponents<T>() => owner.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => owner.GetComponentInChildren<T>(includeInactive);
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => owner.GetComponentsInChildren<T>(includeInactive);
-        public T GetComponentInParent<T>() => owner.GetComponentInParent<T>();
-        public bool CompareTag(string value) => owner.CompareTag(value);
     }
 
     public class Behaviour : Component
@@ -230,15 +179,6 @@ namespace UnityEngine
         {
             foreach (var co in coroutines.ToArray()) co.Stop();
         }
-
-        public void Invoke(string methodName, float time) => StartCoroutine(InvokeLater(methodName, time));
-        IEnumerator InvokeLater(string methodName, float time)
-        {
-            yield return new WaitForSeconds(time);
-            GetType().GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.Invoke(this, null);
-        }
-
-        public static void print(object message) => Debug.Log(message);
     }
 
     public class ScriptableObject : Object

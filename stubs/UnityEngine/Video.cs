@@ -24,7 +24,6 @@ namespace UnityEngine.Video
         public delegate void FrameReadyEventHandler(VideoPlayer source, long frameIdx);
 
         public event EventHandler loopPointReached;
-        public event EventHandler prepareCompleted;
         public event FrameReadyEventHandler frameReady;
 
         VideoClip videoClip;
@@ -48,7 +47,6 @@ namespace UnityEngine.Video
         {
             if (videoClip == null || isPrepared) return;
             isPrepared = true;
-            prepareCompleted?.Invoke(this);
         }
 
         public void Play()
@@ -59,7 +57,6 @@ namespace UnityEngine.Video
             playing = true;
         }
 
-        public void Pause() => playing = false;
         public void Stop()
         {
             playing = false;
