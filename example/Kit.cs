@@ -62,6 +62,17 @@ namespace Example
             return b;
         }
 
+        /// <summary>A VideoPlayer drawing into a RenderTexture, and the RawImage that shows it.</summary>
+        public static (RawImage, VideoPlayer) VideoLayer(string name, Transform parent)
+        {
+            var player = Add<VideoPlayer>(name + "Player", parent);
+            player.playOnAwake = false;
+            player.targetTexture = new RenderTexture(640, 360, 0) { name = name + "Texture" };
+            var raw = Raw(name, parent);
+            raw.texture = player.targetTexture;
+            return (raw, player);
+        }
+
         public static AudioSource Source(string name, Transform parent, string clipName = null, bool loop = false)
         {
             var a = Add<AudioSource>(name, parent);

@@ -2,7 +2,6 @@
 // makes the objects its scripts drive, sets their Inspector fields, and gives the buttons the
 // onClick that the scene gives them.
 using System;
-using TMPro;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;

@@ -1,5 +1,4 @@
 // NovelScene: the novel's text and picture (blank placeholder art) and its Next button.
-using UnityEngine;
 
 namespace Example
 {

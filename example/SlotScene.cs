@@ -1,7 +1,6 @@
 // SlotScene: the slot machine. GameManager with its three reels, side lamp, LCD, texts, stop
 // buttons and sound, the effect manager, and the buttons back to the room and the shop. The
 // presentation scripts are wired by the Wire* parts in the SlotScene*.cs files beside this one.
-using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.Video;
@@ -28,11 +27,7 @@ namespace Example
 
             gm.lcdImage = Kit.Image("LCD", s.Canvas);
             gm.settingLcdImage = Kit.Image("SettingLCD", s.Canvas);
-            var bgVideo = Kit.Add<VideoPlayer>("BackgroundVideoPlayer", s.Canvas);
-            bgVideo.playOnAwake = false;
-            bgVideo.targetTexture = new RenderTexture(640, 360, 0) { name = "backgroundRenderTexture" };
-            gm.backgroundVideoPlayer = bgVideo;
-            gm.backgroundVideoRawImage = Kit.Raw("BackgroundVideo", s.Canvas);
+            (gm.backgroundVideoRawImage, gm.backgroundVideoPlayer) = Kit.VideoLayer("BackgroundVideo", s.Canvas);
 
             s.Reels = new ReelController[3];
             for (int r = 0; r < 3; r++)

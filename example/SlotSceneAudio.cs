@@ -1,9 +1,6 @@
 // SlotScene's sound: the state BGM (StateBGMManager on its own looping AudioSource), the bus volumes
 // (AudioManager, with SlotAudioBinder registering the slot's BGM and SE sources), the freeze sounds
 // that GameManager queues on SFXManager by id, and the BGM that a ThreeChance freeze pauses.
-// EffectManager.sfx (SfxRouter) is left unset: EffectManager only cancels through it and nothing in
-// the game queues a sound on one, so the slot scene has no SfxRouter.
-using UnityEngine;
 
 namespace Example
 {

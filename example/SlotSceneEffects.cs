@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
-using UnityEngine.Video;
 using Fx = EffectManager;
 using State = GameManager.GameState;
 
@@ -25,7 +24,7 @@ namespace Example
             router.delayedSource = Kit.Source("RouterSEDelayed", router.transform);
             fx.sfx = router;
 
-            (fx.effectVideoRawImage, fx.effectVideoPlayer) = VideoLayer("EffectVideo", s.Canvas);
+            (fx.effectVideoRawImage, fx.effectVideoPlayer) = Kit.VideoLayer("EffectVideo", s.Canvas);
             fx.persistentBgRawImage = Kit.Raw("PersistentBG", s.Canvas);
             fx.persistentBgResourcesFolder = "Effect/PersistentBG";
             fx.czReverseTargetReels = s.Reels;
@@ -124,10 +123,10 @@ namespace Example
             var sub = Kit.Add<SubLCDController>("SubLCD", s.Canvas);
             sub.bgLayer = (RectTransform)Kit.Obj("SubLCDBgLayer", sub.transform).transform;
             sub.bgImage = Kit.Image("SubLCDBg", sub.bgLayer);
-            (sub.bgVideoRawImage, sub.bgVideoPlayer) = VideoLayer("SubLCDBgVideo", sub.bgLayer);
+            (sub.bgVideoRawImage, sub.bgVideoPlayer) = Kit.VideoLayer("SubLCDBgVideo", sub.bgLayer);
             sub.lcdLayer = (RectTransform)Kit.Obj("SubLCDLayer", sub.transform).transform;
             sub.lcdImage = Kit.Image("SubLCDImage", sub.lcdLayer);
-            (sub.lcdVideoRawImage, sub.lcdVideoPlayer) = VideoLayer("SubLCDVideo", sub.lcdLayer);
+            (sub.lcdVideoRawImage, sub.lcdVideoPlayer) = Kit.VideoLayer("SubLCDVideo", sub.lcdLayer);
             sub.freezeSTHitBG = Layer("freezeSTHitBG");
             sub.freezeSTHitLCD = Layer("freezeSTHitLCD");
             sub.normalPreBG = Layer("normalPreBG", SubLCDController.RenderMode.Sprite);
@@ -177,16 +176,5 @@ namespace Example
                 mode = mode, sprite = Kit.Sprite(name), video = Kit.Video(name),
                 keyedVideos = new[] { "A", "B", "C" }.Select(k => new SubLCDController.KeyedVideo { key = k, clip = Kit.Video($"{name}_{k}") }).ToList(),
             };
-
-        /// <summary>A VideoPlayer drawing into a RenderTexture, and the RawImage that shows it.</summary>
-        static (RawImage, VideoPlayer) VideoLayer(string name, Transform parent)
-        {
-            var player = Kit.Add<VideoPlayer>(name + "Player", parent);
-            player.playOnAwake = false;
-            player.targetTexture = new RenderTexture(640, 360, 0) { name = name + "Texture" };
-            var raw = Kit.Raw(name, parent);
-            raw.texture = player.targetTexture;
-            return (raw, player);
-        }
     }
 }

@@ -26,14 +26,8 @@ namespace Tests
         /// <summary>Lets frames pass until the machine takes a bet again (no freeze, no spin, cooldown over), at most 60 s.</summary>
         public static void WaitIdle(this Play p)
         {
-            var gm = p.Game();
-            for (int i = 0; i < 3600 && gm != null; i++)
-            {
-                if (!gm.Field<bool>("inputLocked") && !gm.Field<bool>("isSpinning") && !gm.Field<bool>("betQueued")
-                    && !gm.Field<bool>("isBonusPrepareStop3Playing") && Time.time >= gm.Field<float>("nextBetAllowedAt")) return;
-                Engine.Step();
-                gm = p.Game();
-            }
+            p.Until(() => p.Game() is not GameManager gm || !gm.Field<bool>("inputLocked") && !gm.Field<bool>("isSpinning") && !gm.Field<bool>("betQueued")
+                && !gm.Field<bool>("isBonusPrepareStop3Playing") && Time.time >= gm.Field<float>("nextBetAllowedAt"), 60f);
         }
 
         /// <summary>One game with the role forced as the Inspector's debugForceRole allows: MAX BET, then the three stops.</summary>

@@ -249,8 +249,8 @@ namespace Tests
             Assert.False(p.Get<Image>("FreezeStartStill").enabled);
             Assert.Equal(0f, gm.lcdImage.color.a);
 
-            p.WaitIdle();
-            p.Do("key LeftArrow", "key DownArrow", "key RightArrow", "wait 0.3");
+            p.StopAll(idle: false);
+            p.Do("wait 0.3");
             var stop3 = p.Get<Image>("BonusPrepareStop3Overlay");
             Assert.True(stop3.enabled);
             Assert.StartsWith("bonusPrepareStop3RedFrames_", stop3.sprite.name);

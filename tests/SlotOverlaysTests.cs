@@ -21,21 +21,11 @@ namespace Tests
 
         static bool Locked(GameManager gm) => gm.reel1.IsReverseStopInputBlocked || gm.reel2.IsReverseStopInputBlocked || gm.reel3.IsReverseStopInputBlocked;
 
-        /// <summary>An ST game past the first: MAX BET, the reel lock waited out, then the three stops.</summary>
-        static void LockedRound(Play p, GameManager gm)
-        {
-            p.Bet(Role.None, "wait 0.2");
-            for (int i = 0; i < 100 && (!gm.Field<bool>("isSpinning") || Locked(gm)); i++) p.Do("wait 0.1");
-            p.Do("key LeftArrow", "key DownArrow", "key RightArrow");
-            p.WaitIdle();
-        }
-
         /// <summary>The last ST game without a hit, then the bet that applies the queued end of ST.</summary>
         static void EndST(Play p, GameManager gm)
         {
             gm.SetField("stGame", 1);
-            LockedRound(p, gm);
-            p.Round(Role.None);
+            p.Rounds(Role.None, 2);
             Assert.Equal(State.Normal, gm.currentState);
         }
 

@@ -1,5 +1,4 @@
 // Stand-in for the TextMesh Pro package (TMPro): text components that keep their text and colour.
-using UnityEngine;
 using UnityEngine.UI;
 
 namespace TMPro
@@ -8,12 +7,10 @@ namespace TMPro
     {
         public virtual string text { get; set; } = "";
         public float fontSize { get; set; } = 36f;
-        public float alpha { get => color.a; set { var c = color; c.a = value; color = c; } }
-        public float preferredHeight => fontSize * 1.2f * (1 + (text ?? "").Split('\n').Length - 1);
+        public float preferredHeight => fontSize * 1.2f * (text ?? "").Split('\n').Length;
         public void ForceMeshUpdate() { }
     }
 
     public class TextMeshProUGUI : TMP_Text { }
 
-    public class TextMeshPro : TMP_Text { }
 }

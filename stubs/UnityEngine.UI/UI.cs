@@ -1,6 +1,5 @@
 // Stand-in for the Unity engine (UnityEngine.UI): graphics, images, buttons and sliders that keep
 // their state. Nothing is drawn; the host's screen listing shows what a player would see.
-using System;
 using UnityEngine.Events;
 
 namespace UnityEngine.UI

@@ -5,21 +5,17 @@ using System;
 
 namespace UnityEngine
 {
-    public class Texture : Object
-    {
-        public virtual int width { get; protected set; } = 1;
-        public virtual int height { get; protected set; } = 1;
-    }
+    public class Texture : Object { }
 
     public class Texture2D : Texture
     {
-        public Texture2D(int width, int height) { this.width = width; this.height = height; }
+        public Texture2D(int width, int height) { }
     }
 
     public class RenderTexture : Texture
     {
         public static RenderTexture active { get; set; }
-        public RenderTexture(int width, int height, int depth) { this.width = width; this.height = height; }
+        public RenderTexture(int width, int height, int depth) { }
         public void Release() { }
     }
 
@@ -30,10 +26,8 @@ namespace UnityEngine
 
     public class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot)
-            => new Sprite { texture = texture, rect = rect, name = texture != null ? texture.name : "" };
+            => new Sprite { name = texture != null ? texture.name : "" };
     }
 
     public class Shader : Object { }

@@ -35,11 +35,9 @@ namespace UnityEngine
 
     public enum KeyCode
     {
-        None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32,
-        Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
-        A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
-        UpArrow = 273, DownArrow = 274, RightArrow = 275, LeftArrow = 276,
-        Mouse0 = 323, Mouse1 = 324, Mouse2 = 325,
+        None = 0, Return = 13, Space = 32, A = 97,
+        DownArrow = 274, RightArrow = 275, LeftArrow = 276,
+        Mouse0 = 323,
     }
 
     public static class Input
@@ -101,9 +99,8 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true, Inherited = true)]
     public class RequireComponent : Attribute
     {
-        public Type m_Type0, m_Type1;
+        public Type m_Type0;
         public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
-        public RequireComponent(Type requiredComponent, Type requiredComponent2) { m_Type0 = requiredComponent; m_Type1 = requiredComponent2; }
     }
     [AttributeUsage(AttributeTargets.Class)]
     public class ExecuteAlways : Attribute { }

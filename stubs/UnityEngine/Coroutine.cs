@@ -7,12 +7,9 @@ namespace UnityEngine
 {
     public class YieldInstruction { }
 
-    public abstract class CustomYieldInstruction : IEnumerator
+    public abstract class CustomYieldInstruction
     {
         public abstract bool keepWaiting { get; }
-        public object Current => null;
-        public bool MoveNext() => keepWaiting;
-        public void Reset() { }
     }
 
     public sealed class WaitForSeconds : YieldInstruction
@@ -45,7 +42,6 @@ namespace UnityEngine
     public sealed class Coroutine : YieldInstruction
     {
         internal readonly MonoBehaviour owner;
-        internal readonly IEnumerator root;
         readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
         internal bool done;
         int resumeFrame;
@@ -55,7 +51,6 @@ namespace UnityEngine
         internal Coroutine(MonoBehaviour owner, IEnumerator routine)
         {
             this.owner = owner;
-            root = routine;
             stack.Push(routine);
         }
 

@@ -5,7 +5,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
-using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
@@ -155,11 +154,6 @@ namespace UnityEngine
         // ---- objects and lifecycle ----
 
         internal static void Register(GameObject go) => objects.Add(go);
-        internal static IEnumerable<GameObject> AllObjects()
-        {
-            foreach (var go in objects.ToArray()) if (!go.destroyed) yield return go;
-        }
-
         /// <summary>The live objects in tree order: each root, then its children.</summary>
         public static IEnumerable<GameObject> Hierarchy()
         {

@@ -8,7 +8,6 @@ namespace UnityEngine
     {
         public const float PI = (float)Math.PI;
         public const float Deg2Rad = PI / 180f;
-        public const float Rad2Deg = 180f / PI;
         public const float Epsilon = float.Epsilon;
 
         public static float Abs(float f) => Math.Abs(f);
@@ -68,7 +67,6 @@ namespace UnityEngine
     {
         public float x, y, z;
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-        public Vector3(float x, float y) : this(x, y, 0f) { }
         public static Vector3 one => new Vector3(1f, 1f, 1f);
         public static Vector3 LerpUnclamped(Vector3 a, Vector3 b, float t)
             => new Vector3(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t);

@@ -44,9 +44,7 @@ namespace UnityEngine
                 int index = c.gameObject.components.IndexOf(c);
                 return copy.components[index] as T;
             }
-            var clone = (T)original.MemberwiseClone();
-            clone.name = original.name + "(Clone)";
-            return clone;
+            throw new ArgumentException("Instantiate takes a GameObject or a Component", nameof(original));
         }
     }
 
@@ -57,7 +55,6 @@ namespace UnityEngine
         bool active = true;
         public Transform transform { get; }
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name, params Type[] componentTypes)
         {
             this.name = name;
@@ -88,8 +85,7 @@ namespace UnityEngine
             c.Attach(this);
             components.Add(c);
             foreach (RequireComponent req in type.GetCustomAttributes(typeof(RequireComponent), true))
-                foreach (var need in new[] { req.m_Type0, req.m_Type1 })
-                    if (need != null && GetComponent(need) == null) AddComponent(need);
+                if (GetComponent(req.m_Type0) == null) AddComponent(req.m_Type0);
             Engine.OnComponentAdded(c);
             return c;
         }
@@ -171,10 +167,6 @@ namespace UnityEngine
             return co;
         }
         public void StopCoroutine(Coroutine routine) => routine?.Stop();
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (var co in coroutines.ToArray()) if (co.root == routine) co.Stop();
-        }
         public void StopAllCoroutines()
         {
             foreach (var co in coroutines.ToArray()) co.Stop();

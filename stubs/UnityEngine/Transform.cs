@@ -1,11 +1,10 @@
 // Stand-in for the Unity engine (UnityEngine): the object tree. Positions are kept as plain
 // offsets from the parent (no rotation or scale is applied to children); nothing is rendered.
-using System.Collections;
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal readonly List<Transform> children = new List<Transform>();
         Transform parentTransform;
@@ -14,10 +13,9 @@ namespace UnityEngine
         public Vector3 localScale { get; set; } = Vector3.one;
         public Quaternion localRotation { get; set; } = Quaternion.identity;
 
-        public Transform parent { get => parentTransform; set => SetParent(value); }
+        public Transform parent => parentTransform;
         public Transform root => parentTransform == null ? this : parentTransform.root;
 
-        public void SetParent(Transform newParent) => SetParent(newParent, true);
         public void SetParent(Transform newParent, bool worldPositionStays)
         {
             if (newParent == parentTransform) return;
@@ -43,8 +41,6 @@ namespace UnityEngine
             parentTransform.children.Remove(this);
             parentTransform.children.Add(this);
         }
-
-        public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
     }
 
     public sealed class RectTransform : Transform

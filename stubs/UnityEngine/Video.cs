@@ -5,17 +5,15 @@ using System;
 
 namespace UnityEngine.Video
 {
-    public enum VideoAudioOutputMode { None, AudioSource, Direct, APIOnly }
+    public enum VideoAudioOutputMode { None }
 
     public class VideoClip : Object
     {
-        public double length { get; private set; }
-        public ulong frameCount { get; private set; }
-        public double frameRate { get; private set; }
+        internal double length;
+        internal const double frameRate = 30;
 
         /// <summary>Host side: a placeholder clip of that many seconds at 30 frames a second.</summary>
-        public static VideoClip Placeholder(string name, double seconds)
-            => new VideoClip { name = name, length = seconds, frameRate = 30, frameCount = (ulong)Math.Round(seconds * 30) };
+        public static VideoClip Placeholder(string name, double seconds) => new VideoClip { name = name, length = seconds };
     }
 
     public class VideoPlayer : Behaviour, IEngineTick
@@ -75,7 +73,7 @@ namespace UnityEngine.Video
                 else { time = videoClip.length; playing = false; }
                 loopPointReached?.Invoke(this);
             }
-            long now = (long)(time * videoClip.frameRate);
+            long now = (long)(time * VideoClip.frameRate);
             if (now != frame)
             {
                 frame = now;
