@@ -3,7 +3,6 @@
 // onClick that the scene gives them.
 using System;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 
 namespace Example
@@ -28,8 +27,6 @@ namespace Example
             Engine.RegisterScene(Novel, BuildNovel);
             Engine.RegisterScene(Slot, BuildSlot);
         }
-
-        static GameSession Session => GameSession.Instance;
 
         // ---------------- StartScene ----------------
 
@@ -174,11 +171,9 @@ namespace Example
             var saves = Kit.Obj("SavePanel", canvas);
             SaveCards(saves.transform, withSave: true);
 
-            Kit.Button("Sleep", canvas, "寝る", () => Session?.SleepToNextDay());
-            Kit.Button("ToMap", canvas, "地図へ", () =>
-            {
-                if (Session != null && Session.CanGoToMap()) SceneManager.LoadScene(Map);
-            });
+            var room = Kit.Add<RoomMenuController>("RoomMenu", canvas);
+            Kit.Button("Sleep", canvas, "寝る", room.Sleep);
+            Kit.Button("ToMap", canvas, "地図へ", room.GoToMap);
         }
 
         // ---------------- Hub (the map) ----------------
@@ -186,45 +181,36 @@ namespace Example
         static void BuildMap()
         {
             var canvas = Kit.Obj("Canvas").transform;
-            var gs = Session;
-            if (gs == null) return;
-
-            var panels = new System.Collections.Generic.List<GameObject>();
-            foreach (ShopId shop in Enum.GetValues(typeof(ShopId)))
+            var map = Kit.Add<HubMapController>("Map", canvas);
+            var ids = (ShopId[])Enum.GetValues(typeof(ShopId));
+            map.shops = new HubMapController.ShopEntry[ids.Length];
+            for (int k = 0; k < ids.Length; k++)
             {
-                if (!gs.IsShopOpenToday(shop)) continue;
-                int k = (int)shop;
-                var panel = Kit.Obj($"Shop{k}Panel", canvas, active: false);
-                panels.Add(panel);
-                Kit.Button($"Shop{k}", canvas, $"店{k}", () =>
-                {
-                    if (!Session.CanEnterShopToday(shop)) return;
-                    Session.SelectShop(shop);
-                    foreach (var p in panels) p.SetActive(p == panel);
-                });
+                int index = k;
+                var panel = Kit.Obj($"Shop{k}Panel", canvas);
+                var entry = map.shops[k] = new HubMapController.ShopEntry { shopId = ids[k], panel = panel };
+                entry.shopButton = Kit.Button($"Shop{k}", canvas, $"店{k}", () => map.OpenShop(index));
 
-                int machines = gs.GetTodaySettingsForShop(shop).Length;
-                for (int i = 0; i < machines; i++)
+                // As many machines as a day can hold (5); the script shows today's.
+                entry.machineButtons = new Button[5];
+                for (int i = 0; i < entry.machineButtons.Length; i++)
                 {
-                    int index = i;
-                    Kit.Button($"Shop{k}Machine{i}", panel.transform, $"{i + 1}番台",
-                        () => Session.StartSlotFromShopButton(index, Slot));
+                    int machine = i;
+                    entry.machineButtons[i] = Kit.Button($"Shop{k}Machine{i}", panel.transform, $"{i + 1}番台", () => map.StartMachine(machine));
                 }
                 foreach (CustomerType type in Enum.GetValues(typeof(CustomerType)))
                 {
                     var b = Kit.Button($"Shop{k}Customer{type}", panel.transform, $"客{type}", null);
                     var talk = b.gameObject.AddComponent<CustomerTalkButton>();
-                    talk.shopId = shop;
+                    talk.shopId = ids[k];
                     talk.customerType = type;
                     b.onClick.AddListener(talk.Talk);
                 }
                 Kit.Button($"Shop{k}Close", panel.transform, "もどる", () => panel.SetActive(false));
             }
 
-            Kit.Button("ToPrizeCounter", canvas, "景品交換所", () => SceneManager.LoadScene(PrizeCounter));
-            Kit.Button("ToRoom", canvas, "部屋へ", () => SceneManager.LoadScene(Room));
-
-            gs.TryPlayDay1FirstMapNovel(Map);
+            Kit.Button("ToPrizeCounter", canvas, "景品交換所", null).gameObject.AddComponent<ReturnToHubButton>().hubSceneName = PrizeCounter;
+            Kit.Button("ToRoom", canvas, "部屋へ", null).gameObject.AddComponent<ReturnToHubButton>().hubSceneName = Room;
         }
 
         // ---------------- PrizeHub (the prize counter) ----------------

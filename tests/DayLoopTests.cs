@@ -41,7 +41,10 @@ namespace Tests
             Assert.Contains("Shop0Machine1: ", p.Screen);
             Assert.DoesNotContain("Shop0Machine2: ", p.Screen);
             var settings = p.Session.GetTodaySettingsForShop(ShopId.Shop0);
-            Assert.Equal(settings, p.Session.GetTodaySettingsForShop(ShopId.Shop0));
+            p.Do("click Shop1");
+            Assert.Contains("Shop1Machine4: ", p.Screen);
+            Assert.DoesNotContain("Shop0Machine0: ", p.Screen);
+            p.Do("click Shop0");
 
             p.Do("click Shop0Machine1");
             Assert.Equal("LoadingScene", p.Scene);
@@ -50,6 +53,16 @@ namespace Tests
             Assert.Equal("SlotScene", p.Scene);
             Assert.Equal(settings[1], p.Game().Field<int>("setting"));
             Assert.Equal("Hub", p.Session.lastShopSceneName);
+        }
+
+        [Fact]
+        public void AtTheDaysEndTheRoomKeepsTheMapShut()
+        {
+            using var p = new Play();
+            p.Do("click Continue");
+            p.Session.minuteOfDay = 720;
+            p.Do("click ToMap");
+            Assert.Equal("ReturnHub", p.Scene);
         }
 
         [Fact]
