@@ -80,6 +80,8 @@ namespace Example
             gs.clickSe = Kit.Clip("clickSe");
             gs.purchaseSeSource = se;
             gs.purchaseSE = Kit.Clip("purchaseSE");
+            // Guide book level n plays the recollection that it opens.
+            gs.guideBookPurchaseNovelIds = new[] { NovelId.Gallery_1, NovelId.Gallery_2, NovelId.Gallery_3, NovelId.Gallery_4, NovelId.Gallery_5 };
 
             var ids = (ShopId[])Enum.GetValues(typeof(ShopId));
             gs.shops = new ShopConfigSO[ids.Length];
@@ -204,7 +206,7 @@ namespace Example
                     var talk = b.gameObject.AddComponent<CustomerTalkButton>();
                     talk.shopId = ids[k];
                     talk.customerType = type;
-                    b.onClick.AddListener(talk.Talk);
+                    b.onClick.AddPersistentListener(talk.Talk);
                 }
                 Kit.Button($"Shop{k}Close", panel.transform, "もどる", () => panel.SetActive(false));
             }

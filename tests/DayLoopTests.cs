@@ -129,7 +129,6 @@ namespace Tests
         public void AGuideBookPurchasePlaysItsNovelAndComesBack()
         {
             using var p = new Play();
-            p.Session.guideBookPurchaseNovelIds[0] = NovelId.Gallery_1;
             p.Do("click Continue", "click ToMap", "key Space", "click ToPrizeCounter", "click GuideBook", "click Exchange");
             Assert.Equal(("NovelScene", "Gallery_1"), (p.Scene, p.Text("NovelTitle")));
             p.Do("click Next");
