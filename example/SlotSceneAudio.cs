@@ -1,6 +1,7 @@
 // SlotScene's sound: the state BGM (StateBGMManager on its own looping AudioSource), the bus volumes
 // (AudioManager, with SlotAudioBinder registering the slot's BGM and SE sources), the freeze sounds
-// that GameManager queues on SFXManager by id, and the BGM that a ThreeChance freeze pauses.
+// that GameManager queues on SFXManager by id (and each freeze's effect), and the BGM that a
+// ThreeChance freeze pauses.
 
 namespace Example
 {
@@ -29,10 +30,15 @@ namespace Example
 
             gm.bgmSourcesToPauseOnThreeChance = new[] { bgmSource };
 
-            // Each freeze event's own sounds, queued by GameManager on SFXManager when the freeze starts.
+            // Each freeze event's own sounds, queued by GameManager on SFXManager when the freeze starts,
+            // and its effect (blank frames named after the freeze).
             foreach (var f in typeof(GameManager).GetFields())
                 if (f.GetValue(gm) is GameManager.FreezeEvent fe)
                 {
+                    fe.effects = new System.Collections.Generic.List<EffectManager.EffectSet>
+                    {
+                        new EffectManager.EffectSet { name = f.Name + "Effect", frames = Kit.Sprites(f.Name + "Effect", 4) },
+                    };
                     fe.freezeSounds.Add(new EffectManager.SoundEvent { clip = Kit.Clip(f.Name + "Sound1"), delay = 0.2f });
                     fe.freezeSounds.Add(new EffectManager.SoundEvent { clip = Kit.Clip(f.Name + "Sound2"), delay = 1f });
                 }

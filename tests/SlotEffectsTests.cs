@@ -35,6 +35,20 @@ namespace Tests
         }
 
         [Fact]
+        public void AnUpperSTStockFreezeShowsItsEffectAndTheRainbow()
+        {
+            using var p = new Play();
+            var gm = p.Enter();
+            gm.InState(State.UpperST, "upperGame", 5);
+            p.Bet(Role.ChanceLeft);
+            for (int reel = 0; reel < 3 && !gm.Field<bool>("inputLocked"); reel++) p.Stop(reel);
+            p.Do("wait 0.2");
+            Assert.True(gm.Field<bool>("inputLocked"));
+            Assert.StartsWith("freezeUpperStockStopEffect_", SpriteOf(p, "EffectImage"));
+            Assert.True(p.Get<Image>("UpperStockRainbow").enabled);
+        }
+
+        [Fact]
         public void CZKeyedEffectTurnsTheSpinningReelsBackAndDropsThePersistentBackground()
         {
             using var p = new Play();
