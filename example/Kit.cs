@@ -56,8 +56,8 @@ namespace Example
             var b = go.AddComponent<Button>();
             b.targetGraphic = img;
             var se = go.AddComponent<UIButtonSE>();
-            b.onClick.AddListener(se.PlayClick);
-            if (onClick != null) b.onClick.AddListener(onClick);
+            b.onClick.AddPersistentListener(se.PlayClick);
+            if (onClick != null) b.onClick.AddPersistentListener(onClick);
             if (label != null) Text(name + "Label", go.transform, label);
             return b;
         }

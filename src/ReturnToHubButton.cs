@@ -23,7 +23,8 @@ public class ReturnToHubButton : MonoBehaviour
 
         if (button != null)
         {
-            // Clears other listeners so this load is the only action of the click.
+            // Clears the listeners added in code (the scene's OnClick entries stay), so the load is
+            // added once.
             button.onClick.RemoveAllListeners();
             button.onClick.AddListener(() =>
             {

@@ -19,7 +19,7 @@ public class ReturnToShopButton : MonoBehaviour
         if (button == null)
             button = GetComponent<Button>();
 
-        // Other OnClick listeners are removed, leaving only ReturnToShop.
+        // Listeners added in code are removed (the scene's OnClick entries stay) before ReturnToShop.
         button.onClick.RemoveAllListeners();
         button.onClick.AddListener(ReturnToShop);
     }

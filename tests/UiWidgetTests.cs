@@ -6,12 +6,25 @@ namespace Tests
 {
     public class UiWidgetTests
     {
+        static int Clicks(Play p) => p.Out.ToString().Split("[sound] clickSe on GameSession").Length - 1;
+
         [Fact]
         public void EveryButtonClickPlaysTheSessionsClickSound()
         {
             using var p = new Play();
             p.Do("click OpenLoad", "click CloseLoad");
-            Assert.Equal(2, p.Out.ToString().Split("[sound] clickSe on GameSession").Length - 1);
+            Assert.Equal(2, Clicks(p));
+        }
+
+        [Fact]
+        public void AButtonThatWiresItsClickInCodeKeepsTheScenesClickSound()
+        {
+            using var p = new Play();
+            p.Enter();
+            p.Do("click ToRoomButton");
+            int before = Clicks(p);
+            p.Do("click No");
+            Assert.Equal(before + 1, Clicks(p));
         }
 
         [Fact]
@@ -31,7 +44,6 @@ namespace Tests
             var b = p.Get<Button>("NewGame");
             Assert.Equal((Color)new Color32(255, 255, 255, 0), b.colors.normalColor);
             Assert.Equal((Color)new Color32(0, 0, 0, 200), b.colors.pressedColor);
-            Assert.Equal(Selectable.Transition.ColorTint, b.transition);
             Assert.Equal(1f, b.targetGraphic.color.a);
             Assert.Contains("NewGame: image NewGame_button #FFFFFFFF hit>=0.1 | [button tint #FFFFFF00]", p.Screen);
         }

@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine (UnityEngine.Events): events that the code and the host can add
-// listeners to and invoke.
+// listeners to and invoke. The host's listeners are the scene's (set in the Inspector): they run
+// first, and RemoveAllListeners leaves them, as it does in the engine.
 using System.Collections.Generic;
 
 namespace UnityEngine.Events
@@ -9,11 +10,15 @@ namespace UnityEngine.Events
 
     public class UnityEvent
     {
+        readonly List<UnityAction> persistent = new List<UnityAction>();
         readonly List<UnityAction> listeners = new List<UnityAction>();
+        /// <summary>The host's: a listener that the scene file holds.</summary>
+        public void AddPersistentListener(UnityAction call) => persistent.Add(call);
         public void AddListener(UnityAction call) => listeners.Add(call);
         public void RemoveAllListeners() => listeners.Clear();
         public void Invoke()
         {
+            foreach (var l in persistent.ToArray()) l();
             foreach (var l in listeners.ToArray()) l();
         }
     }
