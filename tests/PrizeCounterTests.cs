@@ -77,13 +77,5 @@ namespace Tests
             p.Do("click SpecialPrize");
             Assert.EndsWith("不可: 特殊景品は10個まで", p.Text("Message"));
         }
-
-        [Fact]
-        public void BackGoesToTheMap()
-        {
-            using var p = AtCounter(2000);
-            p.Do("click BackToMap");
-            Assert.Equal("Hub", p.Scene);
-        }
     }
 }

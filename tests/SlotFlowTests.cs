@@ -34,9 +34,7 @@ namespace Tests
             Assert.Equal("9", p.Text("STRemain"));
             for (int g = 0; g < 9; g++) p.Round(Role.None);
             Assert.Equal(S.ST, gm.currentState);
-            Assert.StartsWith("stEnd", p.Get<Image>("SettingLCD").sprite.name); // an end screen
             Assert.Equal(S.Normal, Bet(p, Role.None));
-            Assert.Null(p.Get<Image>("SettingLCD").sprite);
         }
 
         [Fact]

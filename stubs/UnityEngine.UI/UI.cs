@@ -39,7 +39,7 @@ namespace UnityEngine.UI
 
     public class Selectable : Behaviour
     {
-        public enum Transition { None, ColorTint, SpriteSwap, Animation }
+        public enum Transition { ColorTint }
         public bool interactable { get; set; } = true;
         public Graphic targetGraphic { get; set; }
         public Transition transition { get; set; } = Transition.ColorTint;
@@ -58,8 +58,7 @@ namespace UnityEngine.UI
         }
 
         /// <summary>The colour of the tint that the target graphic shows now.</summary>
-        public Color CurrentTint => transition != Transition.ColorTint ? Color.white
-            : (IsInteractable() ? colors.normalColor : colors.disabledColor) * colors.colorMultiplier;
+        public Color CurrentTint => (IsInteractable() ? colors.normalColor : colors.disabledColor) * colors.colorMultiplier;
     }
 
     public class Button : Selectable

@@ -16,7 +16,6 @@ namespace UnityEngine
     {
         public static RenderTexture active { get; set; }
         public RenderTexture(int width, int height, int depth) { }
-        public void Release() { }
     }
 
     public static class GL
