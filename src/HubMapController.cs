@@ -22,6 +22,7 @@ public class HubMapController : MonoBehaviour
     [Header("Scenes")]
     [Tooltip("このシーンの名前（初回ノベルの戻り先）")]
     public string mapSceneName = "Hub";
+    [Tooltip("台ボタンで（ローディング経由で）開くスロットのシーン名")]
     public string slotSceneName = "SlotScene";
 
     [Header("Shops")]

@@ -7,6 +7,8 @@ using UnityEngine.SceneManagement;
 /// </summary>
 public class RoomMenuController : MonoBehaviour
 {
+    [Header("Scenes")]
+    [Tooltip("地図のシーン名（時間切れの間は行けない）")]
     public string mapSceneName = "Hub";
 
     public void Sleep()
