@@ -151,6 +151,13 @@ public class CharacterKeyColorFadeUI : MonoBehaviour
             Color c = GetCharacterColor(currentKey);
             c.a = hiddenAlpha;  // 非表示フェード中は消したまま色だけ更新
 
+            // A fade still running toward the hide state would paint the old colour over this.
+            if (fadeCoroutine != null)
+            {
+                StopCoroutine(fadeCoroutine);
+                fadeCoroutine = null;
+            }
+
             targetImage.enabled = true;
             targetImage.color = c;
         }

@@ -1008,6 +1008,10 @@ public class GameSession : MonoBehaviour
 
         data.hasShownDay1FirstMapNovel = hasShownDay1FirstMapNovel;
 
+        data.bonusScene5UnlockedA = bonusScene5UnlockedA;
+        data.bonusScene5UnlockedB = bonusScene5UnlockedB;
+        data.bonusScene5UnlockedC = bonusScene5UnlockedC;
+
         // Null is stored as "" so the field always round-trips as a string.
         data.lastShopSceneName = lastShopSceneName ?? "";
 
@@ -1070,6 +1074,10 @@ public class GameSession : MonoBehaviour
         jealousPtC = data.jealousPtC;
 
         hasShownDay1FirstMapNovel = data.hasShownDay1FirstMapNovel;
+
+        bonusScene5UnlockedA = data.bonusScene5UnlockedA;
+        bonusScene5UnlockedB = data.bonusScene5UnlockedB;
+        bonusScene5UnlockedC = data.bonusScene5UnlockedC;
 
         lastShopSceneName = data.lastShopSceneName;
         // List<int> → List<NovelId>
@@ -1538,6 +1546,7 @@ public class GameSession : MonoBehaviour
         secondRemainder = 0f;
 
         timeItemBoughtToday = false;
+        ClearItem_TimeModifier();
 
         // 条件設定は「次の日を今日」にして、さらに明日分を作る
         todaySettings = tomorrowSettings;

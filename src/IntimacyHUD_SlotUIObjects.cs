@@ -783,7 +783,7 @@ public class IntimacyHUD_SlotUIObjects : MonoBehaviour
 
         bool upperST = IsUpperSTState();
 
-        if (activeLevel != 1)
+        if (activeLevel >= 2)
         {
             HideArrayImmediate(set.level1UIs);
         }
@@ -981,6 +981,10 @@ public class IntimacyHUD_SlotUIObjects : MonoBehaviour
             StopCoroutine(refreshSequenceCoroutine);
             refreshSequenceCoroutine = null;
         }
+
+        // The per-object fades run on this behaviour too; a fade-in left running would re-show
+        // its art when it ends.
+        StopAllCoroutines();
 
         uiA.HideAllImmediate();
         uiB.HideAllImmediate();

@@ -46,5 +46,8 @@ public class SaveData
     public int jealousPtC;
 
     public bool hasShownDay1FirstMapNovel;
+    public bool bonusScene5UnlockedA;
+    public bool bonusScene5UnlockedB;
+    public bool bonusScene5UnlockedC;
     public string lastShopSceneName;
 }

@@ -403,6 +403,13 @@ public class StateBGMManager : MonoBehaviour
             return;
         }
 
+        // A pending random-hit cut belongs to the clip it was armed for, not to this one.
+        if (stRandomHitCutCoroutine != null)
+        {
+            StopCoroutine(stRandomHitCutCoroutine);
+            stRandomHitCutCoroutine = null;
+        }
+
         bgmSource.clip = entry.clip;
         bgmSource.volume = currentTargetVolume;
         bgmSource.pitch = currentTargetPitch;

@@ -48,7 +48,9 @@ public class StateManager : MonoBehaviour
         // -----------------------------
         // ST消化
         // -----------------------------
-        if (currentState == GameState.ST)
+        // else: an ST that a PRE just resolved into starts counting on the next frame, as a
+        // direct ST does.
+        else if (currentState == GameState.ST)
         {
             stGameCount--;
 

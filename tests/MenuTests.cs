@@ -26,6 +26,7 @@ namespace Tests
             {
                 first.Session.day = 4;
                 first.Session.medals = 1234;
+                first.Session.UnlockBonusScene5("B");
                 first.Session.SaveGame(1);
             }
             using var p = new Play(keepSaves: true);
@@ -33,6 +34,7 @@ namespace Tests
             p.Do("click Continue");
             Assert.Equal("ReturnHub", p.Scene);
             Assert.Equal((1234, 4), (p.Session.medals, p.Session.day));
+            Assert.True(p.Session.IsBonusScene5Unlocked("B"));
         }
 
         [Fact]

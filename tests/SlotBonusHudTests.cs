@@ -172,6 +172,17 @@ namespace Tests
         }
 
         [Fact]
+        public void AThreeChanceDuringTheArtsFadeInKeepsTheHudHiddenUntilTheNextBet()
+        {
+            using var p = new Play();
+            p.Enter();
+            p.Session.intimacyB.level = 2;
+            p.Do("wait 1.3");
+            p.Bet(Role.ThreeChance, "wait 1");
+            Assert.False(p.Get<CanvasGroup>("IntimacyBLv2").gameObject.activeSelf);
+        }
+
+        [Fact]
         public void IntimacyLoopColoursFollowEachKeysLevelAndFadeOutInST()
         {
             using var p = new Play();
