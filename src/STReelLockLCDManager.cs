@@ -113,6 +113,8 @@ public class STReelLockLCDManager : MonoBehaviour
     /// set, so an animation already playing still finishes.
     /// </summary>
     private Coroutine co;
+    // The frames, fade or zoom routine that co waits on; stopping co alone leaves it running.
+    private Coroutine subCo;
     private Vector3 originalScale;
     private Vector2 originalAnchoredPosition;
 
@@ -230,6 +232,8 @@ public class STReelLockLCDManager : MonoBehaviour
         // below and the new routine take over that cleanup.
         if (co != null)
             StopCoroutine(co);
+        if (subCo != null)
+            StopCoroutine(subCo);
 
         ResetTransform();
         co = StartCoroutine(PlayRoutine(stage));
@@ -242,7 +246,9 @@ public class STReelLockLCDManager : MonoBehaviour
         if (frames == null || frames.Length == 0)
         {
             Debug.LogError($"[ST LOCK LCD] stage{stage}Frames が空");
-            // co is cleared so that ResetLockState can hide the image again.
+            // co is cleared a frame later, once Play has stored it, so that ResetLockState can hide
+            // the image again.
+            yield return null;
             co = null;
             yield break;
         }
@@ -266,13 +272,13 @@ public class STReelLockLCDManager : MonoBehaviour
             // Mathf.Max sets a floor of 1 fps, so a zero or negative stage2Fps gives a 1 s wait
             // and no divide-by-zero.
             float frameWait = 1f / Mathf.Max(1f, stage2Fps);
-            yield return StartCoroutine(PlayStage2Total2Seconds(frames, frameWait));
+            yield return subCo = StartCoroutine(PlayStage2Total2Seconds(frames, frameWait));
         }
         else
         {
-            yield return StartCoroutine(PlayStage1WithIndependentColorFps(frames));
+            yield return subCo = StartCoroutine(PlayStage1WithIndependentColorFps(frames));
 
-            yield return StartCoroutine(FadeOut());
+            yield return subCo = StartCoroutine(FadeOut());
         }
 
         ResetTransform();

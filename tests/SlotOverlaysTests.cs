@@ -159,6 +159,20 @@ namespace Tests
         }
 
         [Fact]
+        public void STLockLCDSecondStageEndsTheFirstStagesFramesForGood()
+        {
+            using var p = new Play();
+            var gm = p.Enter();
+            Into(p, gm, State.PreST);
+            gm.stLockStage2RateWhenNoFreeze = 1f;
+            p.Get<STReelLockLCDManager>("STLockLCD").stage1Frames = Example.Kit.Sprites("stage1Frames", 40); // 12 at 12 fps, 28 at 5 fps: past the second stage
+            var lcd = p.Get<Image>("STLockLCDImage");
+            p.Bet(Role.None, "wait 5.5"); // the second stage plays from 3.05 s for 2 s, the lock holds to 6 s
+            Assert.True(Locked(gm));
+            Assert.Equal(0f, lcd.color.a);
+        }
+
+        [Fact]
         public void LCDZoomsOnASecondStageLockAndHoldsUntilTheThirdStop()
         {
             using var p = new Play();
