@@ -26,8 +26,14 @@ public class LCDPunchZoom : MonoBehaviour
 
     private bool waitingRelease = false;
 
+    // Taken when no zoom is running, so a zoom that interrupts another still returns to them.
+    private Vector3 originalScale;
+    private Vector2 originalPivot;
+    private Vector2 originalPos;
+
     /// <summary>
-    /// The key is not used. A new call restarts the animation from the current scale.
+    /// The key is not used. A new call restarts the animation, keeping the scale, pivot and
+    /// position that the target had before the zoom it interrupts.
     /// </summary>
     public void PlayByKey(string key, int stage)
     {
@@ -35,6 +41,12 @@ public class LCDPunchZoom : MonoBehaviour
 
         if (co != null)
             StopCoroutine(co);
+        else
+        {
+            originalScale = target.localScale;
+            originalPivot = target.pivot;
+            originalPos = target.anchoredPosition;
+        }
 
         co = StartCoroutine(CoPlay(stage));
     }
@@ -46,11 +58,8 @@ public class LCDPunchZoom : MonoBehaviour
 
     IEnumerator CoPlay(int stage)
     {
-        // Captured after StopCoroutine, so interrupting a running zoom treats its enlarged scale
-        // and shifted pivot as the original.
-        var originalScale = target.localScale;
-        var originalPivot = target.pivot;
-        var originalPos = target.anchoredPosition;
+        // Set before the growth, so a release that comes while it grows is kept.
+        waitingRelease = true;
 
         // 🔥 下端中央を基準に拡大
         SetPivotKeepPosition(new Vector2(0.5f, 0f));
@@ -105,7 +114,7 @@ public class LCDPunchZoom : MonoBehaviour
             float eased =
                 r < 0.5f
                 ? (r * 2f)
-                : 1f - Mathf.Pow(1f - (r - 0.5f) * 2f, 2f);
+                : 1f - Mathf.Pow((r - 0.5f) * 2f, 2f);
 
             target.localScale = Vector3.Lerp(max1Scale, punchScale, eased);
             yield return null;
@@ -130,8 +139,6 @@ public class LCDPunchZoom : MonoBehaviour
         target.localScale = max2Scale;
 
         // 🔥 押下中はここで止まる（最大拡大を保持したまま）
-        waitingRelease = true;
-
         while (waitingRelease)
         {
             yield return null;

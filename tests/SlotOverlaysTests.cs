@@ -193,6 +193,26 @@ namespace Tests
         }
 
         [Fact]
+        public void LCDZoomPunchesOnceTakesAReleaseInItsGrowthAndANewLockKeepsItsScale()
+        {
+            using var p = new Play();
+            var gm = p.Enter();
+            Into(p, gm, State.PreST);
+            gm.stLockStage2RateWhenNoFreeze = 1f;
+            p.Get<LCDPunchZoom>("STLCDPunchZoom").growTime2 = 4f; // the lock ends and the third stop comes while it grows
+            var lcd = gm.lcdImage.rectTransform;
+            p.Bet(Role.None);
+            var scales = new System.Collections.Generic.List<float>();
+            for (int i = 0; i < 180; i++) { Engine.Step(); scales.Add(lcd.localScale.x); }
+            Assert.Single(Enumerable.Range(1, 178), i => scales[i] > scales[i - 1] && scales[i] > scales[i + 1]); // the punch peaks once and eases back
+            p.StopAll();
+            p.Round(Role.None); // its zoom starts while the last one still grows
+            p.Do("wait 1");
+            Assert.Equal(Vector3.one, lcd.localScale);
+            Assert.Equal(new Vector2(0.5f, 0.5f), lcd.pivot);
+        }
+
+        [Fact]
         public void STBackgroundFadesToTheDarkRedLoopInSTAndBackWhenSTEnds()
         {
             using var p = new Play();
