@@ -113,6 +113,9 @@ public class STLampManager : MonoBehaviour
             gm.OnSTLampSignal -= HandleSTLampSignal;
             gm.OnSTLampRainbowFlashRequested -= HandleSTLampRainbowFlashRequested;
         }
+
+        // Deactivating the object stops the flash, so Update takes the lamp back once it is active again.
+        _flashCo = null;
     }
 
     private void Start()
