@@ -159,6 +159,20 @@ namespace Tests
         }
 
         [Fact]
+        public void STLockLCDSecondStageEndsTheFirstStagesFramesForGood()
+        {
+            using var p = new Play();
+            var gm = p.Enter();
+            Into(p, gm, State.PreST);
+            gm.stLockStage2RateWhenNoFreeze = 1f;
+            p.Get<STReelLockLCDManager>("STLockLCD").stage1Frames = Example.Kit.Sprites("stage1Frames", 40); // 12 at 12 fps, 28 at 5 fps: past the second stage
+            var lcd = p.Get<Image>("STLockLCDImage");
+            p.Bet(Role.None, "wait 5.5"); // the second stage plays from 3.05 s for 2 s, the lock holds to 6 s
+            Assert.True(Locked(gm));
+            Assert.Equal(0f, lcd.color.a);
+        }
+
+        [Fact]
         public void LCDZoomsOnASecondStageLockAndHoldsUntilTheThirdStop()
         {
             using var p = new Play();
@@ -174,6 +188,26 @@ namespace Tests
             Assert.Contains("commonStage2SEs", p.Out.ToString()); // the lock LCD's second stage
             Assert.Single(p.Out.ToString().Split('\n'), l => l.Contains("[sound] commonStage1SEs"));
             p.Do("key LeftArrow", "key DownArrow", "key RightArrow", "wait 0.3");
+            Assert.Equal(Vector3.one, lcd.localScale);
+            Assert.Equal(new Vector2(0.5f, 0.5f), lcd.pivot);
+        }
+
+        [Fact]
+        public void LCDZoomPunchesOnceTakesAReleaseInItsGrowthAndANewLockKeepsItsScale()
+        {
+            using var p = new Play();
+            var gm = p.Enter();
+            Into(p, gm, State.PreST);
+            gm.stLockStage2RateWhenNoFreeze = 1f;
+            p.Get<LCDPunchZoom>("STLCDPunchZoom").growTime2 = 4f; // the lock ends and the third stop comes while it grows
+            var lcd = gm.lcdImage.rectTransform;
+            p.Bet(Role.None);
+            var scales = new System.Collections.Generic.List<float>();
+            for (int i = 0; i < 180; i++) { Engine.Step(); scales.Add(lcd.localScale.x); }
+            Assert.Single(Enumerable.Range(1, 178), i => scales[i] > scales[i - 1] && scales[i] > scales[i + 1]); // the punch peaks once and eases back
+            p.StopAll();
+            p.Round(Role.None); // its zoom starts while the last one still grows
+            p.Do("wait 1");
             Assert.Equal(Vector3.one, lcd.localScale);
             Assert.Equal(new Vector2(0.5f, 0.5f), lcd.pivot);
         }
