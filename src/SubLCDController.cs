@@ -303,9 +303,6 @@ public class SubLCDController : MonoBehaviour
     /// </summary>
     public void Apply(ViewState viewState, string keyOverride = null)
     {
-        // Colors are reset before the early returns below, so a call made during a blackout still
-        // turns the black layers back to white tint.
-        RestoreAllLayerColors();
         _currentViewState = viewState;
 
         string key = string.IsNullOrEmpty(keyOverride) ? _currentKey : keyOverride;
@@ -333,6 +330,10 @@ public class SubLCDController : MonoBehaviour
                 return;
             }
         }
+
+        // Colors are reset only once the layers are redrawn, so a call made during a hold, an
+        // overlay or a blackout leaves what the screen shows as it is.
+        RestoreAllLayerColors();
 
         var (bgSetting, lcdSetting) = GetSettings(_currentViewState);
 

@@ -140,6 +140,20 @@ namespace Tests
         }
 
         [Fact]
+        public void AnSTHitBlackoutOnTheSubLcdStaysBlackThroughTheNextBet()
+        {
+            using var p = new Play();
+            var gm = p.Enter();
+            gm.InState(State.ST, "stGame", 5);
+            p.Round(Role.ChanceLM); // the ST hit's 5 s freeze at a stop; the sub-LCD's blackout runs from its 3rd to its 8th second
+            p.Bet(Role.None, "wait 0.1"); // the bonus prepare's game, with its own 5 s freeze
+            Assert.Equal(Color.black, p.Get<Image>("SubLCDBg").color);
+            Assert.Equal(0f, Alpha(p, "SubLCDImage"));
+            p.StopAll();
+            Assert.Equal(1f, p.Get<RawImage>("SubLCDBgVideo").color.a); // the blackout over, the bonus prepare's video shows
+        }
+
+        [Fact]
         public void TickerScrollsItsTextInCZAndHidesInNormal()
         {
             using var p = new Play();
