@@ -234,7 +234,12 @@ public class SubLCDController : MonoBehaviour
 
     public void PlayBlackoutDelay(float waitSec = 3f, float blackoutSec = 2f)
     {
-        if (_blackoutCo != null) StopCoroutine(_blackoutCo);
+        if (_blackoutCo != null)
+        {
+            StopCoroutine(_blackoutCo);
+            // A freeze overlay stopped here never clears its own flag, so it is cleared for it.
+            _overrideActive = false;
+        }
 
         _holdCurrentVideoUntilBlackout = true; // ★前の動画を保持
 
@@ -926,7 +931,12 @@ public class SubLCDController : MonoBehaviour
 
     public void PlayBlackoutUntilNextGame(float waitSec = 3f)
     {
-        if (_blackoutCo != null) StopCoroutine(_blackoutCo);
+        if (_blackoutCo != null)
+        {
+            StopCoroutine(_blackoutCo);
+            // A freeze overlay stopped here never clears its own flag, so it is cleared for it.
+            _overrideActive = false;
+        }
 
         _holdCurrentVideoUntilBlackout = true; // ★まず前の動画保持
 
@@ -982,7 +992,14 @@ public class SubLCDController : MonoBehaviour
     {
         // This shares the blackout coroutine slot, so a freeze cancels a pending blackout and the
         // reverse is also true; any running overlay is cancelled too.
-        if (_blackoutCo != null) StopCoroutine(_blackoutCo);
+        if (_blackoutCo != null)
+        {
+            StopCoroutine(_blackoutCo);
+            // A blackout stopped here never releases itself, so it is released for it; the
+            // freeze's own end redraws the state.
+            _subBlackoutActive = false;
+            _releaseBlackoutOnNextApply = false;
+        }
         if (_overrideCo != null) StopCoroutine(_overrideCo);
 
         _holdCurrentVideoUntilBlackout = true;

@@ -154,6 +154,32 @@ namespace Tests
         }
 
         [Fact]
+        public void SubLcdFreezeOverlayAndBlackoutsCancelEachOtherAndTheStateIsDrawnAgain()
+        {
+            using var p = new Play();
+            var gm = p.Enter();
+            var sub = gm.subLcd;
+            (string, Color) Bg() => (SpriteOf(p, "SubLCDBg"), p.Get<Image>("SubLCDBg").color);
+            sub.PlayBlackoutDelay(0.1f, 2f);
+            p.Do("wait 0.5");
+            sub.PlayDelayedFreezeOverlay(0.1f, 0.5f); // asked for while the timed blackout shows
+            p.Do("wait 1");
+            Assert.Equal(("normalPreBG", Color.white), Bg());
+            sub.PlayDelayedFreezeOverlay(0.1f, 2f);
+            p.Do("wait 0.5");
+            sub.PlayBlackoutDelay(0.1f, 0.5f); // asked for while the freeze overlay shows
+            p.Do("wait 1");
+            Assert.Equal(("normalPreBG", Color.white), Bg());
+            sub.PlayDelayedFreezeOverlay(0.1f, 2f);
+            p.Do("wait 0.5");
+            sub.PlayBlackoutUntilNextGame(0.1f);
+            p.Do("wait 0.5");
+            Assert.Equal(Color.black, Bg().Item2);
+            p.Bet(Role.None, "wait 0.1");
+            Assert.Equal(("normalPreBG", Color.white), Bg());
+        }
+
+        [Fact]
         public void TickerScrollsItsTextInCZAndHidesInNormal()
         {
             using var p = new Play();
