@@ -857,6 +857,9 @@ public class SubLCDController : MonoBehaviour
         if (vp == null) return;
         vp.Stop();
         vp.clip = null;
+        // A prepare still waiting on this player may then no longer play it or hide the image.
+        if (vp == bgVideoPlayer) _bgToken++;
+        else _lcdToken++;
     }
 
     private void EnsureRendererEnabled(Graphic g, bool enabled, float alpha = -1f)
