@@ -234,7 +234,12 @@ public class SubLCDController : MonoBehaviour
 
     public void PlayBlackoutDelay(float waitSec = 3f, float blackoutSec = 2f)
     {
-        if (_blackoutCo != null) StopCoroutine(_blackoutCo);
+        if (_blackoutCo != null)
+        {
+            StopCoroutine(_blackoutCo);
+            // A freeze overlay stopped here never clears its own flag, so it is cleared for it.
+            _overrideActive = false;
+        }
 
         _holdCurrentVideoUntilBlackout = true; // ★前の動画を保持
 
@@ -303,9 +308,6 @@ public class SubLCDController : MonoBehaviour
     /// </summary>
     public void Apply(ViewState viewState, string keyOverride = null)
     {
-        // Colors are reset before the early returns below, so a call made during a blackout still
-        // turns the black layers back to white tint.
-        RestoreAllLayerColors();
         _currentViewState = viewState;
 
         string key = string.IsNullOrEmpty(keyOverride) ? _currentKey : keyOverride;
@@ -333,6 +335,10 @@ public class SubLCDController : MonoBehaviour
                 return;
             }
         }
+
+        // Colors are reset only once the layers are redrawn, so a call made during a hold, an
+        // overlay or a blackout leaves what the screen shows as it is.
+        RestoreAllLayerColors();
 
         var (bgSetting, lcdSetting) = GetSettings(_currentViewState);
 
@@ -851,6 +857,9 @@ public class SubLCDController : MonoBehaviour
         if (vp == null) return;
         vp.Stop();
         vp.clip = null;
+        // A prepare still waiting on this player may then no longer play it or hide the image.
+        if (vp == bgVideoPlayer) _bgToken++;
+        else _lcdToken++;
     }
 
     private void EnsureRendererEnabled(Graphic g, bool enabled, float alpha = -1f)
@@ -925,7 +934,12 @@ public class SubLCDController : MonoBehaviour
 
     public void PlayBlackoutUntilNextGame(float waitSec = 3f)
     {
-        if (_blackoutCo != null) StopCoroutine(_blackoutCo);
+        if (_blackoutCo != null)
+        {
+            StopCoroutine(_blackoutCo);
+            // A freeze overlay stopped here never clears its own flag, so it is cleared for it.
+            _overrideActive = false;
+        }
 
         _holdCurrentVideoUntilBlackout = true; // ★まず前の動画保持
 
@@ -981,7 +995,14 @@ public class SubLCDController : MonoBehaviour
     {
         // This shares the blackout coroutine slot, so a freeze cancels a pending blackout and the
         // reverse is also true; any running overlay is cancelled too.
-        if (_blackoutCo != null) StopCoroutine(_blackoutCo);
+        if (_blackoutCo != null)
+        {
+            StopCoroutine(_blackoutCo);
+            // A blackout stopped here never releases itself, so it is released for it; the
+            // freeze's own end redraws the state.
+            _subBlackoutActive = false;
+            _releaseBlackoutOnNextApply = false;
+        }
         if (_overrideCo != null) StopCoroutine(_overrideCo);
 
         _holdCurrentVideoUntilBlackout = true;
