@@ -703,7 +703,7 @@ public class EffectManager : MonoBehaviour
             else if (useKeySelection)
                 preFinalTls = GetABC(preFinalTrueKeyedABC, currentGameKey);
 
-            if (preFinalTls != null)
+            if (HasAnyTiming(preFinalTls))
             {
                 PlanFromTimingLists(preFinalTls);
                 PlayPlannedMaxBetIfAny();
@@ -721,7 +721,7 @@ public class EffectManager : MonoBehaviour
                 if (remain == 3) keyedTls = GetABC(preLast3KeyedABC, currentGameKey);
                 else /* remain == 2 */ keyedTls = GetABC(preLast2KeyedABC, currentGameKey);
 
-                if (keyedTls != null)
+                if (HasAnyTiming(keyedTls))
                 {
                     PlanFromTimingLists(keyedTls);
                     PlayPlannedMaxBetIfAny();
@@ -737,7 +737,7 @@ public class EffectManager : MonoBehaviour
         if (state == GameManager.GameState.CZ)
         {
             var czKeyedTls = GetABC(czKeyedABC, currentGameKey);
-            if (czKeyedTls != null)
+            if (HasAnyTiming(czKeyedTls))
             {
                 TriggerCZKeyedReverse(); // ★これで、1行で「拾えたら逆回転」
                 PlanFromTimingLists_NoRepeatForCZ(czKeyedTls);
@@ -1482,6 +1482,12 @@ public class EffectManager : MonoBehaviour
         if (key == "A") return abc.A;
         if (key == "B") return abc.B;
         return abc.C;
+    }
+
+    // A keyed set left empty in the inspector plans nothing, so the ranked pools are used instead.
+    bool HasAnyTiming(TimingLists tls)
+    {
+        return tls != null && (tls.maxBet?.Count > 0 || tls.stop1?.Count > 0 || tls.stop2?.Count > 0 || tls.stop3?.Count > 0);
     }
 
 

@@ -68,6 +68,42 @@ namespace Tests
             Assert.All(reels, r => Assert.False(r.IsReverseStopInputBlocked));
         }
 
+        static EffectManager.TimingLists Empty() => new EffectManager.TimingLists { maxBet = new(), stop1 = new(), stop2 = new(), stop3 = new() };
+
+        [Fact]
+        public void AnEmptyCZKeyedSetPlaysTheRankedCZPatternWithoutTurningTheReelsBack()
+        {
+            using var p = new Play();
+            var gm = p.Enter();
+            p.Get<EffectManager>("EffectManager").czKeyedABC.A = Empty();
+            var reels = new[] { "Reel1", "Reel2", "Reel3" }.Select(p.Get<ReelController>).ToArray();
+            for (int i = 0; i < 20 && !SpriteOf(p, "EffectImage").StartsWith("cz_"); i++)
+            {
+                if (i > 0) { p.StopAll(idle: false); p.WaitIdle(); }
+                gm.InState(State.CZ, "czGame", 10);
+                p.Bet(Role.None, "wait 0.3");
+            }
+            Assert.Matches("^cz_(weak|strong)_maxBet", SpriteOf(p, "EffectImage"));
+            Assert.All(reels, r => Assert.False(r.IsReverseStopInputBlocked));
+        }
+
+        [Fact]
+        public void EmptyPreKeyedSetsForTheLastGamesPlayTheRankedPrePattern()
+        {
+            using var p = new Play();
+            var gm = p.Enter();
+            var fx = p.Get<EffectManager>("EffectManager");
+            (fx.preLast3KeyedABC.A, fx.preLast2KeyedABC.A, fx.preFinalTrueKeyedABC.A) = (Empty(), Empty(), Empty());
+            gm.InState(State.PreCZ, "preGame", 3);
+            foreach (int remain in new[] { 3, 2, 1 })
+            {
+                Assert.Equal(remain, gm.Field<int>("preGame"));
+                p.Bet(Role.None, "wait 0.3");
+                Assert.Matches("^preNone_(weak|strong)_maxBet", SpriteOf(p, "EffectImage"));
+                p.StopAll();
+            }
+        }
+
         [Fact]
         public void FirstSTGameHitPlaysTheNoticeVideoOnItsRawImageUntilTheClipEnds()
         {
