@@ -341,6 +341,17 @@ public class EffectManager : MonoBehaviour
         persistentBgFrames = LoadPersistentBgFramesFromResources(persistentBgResourcesFolder, persistentBgFilePrefix);
     }
  
+    void OnEnable()
+    {
+        if (effectVideoPlayer != null)
+        {
+            effectVideoPlayer.loopPointReached -= OnEffectVideoFinished;
+            effectVideoPlayer.loopPointReached += OnEffectVideoFinished;
+            effectVideoPlayer.frameReady -= OnEffectVideoFrameReady;
+            effectVideoPlayer.frameReady += OnEffectVideoFrameReady;
+        }
+    }
+
     void OnDisable()
     {
         if (effectVideoPlayer != null)

@@ -105,6 +105,25 @@ namespace Tests
         }
 
         [Fact]
+        public void AfterTheEffectManagerIsDisabledAndEnabledItsVideoStillShowsAndEndsWithTheClip()
+        {
+            using var p = new Play();
+            var gm = p.Enter();
+            var fx = p.Get<EffectManager>("EffectManager").gameObject;
+            fx.SetActive(false);
+            fx.SetActive(true);
+            gm.InState(State.ST, "stGame", 10);
+            p.Bet(Role.ChanceLM);
+            p.StopAll(idle: false);
+            if (!p.Out.ToString().Contains("[video] stFirstGameNoticeEffect")) { p.Do("wait 5.1"); p.StopAll(idle: false); } // the hit's 5 s freeze came at stop 1 or 2
+            p.Do("wait 0.1");
+            Assert.True(p.Get<RawImage>("EffectVideo").enabled);
+            p.Do("wait 1.5");
+            Assert.False(p.Get<RawImage>("EffectVideo").enabled);
+            Assert.Null(p.Get<UnityEngine.Video.VideoPlayer>("EffectVideoPlayer").clip);
+        }
+
+        [Fact]
         public void FirstSTGameHitPlaysTheNoticeVideoOnItsRawImageUntilTheClipEnds()
         {
             using var p = new Play();
