@@ -315,6 +315,7 @@ public class EffectManager : MonoBehaviour
     int bonusRemainMedal = 226;
 
     int soundGroupId = 0;
+    int sfxDelayedGroupId = 0;
 
     string currentGameKey;
     GameManager.GameState currentStateForLayer;
@@ -1014,7 +1015,7 @@ public class EffectManager : MonoBehaviour
         soundGroupId++;
 
         // 次の演出に上書きされるので、旧演出のSEは止める対象だけ消す
-        CancelSoundsOverwriteOnly(stopNow: false);
+        CancelSoundsOverwriteOnly(stopNow: true);
     }
 
     /// <summary>
@@ -1347,8 +1348,12 @@ public class EffectManager : MonoBehaviour
         if (src == null) yield break;
 
         // 上書きされた後に鳴ってしまった音は止める
-        if (se.stopOnOverwrite)
+        // Only an older effect's sound is stopped; the sounds of one effect do not cut each other.
+        if (se.stopOnOverwrite && sfxDelayedGroupId != groupAtSchedule)
+        {
             src.Stop();
+            sfxDelayedGroupId = groupAtSchedule;
+        }
 
         src.pitch = p;
         src.PlayOneShot(se.clip, v);
