@@ -1500,7 +1500,8 @@ public class EffectManager : MonoBehaviour
         return abc.C;
     }
 
-    // A keyed set left empty in the inspector plans nothing, so the ranked pools are used instead.
+    // A set left empty in the inspector plans nothing, so callers pass over it (to the ranked
+    // pools, or to another jealousy entry).
     bool HasAnyTiming(TimingLists tls)
     {
         return tls != null && (tls.maxBet?.Count > 0 || tls.stop1?.Count > 0 || tls.stop2?.Count > 0 || tls.stop3?.Count > 0);
@@ -1717,7 +1718,7 @@ public class EffectManager : MonoBehaviour
             var e = list[i];
             if (e == null) continue;
             if (jealousPt < e.minPt) continue;
-            if (e.timings == null) continue;
+            if (!HasAnyTiming(e.timings)) continue;
 
             if (filtered == null) filtered = new List<JealousEntry>();
             filtered.Add(e);
