@@ -315,6 +315,7 @@ public class EffectManager : MonoBehaviour
     int bonusRemainMedal = 226;
 
     int soundGroupId = 0;
+    int sfxDelayedGroupId = 0;
 
     string currentGameKey;
     GameManager.GameState currentStateForLayer;
@@ -341,6 +342,17 @@ public class EffectManager : MonoBehaviour
         persistentBgFrames = LoadPersistentBgFramesFromResources(persistentBgResourcesFolder, persistentBgFilePrefix);
     }
  
+    void OnEnable()
+    {
+        if (effectVideoPlayer != null)
+        {
+            effectVideoPlayer.loopPointReached -= OnEffectVideoFinished;
+            effectVideoPlayer.loopPointReached += OnEffectVideoFinished;
+            effectVideoPlayer.frameReady -= OnEffectVideoFrameReady;
+            effectVideoPlayer.frameReady += OnEffectVideoFrameReady;
+        }
+    }
+
     void OnDisable()
     {
         if (effectVideoPlayer != null)
@@ -703,7 +715,7 @@ public class EffectManager : MonoBehaviour
             else if (useKeySelection)
                 preFinalTls = GetABC(preFinalTrueKeyedABC, currentGameKey);
 
-            if (preFinalTls != null)
+            if (HasAnyTiming(preFinalTls))
             {
                 PlanFromTimingLists(preFinalTls);
                 PlayPlannedMaxBetIfAny();
@@ -721,7 +733,7 @@ public class EffectManager : MonoBehaviour
                 if (remain == 3) keyedTls = GetABC(preLast3KeyedABC, currentGameKey);
                 else /* remain == 2 */ keyedTls = GetABC(preLast2KeyedABC, currentGameKey);
 
-                if (keyedTls != null)
+                if (HasAnyTiming(keyedTls))
                 {
                     PlanFromTimingLists(keyedTls);
                     PlayPlannedMaxBetIfAny();
@@ -737,7 +749,7 @@ public class EffectManager : MonoBehaviour
         if (state == GameManager.GameState.CZ)
         {
             var czKeyedTls = GetABC(czKeyedABC, currentGameKey);
-            if (czKeyedTls != null)
+            if (HasAnyTiming(czKeyedTls))
             {
                 TriggerCZKeyedReverse(); // ★これで、1行で「拾えたら逆回転」
                 PlanFromTimingLists_NoRepeatForCZ(czKeyedTls);
@@ -1003,7 +1015,7 @@ public class EffectManager : MonoBehaviour
         soundGroupId++;
 
         // 次の演出に上書きされるので、旧演出のSEは止める対象だけ消す
-        CancelSoundsOverwriteOnly(stopNow: false);
+        CancelSoundsOverwriteOnly(stopNow: true);
     }
 
     /// <summary>
@@ -1336,8 +1348,12 @@ public class EffectManager : MonoBehaviour
         if (src == null) yield break;
 
         // 上書きされた後に鳴ってしまった音は止める
-        if (se.stopOnOverwrite)
+        // Only an older effect's sound is stopped; the sounds of one effect do not cut each other.
+        if (se.stopOnOverwrite && sfxDelayedGroupId != groupAtSchedule)
+        {
             src.Stop();
+            sfxDelayedGroupId = groupAtSchedule;
+        }
 
         src.pitch = p;
         src.PlayOneShot(se.clip, v);
@@ -1482,6 +1498,13 @@ public class EffectManager : MonoBehaviour
         if (key == "A") return abc.A;
         if (key == "B") return abc.B;
         return abc.C;
+    }
+
+    // A set left empty in the inspector plans nothing, so callers pass over it (to the ranked
+    // pools, or to another jealousy entry).
+    bool HasAnyTiming(TimingLists tls)
+    {
+        return tls != null && (tls.maxBet?.Count > 0 || tls.stop1?.Count > 0 || tls.stop2?.Count > 0 || tls.stop3?.Count > 0);
     }
 
 
@@ -1695,7 +1718,7 @@ public class EffectManager : MonoBehaviour
             var e = list[i];
             if (e == null) continue;
             if (jealousPt < e.minPt) continue;
-            if (e.timings == null) continue;
+            if (!HasAnyTiming(e.timings)) continue;
 
             if (filtered == null) filtered = new List<JealousEntry>();
             filtered.Add(e);
