@@ -214,8 +214,12 @@ public class FrameLampController : MonoBehaviour
 
     public void FlashOnce(Color c, float duration, float flashAlpha = 0.8f, float liftDimTo = 0.15f)
     {
+        if (_blackoutLocked) return;
         if (_holdActive) HoldOff();
 
+        // The mode loop paints the same images every frame, so it is stopped for the flash; the
+        // flash's end restarts it.
+        StopMode();
         StopFlash();
         StopDimLift();
 
@@ -236,8 +240,12 @@ public class FrameLampController : MonoBehaviour
 
     public void FlashBlink(Color c, float speed, float time, float flashAlpha = 0.9f, float liftDimTo = 0.10f)
     {
+        if (_blackoutLocked) return;
         if (_holdActive) HoldOff();
 
+        // The mode loop paints the same images every frame, so it is stopped for the blink; the
+        // blink's end restarts it.
+        StopMode();
         StopFlash();
         StopDimLift();
 

@@ -118,6 +118,21 @@ namespace Tests
         }
 
         [Fact]
+        public void FrameLampBlinksYellowForABellOverTheSTPulse()
+        {
+            using var p = new Play();
+            var gm = p.Enter();
+            gm.InState(State.ST, "stGame", 10);
+            p.Round(Role.None);
+            p.Bet(Role.Bell);
+            p.StopAll(idle: false);
+            var samples = new System.Collections.Generic.List<Color>();
+            for (int i = 0; i < 20; i++) { samples.Add(p.Get<Image>("FrameLampFlashLeft").color); p.Do("wait 0.02"); }
+            Assert.All(samples, c => Assert.Equal((Color.yellow.r, Color.yellow.g), (c.r, c.g)));
+            Assert.Contains(samples, c => Mathf.Approximately(c.a, 0.9f));
+        }
+
+        [Fact]
         public void SubLcdPlaysTheKeysFramesFallsBackToTheBaseFolderAndPlaysTheCZVideos()
         {
             using var p = new Play();
