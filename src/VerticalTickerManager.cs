@@ -303,6 +303,9 @@ public class VerticalTickerManager : MonoBehaviour
         {
             // まず強制停止（状態IDが変わっただけ等の取りこぼし対策）
             StopTicker();
+            // Marked hidden as well, or ApplyVisibility below would take it as still shown and not
+            // start it again.
+            ApplyVisibility(false);
         }
 
         // Without a GameManager the ticker is always hidden.

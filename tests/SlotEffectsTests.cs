@@ -175,6 +175,20 @@ namespace Tests
         }
 
         [Fact]
+        public void TickerShowsAgainWhenReenabledInCZ()
+        {
+            using var p = new Play();
+            var gm = p.Enter();
+            gm.InState(State.CZ, "czGame", 10);
+            p.Bet(Role.None, "wait 0.3");
+            var ticker = p.Get<VerticalTickerManager>("Ticker");
+            ticker.enabled = false;
+            ticker.enabled = true;
+            p.Do("wait 0.3");
+            Assert.True(p.Get<TMPro.TextMeshProUGUI>("TickerText").enabled && p.Get<Image>("TickerBG").enabled);
+        }
+
+        [Fact]
         public void StateImageShowsItsSpriteOnlyInItsStates()
         {
             using var p = new Play();
