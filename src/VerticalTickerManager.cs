@@ -732,13 +732,29 @@ public class VerticalTickerManager : MonoBehaviour
             return;
         }
 
-        // The period has a 0.1s floor, so the 0.12 default flashes at roughly 8Hz.
+        // The period has a 0.1s floor. At the 0.12 default the smooth flash runs at roughly 8Hz,
+        // and the hard flash flips every 0.12 s.
         float per = Mathf.Max(0.1f, stTextFlashPeriod);
-        // This flash uses global unscaled time, so it has no per-entry phase. stTextHardFlash is
-        // not read here.
-        float wave = (Mathf.Sin(Time.unscaledTime * Mathf.PI * 2f / per) + 1f) * 0.5f;
 
-        Color c = Color.Lerp(stTextFlashDark, stTextFlashBright, wave);
+        // The hard flash flips bright and dark once per period, as the upper ST flash does.
+        _stTextFlashTimer += Time.unscaledDeltaTime;
+        if (_stTextFlashTimer >= per)
+        {
+            _stTextFlashTimer = 0f;
+            _stTextBrightNow = !_stTextBrightNow;
+        }
+
+        Color c;
+        if (stTextHardFlash)
+        {
+            c = _stTextBrightNow ? stTextFlashBright : stTextFlashDark;
+        }
+        else
+        {
+            // The smooth flash uses global unscaled time, so it has no per-entry phase.
+            float wave = (Mathf.Sin(Time.unscaledTime * Mathf.PI * 2f / per) + 1f) * 0.5f;
+            c = Color.Lerp(stTextFlashDark, stTextFlashBright, wave);
+        }
         ApplyTextColor(c);
     }
 
