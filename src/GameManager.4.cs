@@ -752,6 +752,9 @@ public partial class GameManager : MonoBehaviour
             backgroundVideoPlayer.clip = null;
         }
 
+        _currentBgClip = null;
+        _bgVideoPrepared = false;
+
         if (backgroundVideoRawImage != null)
         {
             Color c = backgroundVideoRawImage.color;

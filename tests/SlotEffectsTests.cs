@@ -201,6 +201,20 @@ namespace Tests
         }
 
         [Fact]
+        public void BackgroundVideoPlaysAfterTheSTEndWhenNormalUsesTheSameClip()
+        {
+            using var p = new Play();
+            var gm = p.Enter();
+            var clip = gm.stKeyVideos.First(v => v.key == "A").clip;
+            gm.backgroundVideos.Add(new GameManager.StateVideo { state = State.Normal, clip = clip });
+            gm.InState(State.ST, "stGame", 1);
+            p.Round(Role.None); // the last ST game: its end screen forces the sprite
+            p.Bet(Role.None, "wait 0.3");
+            Assert.Equal(clip, gm.backgroundVideoPlayer.clip);
+            Assert.True(gm.backgroundVideoPlayer.isPlaying);
+        }
+
+        [Fact]
         public void CZImageShowsOnlyInCZ()
         {
             using var p = new Play();
