@@ -463,6 +463,8 @@ public partial class GameManager : MonoBehaviour
 
                     if (_lockedBonusBg != null && _lockedBonusBg.sprite != null)
                         lcdImage.sprite = _lockedBonusBg.sprite;
+                    else if (currentBonusType == BonusType.Blue && bonusBlueSprite != null)
+                        lcdImage.sprite = bonusBlueSprite;
                     else if (bonusRedSprite != null)
                         lcdImage.sprite = bonusRedSprite;
 
