@@ -173,6 +173,21 @@ namespace Tests
         }
 
         [Fact]
+        public void FrameLampBlinksYellowForABellOverTheSTPulse()
+        {
+            using var p = new Play();
+            var gm = p.Enter();
+            gm.InState(State.ST, "stGame", 10);
+            p.Round(Role.None);
+            p.Bet(Role.Bell);
+            p.StopAll(idle: false);
+            var samples = new System.Collections.Generic.List<Color>();
+            for (int i = 0; i < 20; i++) { samples.Add(p.Get<Image>("FrameLampFlashLeft").color); p.Do("wait 0.02"); }
+            Assert.All(samples, c => Assert.Equal((Color.yellow.r, Color.yellow.g), (c.r, c.g)));
+            Assert.Contains(samples, c => Mathf.Approximately(c.a, 0.9f));
+        }
+
+        [Fact]
         public void SubLcdPlaysTheKeysFramesFallsBackToTheBaseFolderAndPlaysTheCZVideos()
         {
             using var p = new Play();
@@ -255,6 +270,20 @@ namespace Tests
         }
 
         [Fact]
+        public void TickerShowsAgainWhenReenabledInCZ()
+        {
+            using var p = new Play();
+            var gm = p.Enter();
+            gm.InState(State.CZ, "czGame", 10);
+            p.Bet(Role.None, "wait 0.3");
+            var ticker = p.Get<VerticalTickerManager>("Ticker");
+            ticker.enabled = false;
+            ticker.enabled = true;
+            p.Do("wait 0.3");
+            Assert.True(p.Get<TMPro.TextMeshProUGUI>("TickerText").enabled && p.Get<Image>("TickerBG").enabled);
+        }
+
+        [Fact]
         public void StateImageShowsItsSpriteOnlyInItsStates()
         {
             using var p = new Play();
@@ -264,6 +293,20 @@ namespace Tests
             p.Round(Role.None);
             Assert.True(p.Get<Image>("StateImage").enabled);
             Assert.Equal("displaySprite", SpriteOf(p, "StateImage"));
+        }
+
+        [Fact]
+        public void BackgroundVideoPlaysAfterTheSTEndWhenNormalUsesTheSameClip()
+        {
+            using var p = new Play();
+            var gm = p.Enter();
+            var clip = gm.stKeyVideos.First(v => v.key == "A").clip;
+            gm.backgroundVideos.Add(new GameManager.StateVideo { state = State.Normal, clip = clip });
+            gm.InState(State.ST, "stGame", 1);
+            p.Round(Role.None); // the last ST game: its end screen forces the sprite
+            p.Bet(Role.None, "wait 0.3");
+            Assert.Equal(clip, gm.backgroundVideoPlayer.clip);
+            Assert.True(gm.backgroundVideoPlayer.isPlaying);
         }
 
         [Fact]
