@@ -172,7 +172,7 @@ namespace Tests
         }
 
         [Fact]
-        public void AThreeChanceDuringTheArtsFadeInKeepsTheHudHiddenUntilTheNextBet()
+        public void AThreeChanceDuringTheArtsFadeInKeepsTheArtHidden()
         {
             using var p = new Play();
             p.Enter();
