@@ -48,19 +48,24 @@ namespace Tests
             Assert.True(p.Get<Image>("UpperStockRainbow").enabled);
         }
 
+        /// <summary>Plays first CZ games (at most 20) until the effect shown starts with that prefix. A CZ game other than the fixed 6th/2nd/last plays its effect half the time.</summary>
+        static void CZGamesUntil(Play p, GameManager gm, string prefix)
+        {
+            for (int i = 0; i < 20 && !SpriteOf(p, "EffectImage").StartsWith(prefix); i++)
+            {
+                if (i > 0) { p.StopAll(idle: false); p.WaitIdle(); }
+                gm.InState(State.CZ, "czGame", 10);
+                p.Bet(Role.None, "wait 0.3");
+            }
+        }
+
         [Fact]
         public void CZKeyedEffectTurnsTheSpinningReelsBackAndDropsThePersistentBackground()
         {
             using var p = new Play();
             var gm = p.Enter();
             var reels = new[] { "Reel1", "Reel2", "Reel3" }.Select(p.Get<ReelController>).ToArray();
-            // A CZ game other than the fixed 6th/2nd/last plays its effect half the time.
-            for (int i = 0; i < 20 && !SpriteOf(p, "EffectImage").StartsWith("czKeyed_A"); i++)
-            {
-                if (i > 0) { p.StopAll(idle: false); p.WaitIdle(); }
-                gm.InState(State.CZ, "czGame", 10);
-                p.Bet(Role.None, "wait 0.3");
-            }
+            CZGamesUntil(p, gm, "czKeyed_A");
             Assert.StartsWith("czKeyed_A_maxBet", SpriteOf(p, "EffectImage"));
             Assert.All(reels, r => Assert.True(r.IsReverseStopInputBlocked));
             Assert.False(p.Get<RawImage>("PersistentBG").enabled);
@@ -77,12 +82,7 @@ namespace Tests
             var gm = p.Enter();
             p.Get<EffectManager>("EffectManager").czKeyedABC.A = Empty();
             var reels = new[] { "Reel1", "Reel2", "Reel3" }.Select(p.Get<ReelController>).ToArray();
-            for (int i = 0; i < 20 && !SpriteOf(p, "EffectImage").StartsWith("cz_"); i++)
-            {
-                if (i > 0) { p.StopAll(idle: false); p.WaitIdle(); }
-                gm.InState(State.CZ, "czGame", 10);
-                p.Bet(Role.None, "wait 0.3");
-            }
+            CZGamesUntil(p, gm, "cz_");
             Assert.Matches("^cz_(weak|strong)_maxBet", SpriteOf(p, "EffectImage"));
             Assert.All(reels, r => Assert.False(r.IsReverseStopInputBlocked));
         }
