@@ -957,6 +957,9 @@ public class SubLCDController : MonoBehaviour
         // There is no timer here; the blackout lasts until the next Apply call clears it.
         _subBlackoutActive = true;
         _releaseBlackoutOnNextApply = true;
+        // As in the timed blackout, this keeps a prepare still waiting from playing and hiding the black.
+        _bgToken++;
+        _lcdToken++;
         StopLcdSequence();
 
         if (bgImage != null)
