@@ -7,7 +7,6 @@ using UnityEngine.Video;
 
 public partial class GameManager : MonoBehaviour
 {
-    // ★ここから演出ブロック変更10-変更ブロック1
     private enum UpperStockRainbowKind
     {
         /// <summary>
@@ -16,7 +15,6 @@ public partial class GameManager : MonoBehaviour
         Common = 0,
         Chance = 1
     }
-    // ★ここまで演出ブロック変更10-変更ブロック1
 
     public partial class KeyedVideo
     {
@@ -32,7 +30,6 @@ public partial class GameManager : MonoBehaviour
         public Color tint = Color.white;
     }
 
-    // ★ここから演出ブロック変更5-変更ブロック2
     [Serializable]
     public class BonusBgEntry
     {
@@ -46,17 +43,14 @@ public partial class GameManager : MonoBehaviour
         /// Clamped by the inspector to zero or more seconds; zero shows the background at once.
         /// </summary>
         [Min(0f)] public float startDelay = 0f;
-        // ★ここから演出ブロック変更13-変更ブロック1
         [Tooltip("A/B/C（キャラキー）")]
         public string key = "A";
-        // ★ここまで演出ブロック変更13-変更ブロック1
         [Range(1, 4)] public int variant = 1;
         [Header("Video Options")]
         public bool loop = true;
         [Header("Unlock")]
         public bool unlockedByDefault = true;
     }
-    // ★ここまで演出ブロック変更5-変更ブロック2
 
     [Serializable]
     public class BonusVariantStopSE
@@ -115,12 +109,9 @@ public partial class GameManager : MonoBehaviour
         [Header("Sounds During Freeze - Common")]
         public List<EffectManager.SoundEvent> freezeSounds = new List<EffectManager.SoundEvent>();
 
-        // ★ここから演出ブロック変更8-変更ブロック1
         [Header("Sounds During Freeze - Keyed Additive")]
         public List<KeyedFreezeSoundSet> keyedFreezeSounds = new List<KeyedFreezeSoundSet>();
-        // ★ここまで演出ブロック変更8-変更ブロック1
 
-        // ★ここから演出ブロック変更8-変更ブロック2
         [Serializable]
         public class KeyedFreezeSoundSet
         {
@@ -128,10 +119,8 @@ public partial class GameManager : MonoBehaviour
             public string key = "A";
             public List<EffectManager.SoundEvent> sounds = new List<EffectManager.SoundEvent>();
         }
-        // ★ここまで演出ブロック変更8-変更ブロック2
     }
 
-    // ★ここから演出ブロック変更8-変更ブロック3
     [Serializable]
     public class KeyedSevenSoundSet
     {
@@ -139,14 +128,12 @@ public partial class GameManager : MonoBehaviour
         public string key = "A";
         public List<EffectManager.SoundEvent> sounds = new List<EffectManager.SoundEvent>();
     }
-    // ★ここまで演出ブロック変更8-変更ブロック3
 
     [Serializable]
     public class EndScreenWeights
     {
         // *終了画面(end-screen)の抽選に使う重み。
 
-        // ★ここから演出ブロック変更7-変更ブロック1
         [Min(0f)] public float wS2Plus;
         /// <summary>
         /// Each weight is clamped to zero or more; a weight of zero means that outcome is never
@@ -154,7 +141,6 @@ public partial class GameManager : MonoBehaviour
         /// </summary>
         [Min(0f)] public float wS4Plus;
         [Min(0f)] public float wS6;
-        // ★ここまで演出ブロック変更7-変更ブロック1
 
         [Range(1, 6)] public int setting = 1;
         /// <summary>
