@@ -363,7 +363,7 @@ public partial class GameManager : MonoBehaviour
         }
         else if (effectManager != null)
         {
-            int prelimitGames =
+            int remainGames =
                 IsPreState(currentState) ? preGame :
                 (currentState == GameState.CZ) ? czGame :
                 (currentState == GameState.UpperCZ) ? upperCzGame :
@@ -379,7 +379,7 @@ public partial class GameManager : MonoBehaviour
                 EffectManager.EffectRank er =
                     (czPointProjectedThisGame >= 9) ? EffectManager.EffectRank.Strong : EffectManager.EffectRank.Weak;
 
-                effectManager.PlayOnBet(currentRole, GameState.UpperCZ, prelimitGames, er);
+                effectManager.PlayOnBet(currentRole, GameState.UpperCZ, remainGames, er);
             }
 
             // ① CZ中
@@ -389,28 +389,28 @@ public partial class GameManager : MonoBehaviour
                 // プロジェクト（到達判定用）
                 int proj = czPointProjectedThisGame;
 
-                int preLimitGames = 6;
-                int preLimitGames2 = 2;
-                int preLimitGames3 = 1;
+                int czFixed5Remain = 6;
+                int czFixed9Remain = 2;
+                int czFinalJudgeRemain = 1;
 
                 // The CZ games left at 6, 2 and 1 always play their fixed judge effects. Every
                 // other game plays an effect only half the time, chosen by Random.value < 0.5.
-                if (prelimitGames == preLimitGames
-                    || prelimitGames == preLimitGames2
-                    || prelimitGames == preLimitGames3
+                if (remainGames == czFixed5Remain
+                    || remainGames == czFixed9Remain
+                    || remainGames == czFinalJudgeRemain
                     || Random.value < 0.5f)
                 {
-                    if (prelimitGames == preLimitGames)
+                    if (remainGames == czFixed5Remain)
                     {
                         bool ok5 = (proj >= 5);
                         effectManager.PlayCZFixed5(ok5);
                     }
-                    else if (prelimitGames == preLimitGames2)
+                    else if (remainGames == czFixed9Remain)
                     {
                         bool ok9 = (proj >= 9);
                         effectManager.PlayCZFixed9(ok9);
                     }
-                    else if (prelimitGames == preLimitGames3)
+                    else if (remainGames == czFinalJudgeRemain)
                     {
                         // This result is stored so that later code sees the same final-judge
                         // outcome that the effect showed.
@@ -423,38 +423,38 @@ public partial class GameManager : MonoBehaviour
                         EffectManager.EffectRank er =
                             (proj >= 9) ? EffectManager.EffectRank.Strong : EffectManager.EffectRank.Weak;
 
-                        effectManager.PlayOnBet(currentRole, GameState.CZ, prelimitGames, er);
+                        effectManager.PlayOnBet(currentRole, GameState.CZ, remainGames, er);
                     }
                 }
             }
             // その他の状態
             else
             {
-                bool remainAll = true;
+                bool playBetEffect = true;
 
                 // ② UPPER ST中は保障演出を除外して安定
                 if (currentState == GameState.UpperST && upperNoticePlayedThisGame)
-                    remainAll = false;
+                    playBetEffect = false;
 
                 if (IsPreState(currentState))
                 {
-                    bool isPreBonus = (currentState == GameState.PreBonus || currentState == GameState.PreCZ || currentState == GameState.PreST);
+                    bool isTruePre = (currentState == GameState.PreBonus || currentState == GameState.PreCZ || currentState == GameState.PreST);
                     bool isChanceLike = (IsSingleChance() || IsComplexChance() || currentRole == Role.ThreeChance);
 
                     // With 3 or fewer pre games left, an effect always plays. Earlier in a true
                     // pre state it plays 70% of the time. In the fake pre state any chance role
                     // always gets one, and other roles get one 70% of the time.
-                    if (prelimitGames <= 3)
+                    if (remainGames <= 3)
                     {
-                        remainAll = true;
+                        playBetEffect = true;
                     }
-                    else if (isPreBonus)
+                    else if (isTruePre)
                     {
-                        remainAll = (Random.value < 0.70f);
+                        playBetEffect = (Random.value < 0.70f);
                     }
                     else
                     {
-                        remainAll = isChanceLike || (Random.value < 0.70f);
+                        playBetEffect = isChanceLike || (Random.value < 0.70f);
                     }
                 }
 
@@ -465,7 +465,7 @@ public partial class GameManager : MonoBehaviour
                     // other machine, which comes to about 4% overall.
                     if ((currentRole == Role.None || currentRole == Role.Bell || currentRole == Role.Replay) && Random.value < 0.80f)
                     {
-                        remainAll = false;
+                        playBetEffect = false;
 
                         if (HasAnyJealousEligible(out var eligible) && eligible.Count > 0 && Random.value < 0.05f)
                         {
@@ -476,10 +476,10 @@ public partial class GameManager : MonoBehaviour
                     }
                 }
 
-                if (remainAll)
+                if (playBetEffect)
                 {
                     EffectManager.EffectRank er = DecideEffectRank(currentRole, currentState);
-                    effectManager.PlayOnBet(currentRole, currentState, prelimitGames, er);
+                    effectManager.PlayOnBet(currentRole, currentState, remainGames, er);
                 }
             }
         }
@@ -740,15 +740,15 @@ public partial class GameManager : MonoBehaviour
 
         if (trigger && effectManager != null)
         {
-            EffectManager.EffectSet clear = null;
+            EffectManager.EffectSet pickedEffect = null;
 
             // 凍結演出から1つ選ぶ
             if (freezeUpperStockStop != null && freezeUpperStockStop.effects != null && freezeUpperStockStop.effects.Count > 0)
-                clear = PickRandomFreezeEffect(freezeUpperStockStop.effects);
+                pickedEffect = PickRandomFreezeEffect(freezeUpperStockStop.effects);
 
             // 選ばれたら即再生
-            if (clear != null)
-                effectManager.PlayImmediate(clear);
+            if (pickedEffect != null)
+                effectManager.PlayImmediate(pickedEffect);
 
             ClearFreezeReserve();
             upperNoticePlayedThisGame = true;
@@ -815,14 +815,14 @@ public partial class GameManager : MonoBehaviour
 
     void NormalResolve()
     {
-        int directNum = GetDirectBonusDenom();
+        int denom = GetDirectBonusDenom();
         // A direct hit is checked first, and it uses a 1-in-denom chance. A denominator of 0 or
         // less turns the direct hit off.
-        if (directNum > 0 && Random.Range(0, directNum) == 0)
+        if (denom > 0 && Random.Range(0, denom) == 0)
         {
             currentState = GameState.PreBonus;
             preGame = 24;
-            Debug.Log($"★★ 直撃 → PreBonus(24G) denom=1/{directNum} ★★");
+            Debug.Log($"★★ 直撃 → PreBonus(24G) denom=1/{denom} ★★");
             return;
         }
 
