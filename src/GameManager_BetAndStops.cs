@@ -193,8 +193,7 @@ public partial class GameManager : MonoBehaviour
         // projection.
         if (currentState == GameState.CZ || currentState == GameState.UpperCZ)
         {
-            int delta = CalcCzPointDeltaOnBet();
-            czDeltaPlannedThisGame = delta;
+            czDeltaPlannedThisGame = CalcCzPointDeltaOnBet();
 
             // A ThreeChance role in CZ jumps the projection to at least 15 points instead of
             // adding the delta. For example, czPoint 4 projects to 15, and czPoint 18 stays at 18.
