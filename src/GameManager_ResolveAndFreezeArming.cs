@@ -34,9 +34,9 @@ public partial class GameManager : MonoBehaviour
             {
                 // An active UpperCZ always counts as success, whatever the points. Otherwise
                 // czPoint must reach czFinalSuccessPt.
-                bool upperSuccess = (upperCzActive || czPoint >= czFinalSuccessPt);
+                bool czSuccess = (upperCzActive || czPoint >= czFinalSuccessPt);
 
-                if (upperSuccess)
+                if (czSuccess)
                 {
                     if (upperCzActive)
                     {
@@ -75,7 +75,7 @@ public partial class GameManager : MonoBehaviour
 
     private void StartST_Immediate()
     {
-        // ★追加：ST演出開始でSEND LAMP消灯＆ST LAMP虹色点滅
+        // ST演出開始でSEND LAMP消灯＆ST LAMP虹色点滅
         SendPreNoticeLamp(false);
         SendSTLamp(true);
         SendSTLampRainbowFlash();
@@ -267,7 +267,7 @@ public partial class GameManager : MonoBehaviour
         //STのまま来たら確定OFFに戻す（UpperでSTが無くなる）
         stKeepRemainTemporarily = false;
 
-        // ★追加：Upper開始時に「ST…」を復帰
+        // Upper開始時に「ST…」を復帰
         stRemainHidden = false;
         stRemainHideArmed = false;
 
@@ -340,7 +340,7 @@ public partial class GameManager : MonoBehaviour
 
     void ApplyLCDOnBet()
     {
-        // ★追加：常時演出（虹のアレ等）をまとめて切替
+        // 常時演出（虹のアレ等）をまとめて切替
         ApplyPersistentOverlay();
         // Both image surfaces are reset on every bet, so each state rebuilds its background from a
         // known baseline.
@@ -677,7 +677,7 @@ public partial class GameManager : MonoBehaviour
         if (currentRole == Role.ThreeChance)
         {
             ReserveThreeChanceRedPrepare();
-            // ★追加：3択はオン時に抽選フリーズ（エフェクトは無し）
+            // 3択はオン時に抽選フリーズ（エフェクトは無し）
             var ev = (freezeThreeChanceGlobal != null) ? freezeThreeChanceGlobal : freezeSTHitRandomStop;
             ReserveFreeze(FreezeTiming.OnBet, ev);
             return;
@@ -778,9 +778,9 @@ public partial class GameManager : MonoBehaviour
         if (currentState == GameState.ST && stHitPlannedThisGame)
         {
             // Range with int arguments excludes the maximum, so this yields 1, 2 or 3.
-            int st = UnityEngine.Random.Range(1, 4); // 1,2,3
-            if (st == 1) ReserveFreeze(FreezeTiming.Stop1, freezeSTHitRandomStop);
-            else if (st == 2) ReserveFreeze(FreezeTiming.Stop2, freezeSTHitRandomStop);
+            int stopNo = UnityEngine.Random.Range(1, 4); // 1,2,3
+            if (stopNo == 1) ReserveFreeze(FreezeTiming.Stop1, freezeSTHitRandomStop);
+            else if (stopNo == 2) ReserveFreeze(FreezeTiming.Stop2, freezeSTHitRandomStop);
             else ReserveFreeze(FreezeTiming.Stop3, freezeSTHitRandomStop);
         }
 
@@ -808,7 +808,7 @@ public partial class GameManager : MonoBehaviour
                 Debug.Log("[PRE NOTICE EXTRA] UpperST freeze stock notice");
             }
 
-            // ★追加：通常告知（共通ストック）も抽選
+            // 通常告知（共通ストック）も抽選
             if (isResultSoundRole && UnityEngine.Random.value < 0.50f)
             {
                 upperCommonStockThisGame = true;
