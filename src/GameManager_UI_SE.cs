@@ -148,11 +148,11 @@ public partial class GameManager
                     }
                     if (currentState == GameState.Bonus)
                     {
-                        var var = GetBonusVariantSE(_lockedBonusKey, _lockedBonusVariant);
-                        if (var != null && var.bellPayout != null)
+                        var variantSE = GetBonusVariantSE(_lockedBonusKey, _lockedBonusVariant);
+                        if (variantSE != null && variantSE.bellPayout != null)
                         {
                             // Variant volume is clamped to 0..1 and replaces the role volume.
-                            PlaySE(var.bellPayout, Mathf.Clamp01(var.vol));
+                            PlaySE(variantSE.bellPayout, Mathf.Clamp01(variantSE.vol));
                             break;
                         }
 
