@@ -112,7 +112,7 @@ public partial class GameManager
             // With applyToAll the cell list is left empty; otherwise a null maskCells becomes an
             // empty list rather than null. Duration 9999 keeps the layer up until it is cleared
             // explicitly.
-            var m = new ReelLightOverlay.LayerSettings
+            var maskLayer = new ReelLightOverlay.LayerSettings
             {
                 applyToAll = currentFreezeEvent.maskApplyToAll,
                 targetCells = currentFreezeEvent.maskApplyToAll
@@ -126,7 +126,7 @@ public partial class GameManager
             };
 
             lightOverlay.SetTempShowEffectLayersThisGame(true);
-            lightOverlay.AddEffectLayerNow(m);
+            lightOverlay.AddEffectLayerNow(maskLayer);
             freezeMaskApplied = true;
         }
 
