@@ -679,9 +679,9 @@ private bool TryApplyPreBgVideo()
             lcdImage.enabled = true;
 
             // 動画準備中は静止画を不透明で表示する
-            var c0 = lcdImage.color;
-            c0.a = 1f;
-            lcdImage.color = c0;
+            var c = lcdImage.color;
+            c.a = 1f;
+            lcdImage.color = c;
         }
 
         // RawImageも可視化
