@@ -932,7 +932,7 @@ public class EffectManager : MonoBehaviour
                 lightOverlay.SetTempShowEffectLayersThisGame(true);
         }
         ScheduleLightEvents(effect);
-        ScheduleSoundEvents_Rebuild(effect);
+        ScheduleSoundEvents(effect);
 
         // 動画再生中は静止詳細画像を消す（背景「58」などが残って被るのを防止）
         ClearImage(GetCurrentEffectImage());
@@ -1131,7 +1131,7 @@ public class EffectManager : MonoBehaviour
                 lightOverlay.SetTempShowEffectLayersThisGame(true);
         }
         ScheduleLightEvents(effect);
-        ScheduleSoundEvents_Rebuild(effect);
+        ScheduleSoundEvents(effect);
 
         // 画像演出側では残っている可能性がある動画を止める
         StopEffectVideoOnly();
@@ -1299,7 +1299,7 @@ public class EffectManager : MonoBehaviour
             lightOverlay.AddEffectLayerNow(ev);
     }
 
-    void ScheduleSoundEvents_Rebuild(EffectSet effect)
+    void ScheduleSoundEvents(EffectSet effect)
     {
         if (effect == null) return;
         if (effect.soundEvents == null || effect.soundEvents.Count == 0) return;
@@ -1314,7 +1314,7 @@ public class EffectManager : MonoBehaviour
             if (se == null) continue;
             if (se.clip == null) continue;
 
-            Coroutine r = StartCoroutine(DelayThenPlaySound_Rebuild(se, g));
+            Coroutine r = StartCoroutine(DelayThenPlaySound(se, g));
 
             // 「後から上書きしたいかどうか」は予約リストで管理
             scheduledSounds.Add(new ScheduledSound
@@ -1326,7 +1326,7 @@ public class EffectManager : MonoBehaviour
         }
     }
 
-    IEnumerator DelayThenPlaySound_Rebuild(SoundEvent se, int groupAtSchedule)
+    IEnumerator DelayThenPlaySound(SoundEvent se, int groupAtSchedule)
     {
         float d = Mathf.Max(0f, se.delay);
         if (d > 0f) yield return new WaitForSeconds(d);
