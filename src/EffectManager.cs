@@ -760,10 +760,10 @@ public class EffectManager : MonoBehaviour
 
 
         // 通常/CZ/ST/Bonus：ランク別プールから重み抽選
-        var weakRaw = GetPatternListByRank_Fallback(table, rank);
+        var rankRaw = GetPatternListByRank_Fallback(table, rank);
 
-        var weakPool = useKeySelection ? PreferKeyList(weakRaw, currentGameKey) : weakRaw;
-        var picked = PickWeightedPattern(weakPool);
+        var rankPool = useKeySelection ? PreferKeyList(rankRaw, currentGameKey) : rankRaw;
+        var picked = PickWeightedPattern(rankPool);
 
         if (picked == null || picked.timings == null)
         {
@@ -1143,7 +1143,7 @@ public class EffectManager : MonoBehaviour
         // A loopFromIndex outside the frame range is clamped to 0..len-1. HoldFrame shows this
         // frame, not the first one.
         int idx = Mathf.Clamp(effect.loopFromIndex, 0, len - 1);
-        IEnumerator HoldFirstFrameForever()
+        IEnumerator HoldFrameForever()
         {
             targetImage.sprite = effect.frames[idx];
 
@@ -1208,7 +1208,7 @@ public class EffectManager : MonoBehaviour
         }
 
         // 1回だけ再生（frameSpeed間隔）
-        IEnumerator PlayPresetationPlayOnce()
+        IEnumerator PlayIntroOnce()
         {
             for (int i = 0; i < len; i++)
             {
@@ -1223,7 +1223,7 @@ public class EffectManager : MonoBehaviour
         {
             case LoopMode.HoldFrame:
                 {
-                    yield return HoldFirstFrameForever();
+                    yield return HoldFrameForever();
                     break;
                 }
 
@@ -1236,29 +1236,29 @@ public class EffectManager : MonoBehaviour
 
             case LoopMode.IntroThenLoopAll:
                 {
-                    yield return PlayPresetationPlayOnce();
+                    yield return PlayIntroOnce();
                     yield return PlayLoopAll();
                     break;
                 }
 
             case LoopMode.IntroThenHoldFrame:
                 {
-                    yield return PlayPresetationPlayOnce();
-                    yield return HoldFirstFrameForever();
+                    yield return PlayIntroOnce();
+                    yield return HoldFrameForever();
                     break;
                 }
 
             case LoopMode.IntroThenLoopFromFrame:
                 {
                     int startFrom = Mathf.Clamp(effect.loopFromIndex, 0, len - 1);
-                    yield return PlayPresetationPlayOnce();
+                    yield return PlayIntroOnce();
                     yield return PlayLoopFromTo(startFrom, len - 1);
                     break;
                 }
 
             case LoopMode.IntroThenPingPongRange:
                 {
-                    yield return PlayPresetationPlayOnce();
+                    yield return PlayIntroOnce();
                     yield return PingPongRange(effect.pingPongMinIndex, effect.pingPongMaxIndex);
                     break;
                 }
