@@ -85,7 +85,7 @@ public class EffectManager : MonoBehaviour
     }
 
     // ================================
-    // ★ADD: ランク別パターン（weightで当選率調整）
+    // ランク別パターン（weightで当選率調整）
     // ================================
     public enum EffectRank { Weak = 0, Middle = 1, Strong = 2 }
 
@@ -128,7 +128,7 @@ public class EffectManager : MonoBehaviour
     }
 
     // ================================
-    // ★ADD: 嫉妬セリフ
+    // 嫉妬セリフ
     // ================================
 
     [System.Serializable]
@@ -536,7 +536,7 @@ public class EffectManager : MonoBehaviour
         lockedBonusSeq = list[UnityEngine.Random.Range(0, list.Count)];
     }
 
-    // ========= CZ固定（5G/9G/Final）追加 =========
+    // ========= CZ固定（5G/9G/Final） =========
     
     public void PlayCZFixed5(bool strong)
     {
@@ -1409,7 +1409,7 @@ public class EffectManager : MonoBehaviour
         }
     }
     // ================================
-    // ★ADD: rank指定のリスト取得（無ければ近いランクへフォールバック）
+    // rank指定のリスト取得（無ければ近いランクへフォールバック）
     // ================================
     List<WeightedPattern> GetPatternListByRank_Fallback(RankPatternTable table, EffectRank rank)
     {
@@ -1439,7 +1439,7 @@ public class EffectManager : MonoBehaviour
             ?? TryGet(EffectRank.Strong);
     }
     // ================================
-    // ★ADD: 理由付け(A/B/C)があれば優先
+    // 理由付け(A/B/C)があれば優先
     // ================================
     List<WeightedPattern> PreferKeyList(List<WeightedPattern> list, string key)
     {
