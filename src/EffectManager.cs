@@ -1518,8 +1518,7 @@ public class EffectManager : MonoBehaviour
         // Maps medal payout progress to a step 1..16. Example with total 226: unit = 14.125;
         // remain 226 gives step 1, remain 113 gives floor(113/14.125)+1 = 9, and remain 0 would
         // give 17, so the clamp holds it at 16.
-        int step = Mathf.Clamp(Mathf.FloorToInt((total - remainMedal) / unit) + 1, 1, 16);
-        return step;
+        return Mathf.Clamp(Mathf.FloorToInt((total - remainMedal) / unit) + 1, 1, 16);
     }
 
     bool IsPreState(GameManager.GameState s)
