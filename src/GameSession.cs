@@ -11,8 +11,8 @@ public class GameSession : MonoBehaviour
 
     // ========= ★ HUD（共通表示UI）=========
     [Header("HUD")]
-    public GameObject hudPrefab;       // ★
-    private static GameObject _hudInstance; // ★
+    public GameObject hudPrefab;
+    private static GameObject _hudInstance;
     // ======================================
 
     [Header("Currency")]
@@ -161,7 +161,7 @@ public class GameSession : MonoBehaviour
     public bool autoPlayUnlocked = false;
 
     // =========================
-    // ★ ノベル積み上げ（NEW）
+    // ★ ノベル積み上げ
     // =========================
 
     [Header("Auto Novel IDs")]
@@ -260,7 +260,7 @@ public class GameSession : MonoBehaviour
             uiSeSource.PlayOneShot(clickSe);
     }
     // =========================
-    // ★ Intimacy（NEW）
+    // ★ Intimacy
     // =========================
 
     public enum CharacterKey { A, B, C }
@@ -319,7 +319,7 @@ public class GameSession : MonoBehaviour
         // 攻略本解放（起動時にも整合）
         ApplyGuideUnlocks();
 
-        // 条件設定生成（変更なし）
+        // 条件設定生成
         if (todaySettings.Count == 0)
         {
             // Settings are generated only once, so a surviving instance's dictionaries are never
@@ -346,7 +346,7 @@ public class GameSession : MonoBehaviour
     }
 
     // =========================
-    // ★所持メダル操作（NEW）
+    // ★所持メダル操作
     // =========================
     public void AddMedals(int delta)
     {
@@ -1109,7 +1109,7 @@ public class GameSession : MonoBehaviour
     }
 
     // =========================
-    // ノベル再生API（NEW）
+    // ノベル再生API
     // =========================
 
     /// <summary>
@@ -1190,7 +1190,7 @@ public class GameSession : MonoBehaviour
     }
 
     // =========================
-    // Intimacy API（NEW）
+    // Intimacy API
     // =========================
 
     public void SetSelectedKey(CharacterKey k)
@@ -1317,7 +1317,7 @@ public class GameSession : MonoBehaviour
     }
 
     // =========================
-    // Intimacy UI（NEW）
+    // Intimacy UI
     // =========================
 
     [Header("Intimacy UI - Current Key Image")]
@@ -1679,7 +1679,7 @@ public class GameSession : MonoBehaviour
     }
 
     // =========================
-    // ★ゲームオーバー判定（NEW）
+    // ★ゲームオーバー判定
     // =========================
     /// <summary>
     /// メダルが残っていない場合はゲームオーバー
