@@ -449,7 +449,7 @@ public class GameSession : MonoBehaviour
 
     public bool HasAllSpecialPrizes()
     {
-        return specialPrizes >= 10;
+        return specialPrizes >= MaxSpecialPrizes;
     }
 
     // ========= Return =========
