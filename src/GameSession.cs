@@ -521,10 +521,9 @@ public class GameSession : MonoBehaviour
         if (rule.openDays == null || rule.openDays.Length == 0)
             return rule.treatEmptyAsEveryday;
 
-        int d = day;
         for (int i = 0; i < rule.openDays.Length; i++)
         {
-            if (rule.openDays[i] == d) return true;
+            if (rule.openDays[i] == day) return true;
         }
         return false;
     }
@@ -844,8 +843,7 @@ public class GameSession : MonoBehaviour
             return;
         }
 
-        int setting = arr[buttonIndex];
-        currentSetting = setting;
+        currentSetting = arr[buttonIndex];
 
         if (string.IsNullOrEmpty(slotSceneName))
         {
