@@ -85,7 +85,7 @@ public class EffectManager : MonoBehaviour
     }
 
     // ================================
-    // ★ADD: ランク別パターン（weightで当選率調整）
+    // ランク別パターン（weightで当選率調整）
     // ================================
     public enum EffectRank { Weak = 0, Middle = 1, Strong = 2 }
 
@@ -128,7 +128,7 @@ public class EffectManager : MonoBehaviour
     }
 
     // ================================
-    // ★ADD: 嫉妬セリフ
+    // 嫉妬セリフ
     // ================================
 
     [System.Serializable]
@@ -536,7 +536,7 @@ public class EffectManager : MonoBehaviour
         lockedBonusSeq = list[UnityEngine.Random.Range(0, list.Count)];
     }
 
-    // ========= CZ固定（5G/9G/Final）追加 =========
+    // ========= CZ固定（5G/9G/Final） =========
     
     public void PlayCZFixed5(bool strong)
     {
@@ -760,10 +760,10 @@ public class EffectManager : MonoBehaviour
 
 
         // 通常/CZ/ST/Bonus：ランク別プールから重み抽選
-        var weakRaw = GetPatternListByRank_Fallback(table, rank);
+        var rankRaw = GetPatternListByRank_Fallback(table, rank);
 
-        var weakPool = useKeySelection ? PreferKeyList(weakRaw, currentGameKey) : weakRaw;
-        var picked = PickWeightedPattern(weakPool);
+        var rankPool = useKeySelection ? PreferKeyList(rankRaw, currentGameKey) : rankRaw;
+        var picked = PickWeightedPattern(rankPool);
 
         if (picked == null || picked.timings == null)
         {
@@ -932,7 +932,7 @@ public class EffectManager : MonoBehaviour
                 lightOverlay.SetTempShowEffectLayersThisGame(true);
         }
         ScheduleLightEvents(effect);
-        ScheduleSoundEvents_Rebuild(effect);
+        ScheduleSoundEvents(effect);
 
         // 動画再生中は静止詳細画像を消す（背景「58」などが残って被るのを防止）
         ClearImage(GetCurrentEffectImage());
@@ -1131,7 +1131,7 @@ public class EffectManager : MonoBehaviour
                 lightOverlay.SetTempShowEffectLayersThisGame(true);
         }
         ScheduleLightEvents(effect);
-        ScheduleSoundEvents_Rebuild(effect);
+        ScheduleSoundEvents(effect);
 
         // 画像演出側では残っている可能性がある動画を止める
         StopEffectVideoOnly();
@@ -1143,7 +1143,7 @@ public class EffectManager : MonoBehaviour
         // A loopFromIndex outside the frame range is clamped to 0..len-1. HoldFrame shows this
         // frame, not the first one.
         int idx = Mathf.Clamp(effect.loopFromIndex, 0, len - 1);
-        IEnumerator HoldFirstFrameForever()
+        IEnumerator HoldFrameForever()
         {
             targetImage.sprite = effect.frames[idx];
 
@@ -1208,7 +1208,7 @@ public class EffectManager : MonoBehaviour
         }
 
         // 1回だけ再生（frameSpeed間隔）
-        IEnumerator PlayPresetationPlayOnce()
+        IEnumerator PlayIntroOnce()
         {
             for (int i = 0; i < len; i++)
             {
@@ -1223,7 +1223,7 @@ public class EffectManager : MonoBehaviour
         {
             case LoopMode.HoldFrame:
                 {
-                    yield return HoldFirstFrameForever();
+                    yield return HoldFrameForever();
                     break;
                 }
 
@@ -1236,29 +1236,29 @@ public class EffectManager : MonoBehaviour
 
             case LoopMode.IntroThenLoopAll:
                 {
-                    yield return PlayPresetationPlayOnce();
+                    yield return PlayIntroOnce();
                     yield return PlayLoopAll();
                     break;
                 }
 
             case LoopMode.IntroThenHoldFrame:
                 {
-                    yield return PlayPresetationPlayOnce();
-                    yield return HoldFirstFrameForever();
+                    yield return PlayIntroOnce();
+                    yield return HoldFrameForever();
                     break;
                 }
 
             case LoopMode.IntroThenLoopFromFrame:
                 {
                     int startFrom = Mathf.Clamp(effect.loopFromIndex, 0, len - 1);
-                    yield return PlayPresetationPlayOnce();
+                    yield return PlayIntroOnce();
                     yield return PlayLoopFromTo(startFrom, len - 1);
                     break;
                 }
 
             case LoopMode.IntroThenPingPongRange:
                 {
-                    yield return PlayPresetationPlayOnce();
+                    yield return PlayIntroOnce();
                     yield return PingPongRange(effect.pingPongMinIndex, effect.pingPongMaxIndex);
                     break;
                 }
@@ -1299,7 +1299,7 @@ public class EffectManager : MonoBehaviour
             lightOverlay.AddEffectLayerNow(ev);
     }
 
-    void ScheduleSoundEvents_Rebuild(EffectSet effect)
+    void ScheduleSoundEvents(EffectSet effect)
     {
         if (effect == null) return;
         if (effect.soundEvents == null || effect.soundEvents.Count == 0) return;
@@ -1314,7 +1314,7 @@ public class EffectManager : MonoBehaviour
             if (se == null) continue;
             if (se.clip == null) continue;
 
-            Coroutine r = StartCoroutine(DelayThenPlaySound_Rebuild(se, g));
+            Coroutine r = StartCoroutine(DelayThenPlaySound(se, g));
 
             // 「後から上書きしたいかどうか」は予約リストで管理
             scheduledSounds.Add(new ScheduledSound
@@ -1326,7 +1326,7 @@ public class EffectManager : MonoBehaviour
         }
     }
 
-    IEnumerator DelayThenPlaySound_Rebuild(SoundEvent se, int groupAtSchedule)
+    IEnumerator DelayThenPlaySound(SoundEvent se, int groupAtSchedule)
     {
         float d = Mathf.Max(0f, se.delay);
         if (d > 0f) yield return new WaitForSeconds(d);
@@ -1409,7 +1409,7 @@ public class EffectManager : MonoBehaviour
         }
     }
     // ================================
-    // ★ADD: rank指定のリスト取得（無ければ近いランクへフォールバック）
+    // rank指定のリスト取得（無ければ近いランクへフォールバック）
     // ================================
     List<WeightedPattern> GetPatternListByRank_Fallback(RankPatternTable table, EffectRank rank)
     {
@@ -1439,7 +1439,7 @@ public class EffectManager : MonoBehaviour
             ?? TryGet(EffectRank.Strong);
     }
     // ================================
-    // ★ADD: 理由付け(A/B/C)があれば優先
+    // 理由付け(A/B/C)があれば優先
     // ================================
     List<WeightedPattern> PreferKeyList(List<WeightedPattern> list, string key)
     {
@@ -1518,8 +1518,7 @@ public class EffectManager : MonoBehaviour
         // Maps medal payout progress to a step 1..16. Example with total 226: unit = 14.125;
         // remain 226 gives step 1, remain 113 gives floor(113/14.125)+1 = 9, and remain 0 would
         // give 17, so the clamp holds it at 16.
-        int step = Mathf.Clamp(Mathf.FloorToInt((total - remainMedal) / unit) + 1, 1, 16);
-        return step;
+        return Mathf.Clamp(Mathf.FloorToInt((total - remainMedal) / unit) + 1, 1, 16);
     }
 
     bool IsPreState(GameManager.GameState s)
