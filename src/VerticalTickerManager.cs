@@ -828,15 +828,13 @@ public class VerticalTickerManager : MonoBehaviour
     {
         if (tickerTMP != null)
         {
-            float a = tickerTMP.color.a;
-            c.a = a;
+            c.a = tickerTMP.color.a;
             tickerTMP.color = c;
         }
 
         if (_tmpB != null)
         {
-            float a = _tmpB.color.a;
-            c.a = a;
+            c.a = _tmpB.color.a;
             _tmpB.color = c;
         }
     }
