@@ -845,8 +845,8 @@ public class VerticalTickerManager : MonoBehaviour
     /// </summary>
     float SmoothWave(float speed)
     {
-        float per = Mathf.Max(0.01f, speed);
-        return (Mathf.Sin(Time.unscaledTime * Mathf.PI * 2f * per) + 1f) * 0.5f;
+        float cyclesPerSec = Mathf.Max(0.01f, speed);
+        return (Mathf.Sin(Time.unscaledTime * Mathf.PI * 2f * cyclesPerSec) + 1f) * 0.5f;
     }
 
     /// <summary>
