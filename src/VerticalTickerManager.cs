@@ -828,15 +828,13 @@ public class VerticalTickerManager : MonoBehaviour
     {
         if (tickerTMP != null)
         {
-            float a = tickerTMP.color.a;
-            c.a = a;
+            c.a = tickerTMP.color.a;
             tickerTMP.color = c;
         }
 
         if (_tmpB != null)
         {
-            float a = _tmpB.color.a;
-            c.a = a;
+            c.a = _tmpB.color.a;
             _tmpB.color = c;
         }
     }
@@ -847,8 +845,8 @@ public class VerticalTickerManager : MonoBehaviour
     /// </summary>
     float SmoothWave(float speed)
     {
-        float per = Mathf.Max(0.01f, speed);
-        return (Mathf.Sin(Time.unscaledTime * Mathf.PI * 2f * per) + 1f) * 0.5f;
+        float cyclesPerSec = Mathf.Max(0.01f, speed);
+        return (Mathf.Sin(Time.unscaledTime * Mathf.PI * 2f * cyclesPerSec) + 1f) * 0.5f;
     }
 
     /// <summary>
