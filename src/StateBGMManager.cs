@@ -282,7 +282,7 @@ public class StateBGMManager : MonoBehaviour
 
         // Fires on the frame the pending timing goes from something to "None" while the active
         // freeze is the ST random-hit one, which is when the freeze fired.
-        bool freezeJustEnded =
+        bool freezeJustFired =
             currentFreezeEvent != null &&
             gm.freezeSTHitRandomStop != null &&
             currentFreezeEvent == gm.freezeSTHitRandomStop &&
@@ -291,7 +291,7 @@ public class StateBGMManager : MonoBehaviour
 
         lastPendingFreezeTiming = pendingTiming;
 
-        if (!freezeJustEnded)
+        if (!freezeJustFired)
         {
             return;
         }
