@@ -449,10 +449,9 @@ public class ReelLightOverlay : MonoBehaviour
             if (cells[i])
             {
                 // 消灯段では穴あきよりも強制消灯を優先する。3連チャンス目中は1〜9を指定色のまま維持。
-                Behaviour b = cells[i];
                 // Re-enables Images that may have been disabled elsewhere, so the blackout always
                 // covers all nine cells.
-                b.enabled = true;
+                cells[i].enabled = true;
 
                 Color c = forceBlackoutColor;
                 c.a = forceBlackoutAlpha;
