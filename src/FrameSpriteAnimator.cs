@@ -8,15 +8,15 @@ public class FrameSpriteAnimator : MonoBehaviour
     public bool loop = true;
     public Sprite[] frames;
 
-    private int i;
-    private float t;
+    private int frameIndex;
+    private float elapsed;
     private bool playing = true;
 
     void Reset() => target = GetComponent<Image>();
 
     void OnEnable()
     {
-        i = 0; t = 0f; playing = true;
+        frameIndex = 0; elapsed = 0f; playing = true;
         Apply();
     }
 
@@ -25,18 +25,18 @@ public class FrameSpriteAnimator : MonoBehaviour
         if (!playing || target == null || frames == null || frames.Length == 0) return;
 
         // Unscaled time keeps the animation running while timeScale is zero.
-        t += Time.unscaledDeltaTime;
+        elapsed += Time.unscaledDeltaTime;
         float spf = 1f / Mathf.Max(1f, fps);
         // A long hitch advances several frames in one update. At 12 fps, spf is about 0.083 s, so
         // a 0.25 s gap steps three frames.
-        while (t >= spf)
+        while (elapsed >= spf)
         {
-            t -= spf;
-            i++;
-            if (i >= frames.Length)
+            elapsed -= spf;
+            frameIndex++;
+            if (frameIndex >= frames.Length)
             {
                 // Without loop, it holds the last picture and stops playing.
-                if (loop) i = 0; else { i = frames.Length - 1; playing = false; }
+                if (loop) frameIndex = 0; else { frameIndex = frames.Length - 1; playing = false; }
             }
             Apply();
         }
@@ -45,7 +45,7 @@ public class FrameSpriteAnimator : MonoBehaviour
     void Apply()
     {
         if (target != null && frames != null && frames.Length > 0)
-            target.sprite = frames[i];
+            target.sprite = frames[frameIndex];
     }
 
     // シーンで任意に再生制御したい時用
