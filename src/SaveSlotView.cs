@@ -116,10 +116,10 @@ public class SaveSlotView : MonoBehaviour
     string FormatClock(int minuteOfDay)
     {
         // Minutes are clamped to 0–720, a twelve-hour span starting at 10:00.
-        int fixedMinute = Mathf.Clamp(minuteOfDay, 0, 720);
+        int fixedMinute = Mathf.Clamp(minuteOfDay, 0, GameSession.MinutesPerDay);
 
         // Example: 390 minutes gives hour 16 and minute 30, shown as "16:30"; 720 shows "22:00".
-        int hour = 10 + (fixedMinute / 60);
+        int hour = GameSession.StartHour + (fixedMinute / 60);
         int minute = fixedMinute % 60;
 
         return $"{hour:00}:{minute:00}";
