@@ -41,8 +41,7 @@ public class SFXManager : MonoBehaviour
         CancelDelayed(id, false);
 
         int token = BumpToken(id);
-        Coroutine cr = StartCoroutine(CoPlayDelayed(id, token, clip, delay, volume, pitch, stopDelayed));
-        _routines[id] = cr;
+        _routines[id] = StartCoroutine(CoPlayDelayed(id, token, clip, delay, volume, pitch, stopDelayed));
     }
 
     public void CancelDelayed(string id, bool stopAudio = true)

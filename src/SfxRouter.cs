@@ -43,10 +43,9 @@ public class SfxRouter : MonoBehaviour
         // The token is captured now. Any CancelDelayed before the delay ends changes _token, and
         // the sound is skipped.
         int tokenAtStart = _token;
-        Coroutine cr = StartCoroutine(CoPlayDelayed(tokenAtStart, clip, Mathf.Max(0f, delay), volume, pitch, stopOnOverwrite));
         // Entries are never removed when a coroutine completes, so the list only shrinks on
         // CancelDelayed.
-        _routines.Add(cr);
+        _routines.Add(StartCoroutine(CoPlayDelayed(tokenAtStart, clip, Mathf.Max(0f, delay), volume, pitch, stopOnOverwrite)));
     }
 
     private IEnumerator CoPlayDelayed(int tokenAtStart, AudioClip clip, float delay, float volume, float pitch, bool stopOnOverwrite)
