@@ -288,7 +288,7 @@ public class ReelLightOverlay : MonoBehaviour
 
         layers.Add(new RuntimeLayer
         {
-            s = settings,
+            settings = settings,
             endTime = Time.time + Mathf.Max(0.02f, settings.duration)
         });
 
@@ -467,18 +467,18 @@ public class ReelLightOverlay : MonoBehaviour
         float now = Time.time;
         foreach (var L in layers)
         {
-            if (L?.s == null) continue;
+            if (L?.settings == null) continue;
 
             bool layerOn = true;
-            if (L.s.blink)
+            if (L.settings.blink)
             {
                 // Assumes blinkInterval > 0. LayerSettings does not clamp it.
-                layerOn = Mathf.FloorToInt(now / L.s.blinkInterval) % 2 == 0;
+                layerOn = Mathf.FloorToInt(now / L.settings.blinkInterval) % 2 == 0;
             }
             if (!layerOn) continue;
 
             // LCD演出レイヤーも擬似アドベンチャーモードの風景スキャンラインを破壊しないよう配慮する
-            if (L.s.applyToAll)
+            if (L.settings.applyToAll)
             {
                 for (int i = 0; i < 9; i++)
                 {
@@ -486,17 +486,17 @@ public class ReelLightOverlay : MonoBehaviour
                     // Cells 2, 5, 7 and 9 are the ones the scanline does not draw, so layers skip
                     // them while it runs.
                     if (specialBlinkActive && (cellNum == 2 || cellNum == 5 || cellNum == 7 || cellNum == 9)) continue;
-                    SetCell(i, L.s.color, L.s.alpha);
+                    SetCell(i, L.settings.color, L.settings.alpha);
                 }
             }
             else
             {
-                foreach (int cell in L.s.targetCells)
+                foreach (int cell in L.settings.targetCells)
                 {
                     // Out-of-range cell numbers are skipped silently.
                     if (cell < 1 || cell > 9) continue;
                     if (specialBlinkActive && (cell == 2 || cell == 5 || cell == 7 || cell == 9)) continue;
-                    SetCell(cell - 1, L.s.color, L.s.alpha);
+                    SetCell(cell - 1, L.settings.color, L.settings.alpha);
                 }
             }
         }
@@ -574,7 +574,7 @@ public class ReelLightOverlay : MonoBehaviour
 
     private class RuntimeLayer
     {
-        public LayerSettings s;
+        public LayerSettings settings;
         public float endTime;
     }
 
