@@ -286,20 +286,20 @@ public class EffectManager : MonoBehaviour
     [Header("上位中（UpperST）")]
     public RankPatternTable upperPatterns;
 
-    [Header("★ADD Pre Last3/2/1 keyed by NextSTKey (A/B/C)")]
+    [Header("Pre Last3/2/1 keyed by NextSTKey (A/B/C)")]
     public TimingListsABC preLast3KeyedABC;
     public TimingListsABC preLast2KeyedABC;
     public TimingListsABC preLast1KeyedABC;
 
-    [Header("★ADD CZ keyed by GameKey (A/B/C)")]
+    [Header("CZ keyed by GameKey (A/B/C)")]
     public TimingListsABC czKeyedABC;
 
 
-    [Header("★ADD Pre Final (remain==1) True/Fail keyed(A/B/C)")]
+    [Header("Pre Final (remain==1) True/Fail keyed(A/B/C)")]
     public TimingListsABC preFinalTrueKeyedABC;
     public TimingListsABC preFinalFailKeyedABC;
 
-    [Header("★ADD CZ Fixed Specials keyed by A/B/C")]
+    [Header("CZ Fixed Specials keyed by A/B/C")]
     public TimingListsABC czFixed5WeakABC;
     public TimingListsABC czFixed5StrongABC;
     public TimingListsABC czFixed9WeakABC;
@@ -307,10 +307,10 @@ public class EffectManager : MonoBehaviour
     public TimingListsABC czFixedFinalFailABC;
     public TimingListsABC czFixedFinalSuccessABC;
 
-    [Header("★ADD CZ Reverse Hook")]
+    [Header("CZ Reverse Hook")]
     public ReelController[] czReverseTargetReels;
 
-    [Header("★ADD BONUS Sequences (A/B/C -> A1/A2.. -> 16 steps)")]
+    [Header("BONUS Sequences (A/B/C -> A1/A2.. -> 16 steps)")]
     public BonusSequencesABC bonusABC = new BonusSequencesABC();
     int bonusRemainMedal = 226;
 

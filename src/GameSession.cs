@@ -168,7 +168,7 @@ public class GameSession : MonoBehaviour
     public NovelId startNovelId = NovelId.Main_Start;   // Mainの始まり（2000枚到達で流す）
     public NovelId day15EndNovelId = NovelId.Main_Day15End;   // 15日目終了ノベルを差し込み
 
-    [Header("Novel Triggers (NEW)")]
+    [Header("Novel Triggers")]
     [Tooltip("攻略本Lv1..Lv5 購入時ノベル（index0=Lv1, index4=Lv5）")]
     public NovelId[] guideBookPurchaseNovelIds = new NovelId[5];
 
@@ -181,7 +181,7 @@ public class GameSession : MonoBehaviour
     [Header("Novel Scenes")]
     public string novelSceneName = "NovelScene";
 
-    [Header("Novel Flags (NEW)")]
+    [Header("Novel Flags")]
     public bool hasShownDay1FirstMapNovel = false;
     public bool pendingAdvanceDayAfterNovel = false;
 
@@ -265,7 +265,7 @@ public class GameSession : MonoBehaviour
 
     public enum CharacterKey { A, B, C }
 
-    [Header("Intimacy (NEW)")]
+    [Header("Intimacy")]
     public CharacterKey selectedKey = CharacterKey.A; // ★選択キー（3択/攻略本対象）
 
     [Serializable]
