@@ -272,7 +272,7 @@ public class STReelLockLCDManager : MonoBehaviour
             // Mathf.Max sets a floor of 1 fps, so a zero or negative stage2Fps gives a 1 s wait
             // and no divide-by-zero.
             float frameWait = 1f / Mathf.Max(1f, stage2Fps);
-            yield return subCo = StartCoroutine(PlayStage2Total2Seconds(frames, frameWait));
+            yield return subCo = StartCoroutine(PlayStage2ForHoldSeconds(frames, frameWait));
         }
         else
         {
@@ -360,7 +360,7 @@ public class STReelLockLCDManager : MonoBehaviour
     /// Stage 2 lasts stage2HoldSeconds and does not depend on the frame count. Scale, upward move
     /// and fade-out all share one t from 0 to 1. Once the sprites run out, the last one is held.
     /// </summary>
-    private IEnumerator PlayStage2Total2Seconds(Sprite[] frames, float frameWait)
+    private IEnumerator PlayStage2ForHoldSeconds(Sprite[] frames, float frameWait)
     {
         float timer = 0f;
         int frameIndex = 0;
